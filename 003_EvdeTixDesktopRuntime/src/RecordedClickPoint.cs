@@ -1,0 +1,8 @@
+using System.Text.Json;
+namespace EvdeTix.Desktop.Runtime;
+/// <summary>
+/// Scales the recorded click into the current bounds: x=150 in a recorded 100..200 rect lands at
+/// 400 in 300..500. Invalid, missing or outside data falls back to the centre; Coordinates are used
+/// only without non-empty bounds.
+/// </summary>
+public static class RecordedClickPoint { public static ScreenPoint Resolve(JsonElement properties, ResolvedTarget target) { var rect = target.Element?.Bounds; if (rect is not null && !rect.IsEmpty) { if (properties.TryGetProperty("elementInfo", out var info) && info.ValueKind is JsonValueKind.Object && info.TryGetProperty("rect", out var old) && Read(properties,"x",out var x) && Read(properties,"y",out var y) && Read(old,"left",out var l) && Read(old,"top",out var t) && Read(old,"right",out var r) && Read(old,"bottom",out var b) && r>l && b>t && x>=l && x<r && y>=t && y<b) return new(Clip((int)Math.Round(rect.Left+(x-l)*(rect.Right-rect.Left)/(r-l)),rect.Left,rect.Right-1),Clip((int)Math.Round(rect.Top+(y-t)*(rect.Bottom-rect.Top)/(b-t)),rect.Top,rect.Bottom-1)); return new(rect.CenterX,rect.CenterY); } return target.Coordinates ?? throw new InvalidOperationException("Resolved click target has no usable geometry."); } static bool Read(JsonElement node,string key,out double value){value=0;return node.ValueKind is JsonValueKind.Object&&node.TryGetProperty(key,out var e)&&e.ValueKind is JsonValueKind.Number&&e.TryGetDouble(out value)&&double.IsFinite(value);} private static int Clip(int value,int minimum,int maximum)=>Math.Min(maximum,Math.Max(minimum,value)); }
