@@ -15,7 +15,8 @@ public enum SelectorPolicyMode
 {
     Strict,
     Balanced,
-    Resilient
+    Resilient,
+    Legacy
 }
 
 public enum SelectorResolutionPath

@@ -1,7 +1,5 @@
 namespace EvdeTix.Desktop.Selectors;
 
-public sealed record SelectorCandidateVariant(IReadOnlyDictionary<string, string> Criteria, string Label);
-
 public sealed class SelectorVariantBuilder
 {
     /// <summary>

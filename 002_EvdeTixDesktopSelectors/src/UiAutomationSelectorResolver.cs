@@ -139,7 +139,7 @@ public sealed class UiAutomationSelectorResolver : ISelectorResolver
             }
         }
         // When the choice carries no confidence, the definition-level score is reported.
-        return new SelectorResolutionResult(choice.Element is not null, definition, choice.Element is null ? SelectorResolutionPath.None : SelectorResolutionPath.UiAutomation,
+        return new SelectorResolutionResult(choice.Element is not null, definition, choice.Element is null ? SelectorResolutionPath.None : SelectorResolutionPath.Uia,
             choice.Element, choice.Confidence ?? confidence, variants, diagnostics, false, choice.Count);
     }
 
