@@ -4,19 +4,19 @@ using EvdeTix.Desktop.Transport;
 
 namespace EvdeTix.Tests.Transport;
 
+internal sealed class MemoryLogger : IAppLogger
+{
+    public void Log(AppLogLevel level, string message) { }
+}
+
+internal sealed class MemorySettingsStore(AssistantSettings settings) : ISettingsStore
+{
+    public Task<AssistantSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(settings);
+    public Task SaveAsync(AssistantSettings updatedSettings, CancellationToken cancellationToken = default) => Task.CompletedTask;
+}
+
 public class TransportTests
 {
-    private sealed class MemoryLogger : IAppLogger
-    {
-        public void Log(AppLogLevel level, string message) { }
-    }
-
-    private sealed class MemorySettingsStore(AssistantSettings settings) : ISettingsStore
-    {
-        public Task<AssistantSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(settings);
-        public Task SaveAsync(AssistantSettings updatedSettings, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
     private static async Task<T> Next<T>(TaskCompletionSource<T> source) => await source.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
     [Fact]
