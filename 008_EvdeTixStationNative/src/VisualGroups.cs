@@ -36,6 +36,11 @@ public static class VisualGroups{
   foreach(var member in members)if(!childless.Any(w=>BelongsTo(document,member,w["id"]!.ToString())))member["visualGroupId"]=group["id"]!.ToString();
   foreach(var child in childless)child["parentId"]=group["id"]!.ToString();
   return group;}
+ /// <summary>
+ /// The group directly under visualParent that holds the activity, or null when the activity is
+ /// not inside such a group.
+ /// </summary>
+ public static string? RootId(JsonObject document,JsonObject activity,string? visualParent){var id=activity["visualGroupId"]?.ToString();var seen=new HashSet<string>();while(id is not null&&id!=visualParent&&seen.Add(id)){var parent=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==id)?["parentId"]?.ToString();if(parent==visualParent)return id;id=parent;}return null;}
  public static bool IsDescendant(JsonObject document,string candidate,string parent)=>BelongsTo(document,new JsonObject{["visualGroupId"]=candidate},parent)&&candidate!=parent;
  /// <summary>
  /// Returns the first array holding any activity of the group, top level before branches, or null.

@@ -11,6 +11,12 @@ public sealed class WorkspaceStore
 
     readonly SemaphoreSlim _writes = new(1, 1);
     public WorkspaceStore(string profile) => Profile = Path.GetFullPath(profile);
+
+    /// <summary>
+    /// The Station's profile under the user's local application data.
+    /// </summary>
+    public static string DefaultProfile =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvdeTix Station");
     public string Profile { get; }
     public string LibraryDirectory => Path.Combine(Profile, "automations");
 
@@ -70,6 +76,20 @@ public sealed class WorkspaceStore
     }
 
     public static readonly string[] BranchKeys = ["children", "thenBranch", "elseBranch", "tryBlock", "catchBlock"];
+
+    static readonly HashSet<string> Bookmarks = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Adds the activity to this session's bookmarks, or removes it, and returns them all.
+    /// </summary>
+    public static BookmarkState ToggleBookmark(string activityId)
+    {
+        lock (Bookmarks)
+        {
+            if (!Bookmarks.Remove(activityId)) Bookmarks.Add(activityId);
+            return new BookmarkState(Bookmarks.ToHashSet());
+        }
+    }
 
     internal static Guid? ProjectId(JsonObject? project) =>
         Guid.TryParse(project?["projectId"]?.ToString(), out var id) ? id : null;
