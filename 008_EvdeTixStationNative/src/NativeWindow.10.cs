@@ -10,6 +10,7 @@ using System.Windows.Media;
 using EvdeTix.Desktop.Contracts;
 using EvdeTix.Desktop.Transport;
 using EvdeTix.Station.Desktop;
+using ZenbeLia.Desktop;
 
 namespace EvdeTix.Station.Native;
 
@@ -49,7 +50,7 @@ public sealed partial class NativeWindow : Window
         // A variable without an id gets a fresh Guid on every rebuild, while the last argument
         // keeps the stored id or null. A missing name becomes "", and a missing type becomes
         // "string".
-        table.ItemsSource=variables.OfType<JsonObject>().Select(v=>new VariableCell(v["id"]?.ToString()??Guid.NewGuid().ToString("D"),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString())).ToArray();
+        table.ItemsSource=variables.OfType<JsonObject>().Select(v=>new VariableCell(v["id"]?.ToString()??Guid.NewGuid().ToString("D"),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString()){Owner=this,Node=v}).ToArray();
         Point start=default;VariableCell? dragged=null;var gripSelection=false;
         // Grip mode ends once the button is up. A selection of more than one row commits any
         // pending cell edit, so the LostFocus bindings write through.
@@ -106,9 +107,9 @@ public sealed partial class NativeWindow : Window
             VariableCell[] selected=e.Data.GetDataPresent(MultipleSelection)&&e.Data.GetData(MultipleSelection) is string[] ids?variables.OfType<JsonObject>().Where(v=>ids.Contains(v["id"]?.ToString())).Select(v=>new VariableCell(v["id"]!.ToString(),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString())).ToArray():e.Data.GetData(typeof(VariableCell)) is VariableCell one?[one]:[];if(selected.Length==0)return;var scroll=Ancestors(e.OriginalSource as DependencyObject,typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault();scroll??=table.Ancestors(typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault()??table.FindDescendants<ScrollViewer>().OfType<ScrollViewer>().FirstOrDefault();var edge=30;if(scroll is not null)for(var remaining=20;remaining-->0;){var position=e.GetPosition(table);if(position.Y<edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset-10);else if(position.Y>table.ActualHeight-edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset+10);else break;}var to=VariableRowIndex(table, e.OriginalSource as DependencyObject);if(to<0||_focusedGroupId is not null)return;var ordered=variables.OfType<JsonObject>().ToList();var moving=ordered.Where(v=>selected.Any(cell=>cell.Id==v["id"]?.ToString())).ToArray();ordered.RemoveAll(v=>moving.Contains(v));if(to>ordered.Count)to=ordered.Count;ordered.InsertRange(to,moving);ApplyOrder((JsonArray)_document["activities"]!,ordered.ToDictionary(v=>v["id"]?.ToString()??"",v=>v));variables.Clear();_document["variables"]=new JsonArray([.. ordered]);ChangeFocusedVariable(selected[0].Id,false);RecordHistory("Reordered variables");NotifyNameChanged(selected[0].Id);};
         var menu=new ContextMenu();
         foreach(var pair in new[]{("Copy","copy"),("Delete","delete"),("Disable","disable"),("Enable","enable")})
-        {var item=new MenuItem{Header=pair.Item1,IsEnabled=!_busy&&!_recording};item.Click+=(_,__)=>ChangeVariables(pair.Item2);menu.Items.Add(item);}
+        {var item=new MenuItem{Header=pair.Item1,IsEnabled=!_busy&&!_recording};item.Click+=(_,__)=>VariableOperation(table,variables,pair.Item2);menu.Items.Add(item);}
         table.ContextMenu=menu;
-        table.PreviewKeyDown+=(_,e)=>{if(_busy||_recording||e.Key!=Key.Delete||Keyboard.FocusedElement is not ListBoxItem{IsKeyboardFocusWithin:true})return;ChangeVariables("delete");e.Handled=true;};
+        table.PreviewKeyDown+=(_,e)=>{if(_busy||_recording||e.Key!=Key.Delete||Keyboard.FocusedElement is not ListBoxItem{IsKeyboardFocusWithin:true})return;VariableOperation(table,variables,"delete");e.Handled=true;};
         return table;
     }
 

@@ -13,7 +13,7 @@ namespace EvdeTix.Station.Native;
 
 public sealed partial class NativeWindow : Window
 {
-    private sealed class VariableCell
+    private sealed partial class VariableCell
     {
         public required NativeWindow Owner;
         public required JsonObject Node;

@@ -30,7 +30,6 @@ using WpfModifierKeys = System.Windows.Input.ModifierKeys;
 using WpfPanel = System.Windows.Controls.Panel;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfSystemParameters = System.Windows.SystemParameters;
-using WpfVariableType = EvdeTix.Desktop.Variables.VariableType;
 
 namespace EvdeTix.Station.Native;
 

@@ -60,11 +60,11 @@ public sealed partial class NativeWindow : Window
         // node is removed, leaving 4, and it is inserted at 4, the end.
         table.DragOver += (buttonSender, args) => { if (_busy || _recording || args.Data.GetData("StationVariable") is not VariableCell moved || Ancestor<DataGridRow>(args.OriginalSource as DependencyObject)?.Item is not VariableCell target || moved == target) return; var index = vars.IndexOf(target.Node); vars.Remove(moved.Node); vars.Insert(Math.Min(index, vars.Count), moved.Node); Changed(); Render(); args.Handled = true; };
         table.ContextMenu = new();
-        foreach (var pair in new[] { ("Copy variable", "copy"), ("Enable variable", "enable"), ("Disable variable", "disable"), ("Delete variable", "delete") }) { var item = new MenuItem { Header = pair.Item1 }; item.Click += (_, _) => VariableOperation(pair.Item2); table.ContextMenu.Items.Add(item); }
+        foreach (var pair in new[] { ("Copy variable", "copy"), ("Enable variable", "enable"), ("Disable variable", "disable"), ("Delete variable", "delete") }) { var item = new MenuItem { Header = pair.Item1 }; item.Click += (_, _) => VariableOperation(table, vars, pair.Item2); table.ContextMenu.Items.Add(item); }
         // Ignored while a text box has focus, so its own Ctrl+A, Ctrl+C and Delete still work.
         // Zero enables only when every selected variable is disabled, otherwise it disables them
         // all.
-        table.KeyDown += (keySender, args) => { if (Ancestor<TextBox>(Keyboard.FocusedElement as DependencyObject) != null) return; var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control); if (control && args.Key == Key.A) { table.SelectAll(); args.Handled = true; } else if (control && args.Key == Key.C) { VariableOperation("copy"); args.Handled = true; } else if (args.Key == Key.Delete) { VariableOperation("delete"); args.Handled = true; } else if (args.Key is Key.D0 or Key.NumPad0) { VariableOperation(table.SelectedItems.Cast<VariableCell>().All(item => item.Disabled) ? "enable" : "disable"); args.Handled = true; } };
+        table.KeyDown += (keySender, args) => { if (Ancestor<TextBox>(Keyboard.FocusedElement as DependencyObject) != null) return; var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control); if (control && args.Key == Key.A) { table.SelectAll(); args.Handled = true; } else if (control && args.Key == Key.C) { VariableOperation(table, vars, "copy"); args.Handled = true; } else if (args.Key == Key.Delete) { VariableOperation(table, vars, "delete"); args.Handled = true; } else if (args.Key is Key.D0 or Key.NumPad0) { VariableOperation(table, vars, table.SelectedItems.Cast<VariableCell>().All(item => item.Disabled) ? "enable" : "disable"); args.Handled = true; } };
         return table;
 
         void VariableSelection()
@@ -75,8 +75,9 @@ public sealed partial class NativeWindow : Window
                 if (table.ItemContainerGenerator.ContainerFromItem(item) is DataGridRow row)
                     row.Background = gripSelection && table.SelectedItems.Contains(item) ? new SolidColorBrush(Color.FromArgb(28, 140, 140, 140)) : System.Windows.Media.Brushes.Transparent;
         }
+    }
 
-        void VariableOperation(string operation)
+        void VariableOperation(DataGrid table, JsonArray vars, string operation)
         {
             // Pending cell and row edits are committed first. If either commit fails, the
             // operation is dropped.
@@ -88,7 +89,6 @@ public sealed partial class NativeWindow : Window
             foreach (var variable in variables) { if (operation=="delete") vars.Remove(variable.Node); else variable.Node["isDisabled"]=operation=="disable"; }
             Changed(); Render();
         }
-    }
 
     void VariableEditInPlace(DataGrid table, VariableCell item, TextBox input)
     {

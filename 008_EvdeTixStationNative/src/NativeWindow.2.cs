@@ -153,7 +153,7 @@ public sealed partial class NativeWindow : Window
             // project. Each row uses the document as it was parsed when the page was built.
             foreach (var c in new[]
             {
-                AsyncAction("▶  Run",     () => RunDocumentAsync(doc)),
+                AsyncAction("▶  Run",     () => RunAsync(false, doc)),
                 AsyncAction("Edit",       () => OpenProjectAsync(doc, file, false)),
                 AsyncAction("Record here",() => OpenProjectAsync(doc, file, true)),
                 AsyncAction("Duplicate",  () => DuplicateProjectAsync(doc)),

@@ -143,7 +143,7 @@ namespace EvdeTix.Station.Native
                         RenderActivities(children, branch, depth + 1);
                         branch.Children.Add(Action("＋ Add step here", () =>
                         {
-                            AddActivity("action_click", children, selectAdded: false);
+                            AddActivity("click", children, selectAdded: false);
                             // This treats the last element as the new step, so it only selects it
                             // if AddActivity appends to the end.
                             _selected = (JsonObject)children[children.Count - 1];
@@ -182,10 +182,9 @@ namespace EvdeTix.Station.Native
                 AddContextItem(context, bookmarked ? "Remove bookmark" : "Add bookmark", () =>
                 {
                     var state = WorkspaceStore.ToggleBookmark(activity["id"].ToString());
-                    // The flag is recomputed from the returned bookmark state. It is true if that
-                    // state holds any of three forms of the project key: the file name without
-                    // extension, the active project path, or the full save path.
-                    activity["isBookmarked"] = state.Bookmarks.Contains(Path.GetFileNameWithoutExtension(SavePath)) || state.Bookmarks.Contains(ActiveProjectPath()) || state.Bookmarks.Contains(Path.GetFullPath(SavePath));
+                    // The flag is recomputed from the returned bookmark state, which holds the
+                    // bookmarked activity ids.
+                    activity["isBookmarked"] = state.Bookmarks.Contains(activity["id"].ToString());
                     Changed();
                     RenderWorkflow();
                 });
@@ -212,7 +211,7 @@ namespace EvdeTix.Station.Native
                     RenderWorkflow();
                 });
                 AddContextItem(context, "Group activities (Ctrl+G)", () => GroupSelection());
-                AddContextItem(context, "Delete selected activities", () => RemoveSelectedActivities());
+                AddContextItem(context, "Delete selected activities", () => DeleteSelection());
                 AddContextItem(context, "Move up", () => MoveActivity(activity, -1));
                 AddContextItem(context, "Move down", () => MoveActivity(activity, 1));
                 AddContextItem(context, activity["isDisabled"]?.GetValue<bool>() ?? false ? "Enable (0)" : "Disable (0)", () => ToggleSelectedActivities());

@@ -253,7 +253,7 @@ public sealed partial class NativeWindow : Window
                     catch { _activeScheduleId = null; UpdateWakeRequest(); throw; }
                     // Starts at most one scheduled run per tick. A failure while starting is
                     // recorded through FinishScheduledRun, which also clears the active id.
-                    try { await RunDocumentAsync(document, scheduled: true); return; }
+                    try { await RunAsync(true, document); return; }
                     catch (Exception error) { FinishScheduledRun("Could not start · " + error.Message); return; }
                 }
                 // Consume records the result and moves NextRun on, so the same missed or skipped
@@ -325,7 +325,7 @@ public sealed partial class NativeWindow : Window
         settings.Children.Add(Label("While a schedule is enabled or running, ask Windows to prevent idle sleep, display timeout and the idle screen saver. Use AC power on laptops. This does not override manual lock, lid close, or system policy.", 12, true));
         _schedulerNotice = Label("", 12, true); settings.Children.Add(_schedulerNotice);
         panel.Children.Add(Card(settings));
-        var add = Action("New schedule", AddScheduleAsync, true, true);
+        var add = Action("New schedule", () => EditSchedule(null), true, true);
         // New schedules are capped at 200 in total. &= keeps any disabled state that Action
         // already set.
         add.IsEnabled &= !_scheduleReadFailed && _schedules.Schedules.Length < 200;

@@ -338,9 +338,8 @@ public sealed partial class NativeWindow : Window
         Button apply = Action("Apply proportional reduction", () =>
         {
             if (WorkflowTiming.RequiresCautionConfirmation(slider.Value) && MessageBox.Show(this, WorkflowTiming.CautionConfirmationText, "Scale pacing pauses", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-            // The inverted checkbox value is passed, so an unchecked box leaves Wait activities
-            // out. The minimum gap is passed along to each operation.
-            Status.Text = $"Scaled {WorkflowTiming.ApplyAll((JsonArray)_document["activities"], slider.Value, !waits.IsChecked.GetValueOrDefault(), _minimumStepGap)} pauses";
+            // An unchecked box leaves Wait activities out. The minimum gap is applied at run time.
+            Status($"Scaled {WorkflowTiming.Summary((JsonArray)_document["activities"], waits.IsChecked == true).Count} pauses"); WorkflowTiming.Change((JsonArray)_document["activities"], "scale", slider.Value, waits.IsChecked == true);
             Changed(); RenderWorkflow(); RenderProperties();
         }, true);
         panel.Children.Add(apply);
@@ -360,10 +359,10 @@ public sealed partial class NativeWindow : Window
         {
             // Zero is accepted here. Negative or non-numeric input throws and changes nothing.
             if (!int.TryParse(uniform.Text, out int value) || value < 0) throw new ArgumentException("Pause must be zero or a positive whole number.");
-            Status.Text = $"Updated {WorkflowTiming.ApplyUniform((JsonArray)_document["activities"], value, !waits.IsChecked.GetValueOrDefault(), _minimumStepGap)} pauses";
+            Status($"Updated {WorkflowTiming.Summary((JsonArray)_document["activities"], waits.IsChecked == true).Count} pauses"); WorkflowTiming.Change((JsonArray)_document["activities"], "uniform", value, waits.IsChecked == true);
             Changed(); RenderWorkflow(); RenderProperties();
         }));
-        panel.Children.Add(Action("Remove pauses", () => { Status.Text = $"Updated {WorkflowTiming.RemoveAll((JsonArray)_document["activities"], !waits.IsChecked.GetValueOrDefault(), _minimumStepGap)} pauses"; Changed(); RenderWorkflow(); RenderProperties(); }));
+        panel.Children.Add(Action("Remove pauses", () => { Status($"Updated {WorkflowTiming.Summary((JsonArray)_document["activities"], waits.IsChecked == true).Count} pauses"); WorkflowTiming.Change((JsonArray)_document["activities"], "remove", 0, waits.IsChecked == true); Changed(); RenderWorkflow(); RenderProperties(); }));
         panel.Children.Add(Label($"Minimum gap stays at {_minimumStepGap} ms. Change it in Settings.", 12, true));
         // Only direct children are restyled. Buttons nested inside rows, such as the heading's
         // help icon, keep their own size.

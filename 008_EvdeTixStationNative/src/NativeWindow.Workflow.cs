@@ -121,7 +121,7 @@ public sealed partial class NativeWindow {
             AddButton("Choose again", async () => {
                 // Set before the pick so the next highlight treats the target as freshly chosen.
                 targetReselected = true;
-                _ = await ExecuteSelectorCommand("act-once", "elementAtCursor");
+                ApplyTarget(draft, await ExecuteSelectorCommand("act-once", "elementAtCursor"));
                 RenderSelectorEdit();
             }, false);
         }
@@ -174,7 +174,7 @@ public sealed partial class NativeWindow {
                     () => _ = WithDialogBusy(TestActivity),
                     () => _ = WithDialogBusy(async () => {
                         targetReselected = true;
-                        _ = await ExecuteSelectorCommand("act-once", "elementAtCursor");
+                        ApplyTarget(draft, await ExecuteSelectorCommand("act-once", "elementAtCursor"));
                         RenderSelectorEdit();
                     })));
                 fields.Children.Add(Label(T("{$station.ui.m.a188}"), 12, true));

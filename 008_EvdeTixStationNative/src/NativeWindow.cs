@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using EvdeTix.Desktop.Contracts.Ui;
 using Path = System.IO.Path;
 
 namespace EvdeTix.Station.Native;
@@ -168,7 +167,7 @@ public sealed partial class NativeWindow : Window
         ];
         foreach ((string icon, string tip, bool redo) in historyButtons)
         {
-            var button = Action(icon, () => ChangeHistory(redo), false, true);
+            var button = Action(icon, () => RestoreHistory(redo), false, true);
             button.Width = 28;
             button.Height = 28;
             button.Padding = new Thickness(2);
@@ -198,7 +197,7 @@ public sealed partial class NativeWindow : Window
         toolbar.Children.Add(workspace);
 
         var actions = Row();
-        var play = IconAction("Play", "Run", Run, true, true);
+        var play = IconAction("Play", "Run", () => Guard(RunAsync), true, true);
         play.Height = 32;
         play.FontSize = 12;
         actions.Children.Add(play);
@@ -206,7 +205,7 @@ public sealed partial class NativeWindow : Window
         if (_busy)
         {
             actions.Children.Add(IconAction("Pause", null, PauseToggle, false, false));
-            actions.Children.Add(IconAction("Square", null, StopRun, false, false));
+            actions.Children.Add(IconAction("Square", null, () => Guard(StopAsync), false, false));
         }
         // Kept next to Stop so pause timing and element timeout are easy to
         // distinguish while a workflow is operating.
@@ -220,14 +219,14 @@ public sealed partial class NativeWindow : Window
         // edge.
         var tools = new ContextMenu { Placement = PlacementMode.Bottom, HorizontalOffset = -130 };
         MarkHelp(more, "Editor menu", "Open project commands, Variables and Settings.");
-        Item("New project", NewProject);
-        Item("Record new task", NewTask);
-        Item("Record in existing project", RecordExisting);
-        Item("Duplicate project", DuplicateProject);
-        Item("Open workflow", OpenWorkflow);
-        Item("Import group", ImportGroup);
-        Item("Save workflow", SaveWorkflow);
-        Item("Save to automations", SaveAutomation);
+        Item("New project", () => Guard(() => NewProjectAsync(false)));
+        Item("Record new task", () => Guard(() => NewProjectAsync(true)));
+        Item("Record in existing project", () => SetMode("lite"));
+        Item("Duplicate project", () => Guard(() => DuplicateProjectAsync(_document)));
+        Item("Open workflow", () => Guard(ImportAsync));
+        Item("Import group", () => Guard(ImportGroupAsync));
+        Item("Save workflow", () => Guard(() => ExportAsync(_document)));
+        Item("Save to automations", () => Guard(async () => { await _store.SaveAutomationAsync(_document); Status("Saved to Projects"); }));
         Item("Variables", Variables);
         Item("Settings", Settings);
         Item("Toggle theme", ToggleTheme);
