@@ -16,7 +16,7 @@ namespace EvdeTix.Station.Native;
 
 public sealed partial class NativeWindow : Window
 {
-    private bool _typing;
+    private string? _typedSnapshot;
 
     /// <summary>
     /// Lite is one workflow column with quick actions; Advanced adds the activity catalog on the
@@ -60,16 +60,20 @@ public sealed partial class NativeWindow : Window
         var variables = BuildVariableDock();
         DockPanel.SetDock(variables, Dock.Bottom);
         column.Children.Add(variables);
+        Detach(_workflow);
         column.Children.Add(new ScrollViewer { Content = _workflow, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Grid.SetColumn(column, advanced ? 1 : 0);
         layout.Children.Add(column);
 
+        // While a run is paused its panel takes the inspector's place; Lite shows it above the run dock.
+        var top = _pause is not null ? new ScrollViewer { Content = new Border { Padding = new Thickness(12), Child = BuildExecutionPanel() }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
+            : advanced ? BuildInspector() : null;
         var right = new Grid();
-        right.RowDefinitions.Add(new RowDefinition());
+        right.RowDefinitions.Add(new RowDefinition { Height = top is null ? new GridLength(0) : new GridLength(1, GridUnitType.Star) });
         right.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        right.RowDefinitions.Add(new RowDefinition { Height = advanced ? new GridLength(_runtimeDockHeight ?? 220) : new GridLength(1, GridUnitType.Star) });
-        if (advanced) right.Children.Add(BuildInspector());
-        var splitter = new Thumb { Height = 5, Cursor = Cursors.SizeNS, Visibility = advanced ? Visibility.Visible : Visibility.Collapsed };
+        right.RowDefinitions.Add(new RowDefinition { Height = top is null ? new GridLength(1, GridUnitType.Star) : new GridLength(_runtimeDockHeight ?? 220) });
+        if (top is not null) right.Children.Add(top);
+        var splitter = new Thumb { Height = 5, Cursor = Cursors.SizeNS, Visibility = top is null ? Visibility.Collapsed : Visibility.Visible };
         splitter.DragDelta += (_, e) =>
         {
             // Dragging up grows the run dock, which stays between 90 and the window height less 200.
@@ -249,14 +253,13 @@ public sealed partial class NativeWindow : Window
     }
 
     /// <summary>
-    /// Records an undo step and restarts the autosave delay. Typing in one field becomes one undo
-    /// step: only its first keystroke records the state before it.
+    /// Records an undo step and restarts the autosave delay. Typing becomes one undo step: only the
+    /// first keystroke after another change records the state before it.
     /// </summary>
     private void Changed(bool textEdit = false)
     {
-        if (textEdit && _typing && !_restoring) _historyCurrent = _document.ToJsonString();
-        else RecordHistory();
-        _typing = textEdit;
+        if (textEdit && _typedSnapshot is not null && ReferenceEquals(_typedSnapshot, _historyCurrent) && !_restoring) _historyCurrent = _typedSnapshot = _document.ToJsonString();
+        else { RecordHistory(); _typedSnapshot = textEdit ? _historyCurrent : null; }
         _save.Stop(); _save.Start();
         Status("Unsaved changes");
     }

@@ -119,7 +119,6 @@ public sealed partial class NativeWindow : Window
         WindowPlacement.Fit(this);
         _document = _store.LoadDraft() ?? WorkspaceStore.Empty();
         _historyCurrent = _document.ToJsonString();
-        _mode = "home";
         Content = _root;
         var watch = new DockPanel();
         var logsButton = Action("Execution & logs", DetachLogs, false, false);

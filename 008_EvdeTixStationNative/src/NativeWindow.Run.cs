@@ -13,8 +13,8 @@ public sealed partial class NativeWindow : Window
     private Task RunAsync() => RunAsync(false, _document);
     private Task PauseAsync() => _runtime.SendAsync("run.control.pause", new { });
     private Task StopAsync() => _runtime.SendAsync("run.control.stop", new { });
-    /// <summary>Pauses a running workflow, or lets a paused one go on.</summary>
-    private void PauseToggle() => Guard(() => _pause is null ? PauseAsync() : ContinueAsync(false));
+    /// <summary>Pauses a running workflow, or lets a paused one go on; a waiting prompt needs its answer.</summary>
+    private void PauseToggle() => Guard(() => _pause is null ? PauseAsync() : _pause.Dialog is null ? ContinueAsync(false) : Task.CompletedTask);
 
     /// <summary>Sends the edits made while paused; with step the run pauses again after one activity.</summary>
     private async Task ContinueAsync(bool step)
@@ -148,6 +148,7 @@ public sealed partial class NativeWindow : Window
         var layout = new Grid();
         layout.ColumnDefinitions.Add(new ColumnDefinition());
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(380) });
+        Detach(_workflow);
         layout.Children.Add(new ScrollViewer { Content = _workflow, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(PanelHeading("Braces", "Bridge", "Run this workflow with an input value and read back the variables it produces."));
