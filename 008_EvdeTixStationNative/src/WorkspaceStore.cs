@@ -65,6 +65,9 @@ public sealed class WorkspaceStore
                     || item["properties"] is not JsonObject
                     || ++count > MaxActivities)
                     throw new InvalidDataException("Invalid activity graph or duplicate IDs.");
+                // A bookmark saved in the file joins this session's bookmarks, so toggling it removes it.
+                if (item["isBookmarked"] is JsonValue flag && flag.TryGetValue<bool>(out var bookmarked) && bookmarked)
+                    lock (Bookmarks) Bookmarks.Add(item["id"]!.GetValue<string>());
                 // Only these keys are descended into. A branch key holding a non-array is ignored,
                 // not rejected.
                 foreach (var key in BranchKeys)
@@ -80,7 +83,8 @@ public sealed class WorkspaceStore
     static readonly HashSet<string> Bookmarks = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Adds the activity to this session's bookmarks, or removes it, and returns them all.
+    /// Adds the activity to this session's bookmarks, or removes it, and returns them all. Activities
+    /// read with a bookmark through Parse are already among them.
     /// </summary>
     public static BookmarkState ToggleBookmark(string activityId)
     {

@@ -62,6 +62,17 @@ public class WorkspaceTests : IDisposable
         Assert.Null(store.LoadDraft());
     }
 
+    [Fact]
+    public void Bookmark_read_from_a_file_is_removed_by_the_first_toggle()
+    {
+        var (saved, fresh) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+        var project = Project(Step(saved), Step(fresh));
+        project["activities"]![0]!["isBookmarked"] = true;
+        WorkspaceStore.Parse(project.ToJsonString());
+        Assert.DoesNotContain(saved, WorkspaceStore.ToggleBookmark(saved).Bookmarks);
+        Assert.Contains(fresh, WorkspaceStore.ToggleBookmark(fresh).Bookmarks);
+    }
+
     [Theory]
     [InlineData("size")]
     [InlineData("count")]
