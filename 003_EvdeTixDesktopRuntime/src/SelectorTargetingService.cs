@@ -60,7 +60,7 @@ public sealed class SelectorTargetingService
                     resolution with
                     {
                         UsedCoordinateFallback = true,
-                        ResolutionPath = SelectorResolutionPath.CoordinateFallback
+                        ResolutionPath = SelectorResolutionPath.CoordinatesFallback
                     },
                     true);
             }

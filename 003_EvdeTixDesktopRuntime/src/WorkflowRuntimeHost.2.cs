@@ -44,11 +44,11 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     private static ActivityExecutionResult ExecuteDate(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope)
     {
-        string V(string n, string d) => StringValue(activity, scope, n, d);
+        string V(string n, string d) => Value(activity, scope, n, d);
         string result = activity.Type switch
         {
             "datetime_now" => (V("timezone", "local") switch { "local" => DateTimeOffset.Now, "utc" => DateTimeOffset.UtcNow, _ => throw new ArgumentException("Unknown timezone.") }).ToString("O", CultureInfo.InvariantCulture),
-            "datetime_format" => DateVariable("datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
+            "datetime_format" => ScreenDateValue(activity, scope, "datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
             "datetime_parse" => DateTimeOffset.TryParseExact(V("dateString", ""), DateFormat(V("format", "YYYY-MM-DD")), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset p) ? p.ToString("O", CultureInfo.InvariantCulture) : throw new ArgumentException("Date string does not match the supplied format or is not a valid date."),
             "datetime_add" => Date(),
             "datetime_diff" => Span(),
@@ -59,7 +59,7 @@ public sealed partial class WorkflowRuntimeHost
         string Date()
         {
             if (!double.TryParse(V("amount", "1"), NumberStyles.Float, CultureInfo.InvariantCulture, out double amount) || !double.IsFinite(amount)) throw new ArgumentException("Amount must be finite.");
-            DateTimeOffset value = DateVariable("datetimeVariable");
+            DateTimeOffset value = ScreenDateValue(activity, scope, "datetimeVariable");
             return (V("unit", "days") switch
             {
                 "seconds" => value.AddSeconds(amount), "minutes" => value.AddMinutes(amount), "hours" => value.AddHours(amount), "days" => value.AddDays(amount), "weeks" => value.AddDays(amount * 7d), "months" => value.AddMonths(Whole()), "years" => value.AddYears(Whole()), _ => throw new ArgumentException("Unknown date unit.")
@@ -72,7 +72,7 @@ public sealed partial class WorkflowRuntimeHost
         {
             // The result is datetime2 minus datetime1, so it is positive when datetime2 is later.
             // A gap of 1 day 12 hours gives "1.5" in days.
-            TimeSpan difference = DateVariable("datetime2") - DateVariable("datetime1");
+            TimeSpan difference = ScreenDateValue(activity, scope, "datetime2") - ScreenDateValue(activity, scope, "datetime1");
             return (V("unit", "days") switch { "seconds" => difference.TotalSeconds, "minutes" => difference.TotalMinutes, "hours" => difference.TotalHours, "days" => difference.TotalDays, _ => throw new ArgumentException("Unknown difference unit.") }).ToString("R", CultureInfo.InvariantCulture);
         }
     }
@@ -82,7 +82,7 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     private async Task<ActivityExecutionResult> ExecuteDialogAsync(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, Func<RuntimeExecutionNotification, Task> notify, CancellationToken token)
     {
-        string V(string n, string d) => StringValue(activity, scope, n, d);
+        string V(string n, string d) => Value(activity, scope, n, d);
         if (notify is null) throw new InvalidOperationException("Interactive activities need a connected Station interface.");
         bool message = activity.Type == "message_box"; bool prompt = activity.Type == "wait_for_input";
         // Prompts default to "wait_result". A message box with no saveToVariable gets a throwaway
@@ -110,7 +110,7 @@ public sealed partial class WorkflowRuntimeHost
             // Only this deadline is linked in. If it fires while the caller's token is still live,
             // the cancellation surfaces as a TimeoutException instead.
             if (milliseconds > 0) deadline.CancelAfter(milliseconds);
-            await Debugger.WaitAsync(scope.Variables, p => notify(new(scope.Source, scope.ProcessStartedUtc, p)), deadline.Token, dialog);
+            await Debugger.WaitAsync(scope.Variables, p => notify(new("paused", null, null, Debug: p)), deadline.Token, dialog);
             string value = scope.Variables[target] ?? "";
             if (kind == "password") scope.SensitiveVariables.Add(target);
             // The returned value is checked again after the wait, so a message must be a declared
@@ -306,7 +306,7 @@ public sealed partial class WorkflowRuntimeHost
                 // Headers come from the first row's cached values, so formulas count by their last
                 // calculated result. Names are compared ordinally, so "Name" and "name" are
                 // distinct.
-                string[] names = range.FirstRow().Cells().Select(cell=>CellText(ExcelValue(cell.CachedValue))).ToArray(); if(names.Any(string.IsNullOrWhiteSpace) || names.Distinct(StringComparer.Ordinal).Count()!=names.Length) throw new ArgumentException("Header cells must be nonempty and unique.");
+                string[] names = range.FirstRow().Cells().Select(cell=>NodeText(ExcelValue(cell.CachedValue))).ToArray(); if(names.Any(string.IsNullOrWhiteSpace) || names.Distinct(StringComparer.Ordinal).Count()!=names.Length) throw new ArgumentException("Header cells must be nonempty and unique.");
                 // Every record gets every header key, with JSON null for blank cells. The output
                 // has the shape {"columns":[...],"rows":[{...}]}.
                 JsonArray records=[]; foreach(IXLRangeRow row in range.Rows().Skip(1)){token.ThrowIfCancellationRequested();JsonObject item=[];for(int i=0;i<names.Length;i++)item[names[i]]=ExcelValue(row.Cell(i+1).CachedValue);records.Add(item);}
@@ -327,7 +327,7 @@ public sealed partial class WorkflowRuntimeHost
                     IXLCell cell = start.CellBelow(r + 1).CellRight(c); JsonNode? value = rows[r]![columns[c]];
                     // Missing keys and nulls clear contents only, so formatting stays. Numbers are
                     // tried before booleans, and everything else is written as text.
-                    if (value is null) cell.Clear(XLClearOptions.Contents); else if (value is JsonValue json && json.TryGetValue<double>(out double number)) cell.Value = number; else if (value is JsonValue boolean && boolean.TryGetValue<bool>(out bool truth)) cell.Value = truth; else cell.Value = CellText(value);
+                    if (value is null) cell.Clear(XLClearOptions.Contents); else if (value is JsonValue json && json.TryGetValue<double>(out double number)) cell.Value = number; else if (value is JsonValue boolean && boolean.TryGetValue<bool>(out bool truth)) cell.Value = truth; else cell.Value = NodeText(value);
                 }
             }
             // Writing uses the same save-to-temporary-then-move pattern as AtomicWriteAsync.

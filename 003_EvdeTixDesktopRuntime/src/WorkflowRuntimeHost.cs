@@ -132,7 +132,12 @@ public sealed partial class WorkflowRuntimeHost
         "find_image", "click_image", "sql", "csv_operation", "http_request", "download_url", "upload_file_http", "graphql_query",
         "smtp_email", "imap_email", "pop3_email", "encrypt_data", "decrypt_data", "generate_hash", "rsa_key", "x509_certificate", "rsa_pss",
         "key_exchange", "crypto_validation", "totp", "scp", "delete_directory", "copy_directory", "dictionary_from_expression", "delete_item",
-        "read_text_file", "write_text_file", "append_text_file"
+        "read_text_file", "write_text_file", "append_text_file",
+        "delay", "breakpoint", "invoke_workflow", "get_credential", "for_each_row", "json_operation", "database_query", "read_email",
+        "datetime_now", "datetime_add", "datetime_parse", "datetime_diff", "datetime_format",
+        "datatable_create", "datatable_add_row", "datatable_get_row", "datatable_get_cell", "datatable_set_cell", "datatable_filter", "datatable_sort",
+        "drag_drop", "clipboard", "wait_window", "focus_window", "window_action", "close_application", "run_command", "run_script",
+        "message_box", "input_dialog", "screenshot"
     }, StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Checks the whole activity tree before anything runs, so any throw here means no activity has
@@ -397,8 +402,8 @@ public sealed partial class WorkflowRuntimeHost
                     break;
                 case "substring":
                     {
-                        var start = IntValue(activity, scope, "start");
-                        var length = IntValue(activity, scope, "length", 10);
+                        var start = IntegerValue(activity, scope, "start");
+                        var length = IntegerValue(activity, scope, "length", 10);
                         // The check is written as length > Length - start so that start + length
                         // cannot overflow. With the default length of 10, "abcdef" from start 2
                         // throws because only 4 characters remain.
@@ -471,7 +476,7 @@ public sealed partial class WorkflowRuntimeHost
             var list = (JsonArray)Collection(variable, true);
             int Index(string key)
             {
-                var position = IntValue(activity, scope, key);
+                var position = IntegerValue(activity, scope, key);
                 if (position < 0 || position >= list.Count) throw new ArgumentOutOfRangeException(key);
                 return position;
             }
@@ -480,7 +485,7 @@ public sealed partial class WorkflowRuntimeHost
                 case "list_add_item":
                     // Index equal to Count is allowed and appends. A negative index is rejected by
                     // Insert. Items are always stored as JSON strings.
-                    var index = Value(activity, scope, "position", "end") switch { "end" => list.Count, "start" => 0, "index" => IntValue(activity, scope, "index"), _ => throw new ArgumentException("Unknown list position.") };
+                    var index = Value(activity, scope, "position", "end") switch { "end" => list.Count, "start" => 0, "index" => IntegerValue(activity, scope, "index"), _ => throw new ArgumentException("Unknown list position.") };
                     if (index > list.Count) throw new ArgumentOutOfRangeException(nameof(index));
                     list.Insert(index, JsonValue.Create(Value(activity, scope, "item")));
                     break;
