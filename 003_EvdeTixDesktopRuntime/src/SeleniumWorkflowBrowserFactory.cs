@@ -42,8 +42,8 @@ public sealed class SeleniumWorkflowBrowserFactory : IWorkflowBrowserFactory
         }
         catch
         {
+            // Stops the driver process if it started and removes the temporary folders.
             await browser.DisposeAsync();
-            service.Dispose();
             throw;
         }
 

@@ -56,7 +56,7 @@ public sealed partial class WorkflowRuntimeHost
     /// captures "order-id". A match running past 100 ms throws RegexMatchTimeoutException.
     /// </summary>
     private static readonly Regex VariableToken = new(
-        "\\{\\{\\s*([A-Za-z_][A-Za-z0-9_\\-]{0,79})\\s*\\}\\}",
+        "\\{\\{\\s*(?<name>[A-Za-z_][A-Za-z0-9_\\-]{0,79})\\s*\\}\\}",
         RegexOptions.CultureInvariant,
         TimeSpan.FromMilliseconds(100));
     /// <summary>
