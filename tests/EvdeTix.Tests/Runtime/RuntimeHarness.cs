@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using EvdeTix.Desktop.Ocr;
 using EvdeTix.Desktop.Runtime;
 using EvdeTix.Desktop.Selectors;
 using EvdeTix.Desktop.Transport;
@@ -15,7 +16,8 @@ internal static class RuntimeHarness
     public static WorkflowRuntimeHost CreateHost()
     {
         var logger = new FileAppLogger(Path.Combine(Path.GetTempPath(), "evdetix-tests", "assistant.log"));
-        return new WorkflowRuntimeHost(new SelectorTargetingService(new UiAutomationSelectorResolver()), new Win32InputDispatcher(logger), new Win32WindowManager(), logger, null, null);
+        var ocrModule = new TesseractOcrModule(OcrInstallation.ResolveDirectory(AppContext.BaseDirectory), new DemoOcrEntitlements());
+        return new WorkflowRuntimeHost(new SelectorTargetingService(new UiAutomationSelectorResolver()), new Win32InputDispatcher(logger), new Win32WindowManager(), logger, null, ocrModule);
     }
 
     public static object Step(string type, object properties, object[]? children = null) => new { type, properties, children = children ?? [] };
