@@ -143,7 +143,7 @@ public sealed class UiAutomationSelectorResolver : ISelectorResolver
             choice.Element, choice.Confidence ?? confidence, variants, diagnostics, false, choice.Count);
     }
 
-    private static ElementSnapshot ToSnapshot(AutomationElement element)
+    public static ElementSnapshot ToSnapshot(AutomationElement element)
     {
         var current = element.Current;
         var rect = current.BoundingRectangle;
