@@ -180,7 +180,7 @@ public sealed class DesktopRecordingService : IDisposable
                     point = Interlocked.Read(ref _hover);
                     var tick = Environment.TickCount64;
                     _pointer.Store(_inspector.Inspect((int)(point >> 32), (int)point, ownerPid), tick);
-                } while (Interlocked.Read(ref _hover) != point && _session is not null && !_paused);
+                } while (Interlocked.Read(ref _hover) != point && IsRecording && !_paused);
             }
             catch (Exception)
             {
@@ -202,8 +202,8 @@ public sealed class DesktopRecordingService : IDisposable
 
     /// <summary>
     /// One recording: its queue and the worker that turns the queued input into events. A click
-    /// waits for a possible second click and a scroll gathers its notches; both are published after
-    /// 600 ms without input, and text when any other action follows.
+    /// waits for a possible second click and a scroll gathers its notches; both are published once no
+    /// input follows within the double-click time, and text when any other action follows.
     /// </summary>
     private sealed class Session
     {
@@ -234,7 +234,7 @@ public sealed class DesktopRecordingService : IDisposable
         {
             while (true)
             {
-                using var idle = new CancellationTokenSource(_click is null && _scroll is null ? Timeout.Infinite : 600);
+                using var idle = new CancellationTokenSource(_click is null && _scroll is null ? Timeout.Infinite : System.Windows.Forms.SystemInformation.DoubleClickTime + 100);
                 try
                 {
                     if (!await Inputs.Reader.WaitToReadAsync(idle.Token)) break;
