@@ -321,7 +321,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
             var target = _recordingService.ComposeTarget ?? throw new InvalidOperationException("Text target expired.");
             // Builds a one-step workflow that types at the recorded target without clicking first,
             // with a 20 ms key delay and a 10000 ms timeout.
-            var compose = JsonSerializer.SerializeToElement(new { steps = new[] { new { type = "type", properties = new { text, mode = "type", keyDelayMs = 20, selector = target.Selector,
+            var compose = JsonSerializer.SerializeToElement(new { activities = new[] { new { type = "type", properties = new { text, mode = "type", keyDelayMs = 20, selector = target.Selector,
                 selectorParts = target.SelectorParts.Select(p => new { p.Key, p.Value, enabled = p.Enabled }).ToArray(), windowTitle = target.WindowTitle, x = target.X, y = target.Y,
                 clickBeforeTyping = false, allowErrors = false, timeout = 10000 } } }, variables = Array.Empty<object>() });
             await _runtimeHost.ExecuteAsync(compose, null, _composeCts.Token);
@@ -416,7 +416,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
                 {
                     var overlay = new global::EvdeTix.Desktop.Recorder.OverlayHighlightService();
                     await overlay.ShowAsync(new global::EvdeTix.Desktop.Recorder.HighlightPresentation(new ElementBounds(value.Left,
-                        value.Top, value.Width, value.Height), null, null, "#ef4444", 2000, false));
+                        value.Top, value.Left + value.Width, value.Top + value.Height), null, null, "#ef4444", 2000, false));
                 }
                 await _sessionClient.SendHighlightResultAsync(new HighlightResultPayload(
                     bounds is null ? 0 : 1, bounds?.Title, null, null, false, payload.RequestId, null));
@@ -646,6 +646,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
             }
         });
 
+        if (notification.Debug is not null) _activePause = notification.Debug;
         var payload = RuntimeNotificationMapper.Map(notification);
         return _sessionClient.SendExecutionStatusAsync(payload, cancellationToken);
     }
