@@ -139,7 +139,7 @@ public sealed class DesktopPipeServer : IAsyncDisposable
                 _running = false;
                 break;
             case DesktopMessageTypes.HelperRecordingEvent:
-                var kind = envelope.Payload.TryGetProperty("kind", out var value) ? value.GetString() : null;
+                var kind = envelope.Payload.TryGetProperty("event_type", out var value) ? value.GetString() : null;
                 if (kind is "recording_stopped" or "recording_error") _recording = false;
                 break;
         }

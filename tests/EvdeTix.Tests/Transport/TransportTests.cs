@@ -60,6 +60,14 @@ public class TransportTests
         Assert.True(DesktopJsonProtocol.DeserializePayload<ExecutionCompletePayload>(complete)!.Success);
         Assert.False(station.IsPerformingAction);
 
+        var recordingEvents = new TaskCompletionSource<DesktopMessageEnvelope>();
+        station.MessageReceived += (_, envelope) => recordingEvents.TrySetResult(envelope);
+        await station.SendAsync(DesktopMessageTypes.StartRecording, new { toolbarHandle = 0 });
+        Assert.True(station.IsPerformingAction);
+        await session.SendRecordingEventAsync(new RecordingEventPayload("recording_stopped", 0, JsonSerializer.SerializeToElement(new { })));
+        await Next(recordingEvents);
+        Assert.False(station.IsPerformingAction);
+
         await station.DisposeAsync();
         Assert.Equal(ConnectionLifecycleState.Disconnected, (await Next(ended)).ConnectionState);
         Assert.False(stationLost.Task.IsCompleted);
