@@ -263,7 +263,7 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                 // An ambiguous selector throws out of the wait loop at once instead of retrying.
                 if (matches.Count > 1) throw new InvalidOperationException("Browser selector is ambiguous. No element was chosen.");
                 IWebElement? element = matches.SingleOrDefault();
-                string state = Prop("state", "visible");
+                string state = Prop("waitFor", "visible");
                 if (request.Type == "wait_element")
                 {
                     bool ready = state switch

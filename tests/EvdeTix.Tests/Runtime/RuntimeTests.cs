@@ -200,7 +200,7 @@ public class RuntimeTests
     [Fact]
     public async Task Browser_workflow_drives_a_local_page_in_headless_chromium()
     {
-        using var site = new LocalSite("text/html", "<html><body><h1 id='title'>Orders</h1><input id='q'><button id='go' onclick=\"document.getElementById('out').textContent='Searched '+document.getElementById('q').value\">Go</button><p id='out'></p></body></html>");
+        using var site = new LocalSite("text/html", "<html><body><h1 id='title'>Orders</h1><input id='q'><button id='go' onclick=\"document.getElementById('out').textContent='Searched '+document.getElementById('q').value\">Go</button><p id='out'></p><p id='busy' hidden>Loading</p></body></html>");
         // Debian's Chromium refuses to run as root without --no-sandbox; the wrapper adds it.
         var browser = Path.Combine(TempDirectory(), "chromium");
         File.WriteAllText(browser, "#!/bin/sh\nexec /usr/bin/chromium --no-sandbox --disable-gpu --disable-dev-shm-usage --disable-background-networking --disable-component-update --no-first-run \"$@\"\n");
@@ -211,6 +211,7 @@ public class RuntimeTests
             {
                 Step("open_browser", new { browser = "chrome", headless = true, incognito = true, driverPath = "/usr/bin/chromedriver", browserPath = browser, url = site.Url },
                 [
+                    Step("wait_element", new { selector = "#busy", waitFor = "hidden", timeout = 1000 }),
                     Step("read_text", new { selector = "#title", saveToVariable = "title" }),
                     Step("type", new { selector = "#q", text = "widgets" }),
                     Step("click", new { selector = "#go" }),
