@@ -321,8 +321,8 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
             var target = _recordingService.ComposeTarget ?? throw new InvalidOperationException("Text target expired.");
             // Builds a one-step workflow that types at the recorded target without clicking first,
             // with a 20 ms key delay and a 10000 ms timeout.
-            var compose = JsonSerializer.SerializeToElement(new { activities = new[] { new { type = "type", properties = new { text, mode = "type", keyDelayMs = 20, selector = target.Selector,
-                selectorParts = target.SelectorParts.Select(p => new { p.Key, p.Value, enabled = p.Enabled }).ToArray(), windowTitle = target.WindowTitle, x = target.X, y = target.Y,
+            var compose = JsonSerializer.SerializeToElement(new { activities = new[] { new { type = "type", properties = new { text, typingMode = "type", keyDelay = 20, selector = target.Selector,
+                selectorParts = target.SelectorParts.Select(p => new { key = p.Key, value = p.Value, enabled = p.Enabled }).ToArray(), windowTitle = target.WindowTitle, x = target.X, y = target.Y,
                 clickBeforeTyping = false, allowErrors = false, timeout = 10000 } } }, variables = Array.Empty<object>() });
             await _runtimeHost.ExecuteAsync(compose, null, _composeCts.Token);
             _recordingService.FinishTextCompose(text, null, generation);
