@@ -25,7 +25,8 @@ public sealed class SetupWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Content = new StackPanel { Margin = new Thickness(20), Children = { _status, _progress, _close } };
         _close.Click += (_, _) => Close();
-        Closed += (_, _) => Application.Current.Shutdown(_exitCode);
+        // Before Closed: closing the last window already shuts the application down with 0.
+        Closing += (_, _) => Application.Current.Shutdown(_exitCode);
         Loaded += async (_, _) => await RunAsync();
     }
 
