@@ -49,12 +49,13 @@ public sealed class HelperSessionClient : IAsyncDisposable
         Settings = settings;
     }
 
+    /// <summary>A failure to connect ends in the Disconnected state with its LastError.</summary>
     public async Task StartAsync(CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(Settings.ServerUrl)) throw new InvalidOperationException("Enter the server URL first.");
         Publish(new(ConnectionLifecycleState.Connecting, false, null, null));
         try
         {
+            if (string.IsNullOrWhiteSpace(Settings.ServerUrl)) throw new InvalidOperationException("Enter the server URL first.");
             await _client.ConnectAsync(Settings.ServerUrl, cancellationToken);
             Publish(State with { ConnectionState = ConnectionLifecycleState.Connected });
             await _client.SendAsync(DesktopMessageTypes.HelperRegister, new HelperRegisterPayload(
@@ -68,7 +69,6 @@ public sealed class HelperSessionClient : IAsyncDisposable
         {
             _logger.Log(AppLogLevel.Error, $"Connection failed: {ex.Message}");
             Publish(new(ConnectionLifecycleState.Disconnected, false, null, ex.Message));
-            throw;
         }
     }
 

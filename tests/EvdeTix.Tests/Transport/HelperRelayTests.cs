@@ -90,4 +90,18 @@ public class HelperRelayTests
         await helper.StopAsync();
         Assert.Equal(DesktopMessageTypes.HelperDisconnected, (await webApp.ReceiveAsync()).Type);
     }
+
+    [Fact]
+    public async Task Helper_session_reports_an_unreachable_server_in_its_state()
+    {
+        var logger = new MemoryLogger();
+        await using var helper = new HelperSessionClient(new DesktopSocketClient(logger),
+            new MemorySettingsStore(new AssistantSettings { ServerUrl = $"ws://127.0.0.1:{FreePort()}/" }), logger);
+        await helper.InitializeAsync();
+
+        await helper.StartAsync();
+
+        Assert.Equal(ConnectionLifecycleState.Disconnected, helper.State.ConnectionState);
+        Assert.False(string.IsNullOrEmpty(helper.State.LastError));
+    }
 }
