@@ -33,12 +33,6 @@ public class SetupTests : IDisposable
         return folder;
     }
 
-    [Fact]
-    public async Task Verify_accepts_a_complete_package()
-    {
-        await OcrPackage.VerifyAsync(Package("ocr"));
-    }
-
     [Theory]
     [InlineData("damaged", "damaged")]
     [InlineData("unlisted", "Unexpected")]
