@@ -11,9 +11,10 @@ public sealed partial class NativeWindow : Window
 {
     /// <summary>
     /// An edit control is disabled while a run, recording or project removal is active, and
-    /// UpdateBusy keeps it so. A failing action is reported instead of leaving the handler.
+    /// UpdateBusy keeps it so. Other buttons, such as those of the text composer that opens while
+    /// recording, stay usable. A failing action is reported instead of leaving the handler.
     /// </summary>
-    private Button Action(string text, Action action, bool primary = false, bool edit = true)
+    private Button Action(string text, Action action, bool primary = false, bool edit = false)
     {
         var button = new Button { Content = text, Height = 32, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 6), VerticalAlignment = VerticalAlignment.Center };
         if (primary)
@@ -30,10 +31,10 @@ public sealed partial class NativeWindow : Window
         return button;
     }
 
-    private Button AsyncAction(string text, Func<Task> action, bool primary = false, bool edit = true) =>
+    private Button AsyncAction(string text, Func<Task> action, bool primary = false, bool edit = false) =>
         Action(text, () => Guard(action), primary, edit);
 
-    private Button IconAction(string icon, string? text, Action action, bool primary = false, bool edit = true)
+    private Button IconAction(string icon, string? text, Action action, bool primary = false, bool edit = false)
     {
         var button = Action(text ?? "", action, primary, edit);
         var icons = NativeDesign.Icon(icon, 16, primary ? (Brush)FindResource("AccentText") : null);
