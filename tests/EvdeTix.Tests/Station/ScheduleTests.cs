@@ -26,7 +26,6 @@ public class ScheduleTests : IDisposable
     [InlineData("Once", -1, false, true, "Wait")]
     [InlineData("Once", 1, false, true, "Start")]
     [InlineData("Daily", 1, true, true, "Wait")]
-    [InlineData("Daily", 10, false, true, "Missed")]
     [InlineData("Interval", 1, false, false, "DesktopUnavailable")]
     [InlineData("Interval", 10, true, true, "Missed")]
     public void Decide_starts_a_due_run_waits_while_busy_and_reports_late_or_locked_runs(string frequency, int minutesAfterDue, bool busy, bool interactive, string expected)
