@@ -215,7 +215,7 @@ public sealed partial class NativeWindow {
 
         void AddPart(JsonObject part) {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
-            var type = new ComboBox { Width = 120, MinHeight = 32, ItemsSource = new[] { "auto", "automationId", "name", "className", "controlType" }, SelectedItem = part?["type"]?.ToString() ?? "name" };
+            var type = new ComboBox { Width = 120, MinHeight = 32, ItemsSource = new[] { "auto_id", "title", "control_type", "class_name", "process_name", "window_class", "ancestor_name", "ancestor_auto_id" }, SelectedItem = part?["key"]?.ToString() ?? "title" };
             var value = new TextBox { Width = 260, MinHeight = 32, Text = part?["value"]?.ToString() ?? "", Margin = S(6, 0, 6, 0) };
             // Declared first so the remove handler can drop this exact reader. It is assigned
             // before the row can be clicked.
@@ -229,8 +229,9 @@ public sealed partial class NativeWindow {
             row.Children.Add(match);
             row.Children.Add(remove);
             rows.Children.Add(row);
-            // Values are trimmed. A missing selection falls back to "name" and "exact".
-            read = () => new JsonObject { ["type"] = type.SelectedItem?.ToString() ?? "name", ["value"] = value.Text.Trim(), ["match"] = match.SelectedItem?.ToString() ?? "exact" };
+            // Values are trimmed. A missing selection falls back to "title" and "exact"; a recorded
+            // part keeps its enabled state and label.
+            read = () => new JsonObject { ["key"] = type.SelectedItem?.ToString() ?? "title", ["value"] = value.Text.Trim(), ["enabled"] = part?["enabled"]?.DeepClone() ?? true, ["label"] = part?["label"]?.DeepClone(), ["match"] = match.SelectedItem?.ToString() ?? "exact" };
             parts.Add(read);
         }
 
