@@ -131,9 +131,9 @@ public sealed partial class NativeWindow : Window
         {
             _properties.Children.Add(Label($"{_selectedIds.Count} activities selected", 15));
             var actions = new WrapPanel();
-            actions.Children.Add(Action("Group activities (Ctrl+G)", GroupSelection));
-            actions.Children.Add(Action("Combine typed text", CombineTypedText));
-            actions.Children.Add(Action("Delete selected activities", DeleteSelection));
+            actions.Children.Add(Action("Group activities (Ctrl+G)", GroupSelection, false, true));
+            actions.Children.Add(Action("Combine typed text", CombineTypedText, false, true));
+            actions.Children.Add(Action("Delete selected activities", DeleteSelection, false, true));
             _properties.Children.Add(actions);
             return;
         }
@@ -163,7 +163,7 @@ public sealed partial class NativeWindow : Window
             AddSelectorEditorRow(activity, card);
             var show = AsyncAction("Show target", () => ShowTargetAsync(activity), false, false);
             show.IsEnabled = !_busy && !_recording;
-            card.Children.Add(Row(AsyncAction("Choose target", () => ChooseTargetAsync(activity)), show));
+            card.Children.Add(Row(AsyncAction("Choose target", () => ChooseTargetAsync(activity), false, true), show));
         }
         if (type == "type") AddTextEntryControls(properties, card);
         foreach (var field in (ActivityCatalog.Find(type)?["fields"] as JsonArray)?.OfType<JsonObject>() ?? [])

@@ -117,7 +117,7 @@ public sealed partial class NativeWindow : Window
         foreach (var run in runs)
         {
             var row = new DockPanel();
-            var actions = Row(AsyncAction("Repeat", () => RunAsync(false, run.Workflow)), AsyncAction("Open in Bridge", () => OpenInBridgeAsync(run.Workflow)));
+            var actions = Row(AsyncAction("Repeat", () => RunAsync(false, run.Workflow), false, true), AsyncAction("Open in Bridge", () => OpenInBridgeAsync(run.Workflow), false, true));
             DockPanel.SetDock(actions, Dock.Right);
             row.Children.Add(actions);
             var result = run.Success switch { true => "Completed", false => "Failed", _ => run.EndedAt is null ? "Running" : "Stopped" };
@@ -170,7 +170,7 @@ public sealed partial class NativeWindow : Window
         AutomationProperties.SetName(outputs, "Output variables");
         outputs.TextChanged += (_, _) => _bridgeOutputNames = outputs.Text;
         panel.Children.Add(outputs);
-        panel.Children.Add(_busy ? Row(AsyncAction("Stop", StopAsync, false, false)) : Row(AsyncAction("Run", RunAsync, true)));
+        panel.Children.Add(_busy ? Row(AsyncAction("Stop", StopAsync, false, false)) : Row(AsyncAction("Run", RunAsync, true, true)));
         if (_pause is not null) panel.Children.Add(BuildExecutionPanel());
         panel.Children.Add(_watch);
         panel.Children.Add(Label("Last result", 12, true));
