@@ -207,10 +207,10 @@ public sealed partial class NativeWindow : Window
             // An empty selector or one starting with "coordinates:" (any case) makes this a
             // coordinate-only target.
             props["selectorEngine"] = props["selector"]?.ToString().StartsWith("coordinates:", StringComparison.OrdinalIgnoreCase) == true || string.IsNullOrWhiteSpace(props["selector"]?.ToString()) ? "coordinates" : "auto";
-            props["allowFallbackCoordinates"] = true;
+            props["allowCoordinateFallback"] = true;
         }
         // A pasted value recovers exactly the target that was focused; it does not retain its original coordinate fallback.
-        if (data["source"]?.ToString() == "composed") props["allowFallbackCoordinates"] = false;
+        if (data["source"]?.ToString() == "composed") props["allowCoordinateFallback"] = false;
         if (!sensitive)
         {
             if (recording["screenshot_path"] is not null) props["screenshotPath"] = recording["screenshot_path"]!.DeepClone();

@@ -365,7 +365,7 @@ public sealed partial class NativeWindow : Window
         "delayAfter" => "Wait this many milliseconds after acting.",
         "continueOnError" => "If this step fails, continue with the next step instead of stopping the run.",
         "breakpoint" => "Pause before running this activity so you can inspect or step through the workflow.",
-        "allowFallbackCoordinates" => "If the selector has no unique match, allow the recorded coordinates as a fallback when supported.",
+        "allowCoordinateFallback" => "If the selector has no unique match, allow the recorded coordinates as a fallback when supported.",
         "x" or "y" => "The saved screen coordinate for the target or coordinate fallback.",
         "keys" => "Enter a key or a combination such as Enter, PageDown or Ctrl+S.",
         _ when control is CheckBox => "Enable or disable " + title + " for this activity.",

@@ -255,7 +255,7 @@ public sealed partial class NativeWindow : Window
         foreach (var key in new[] { "x", "y", "selector", "selectorEngine", "windowTitle", "elementInfo", "screenshotPath", "previewEvidence" })
             if (picked[key] is { } value) properties[key] = value.DeepClone();
         if (picked["elementInfo"]?["selector_parts"] is { } parts) properties["selectorParts"] = parts.DeepClone();
-        properties["allowFallbackCoordinates"] = true;
+        properties["allowCoordinateFallback"] = true;
     }
 
     /// <summary>Fails the highlight or pick the selector editor still waits on.</summary>
