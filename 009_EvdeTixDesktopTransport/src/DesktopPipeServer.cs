@@ -22,13 +22,9 @@ public sealed class DesktopPipeServer : IAsyncDisposable
     private bool _recording;
     private bool _disposed;
 
-    public DesktopPipeServer(IAppLogger? logger = null, string? pipeName = null)
-    {
-        _logger = logger;
-        PipeName = pipeName ?? $"evdetix-station-{Environment.ProcessId}-{Guid.NewGuid():N}";
-    }
+    public DesktopPipeServer(IAppLogger? logger = null) => _logger = logger;
 
-    public string PipeName { get; }
+    public string PipeName { get; } = $"evdetix-station-{Environment.ProcessId}-{Guid.NewGuid():N}";
     public string ServerUrl => $"pipe://./{PipeName}";
     public bool IsReady => _registered.Task.IsCompletedSuccessfully && _stream?.IsConnected == true;
     public bool IsPerformingAction => IsReady && (_running || _recording);
