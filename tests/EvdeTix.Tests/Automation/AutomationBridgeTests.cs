@@ -1,8 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using EvdeTix.Desktop.Automation;
+using EvdeTix.Tests.Runtime;
 
 namespace EvdeTix.Tests.Automation;
 
@@ -14,10 +14,7 @@ public class AutomationBridgeTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = RuntimeHarness.FreePort();
         _services = await StationAutomationServices.StartAsync(_root, port, null);
         _client.BaseAddress = new Uri($"http://127.0.0.1:{port}/");
     }

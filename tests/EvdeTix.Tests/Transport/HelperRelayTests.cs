@@ -1,11 +1,10 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using EvdeTix.Desktop.Contracts;
 using EvdeTix.Desktop.Transport;
 using EvdeTix.Stubs;
+using EvdeTix.Tests.Runtime;
 
 namespace EvdeTix.Tests.Transport;
 
@@ -28,13 +27,6 @@ public class HelperRelayTests
         public void Dispose() => socket.Dispose();
     }
 
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
     private static async Task<WebApp> ConnectWebAppAsync(string url)
     {
         var socket = new ClientWebSocket();
@@ -48,7 +40,7 @@ public class HelperRelayTests
     [Fact]
     public async Task Helper_registers_pairs_with_a_web_app_and_messages_are_relayed()
     {
-        await using var server = new HelperRelayServer(FreePort());
+        await using var server = new HelperRelayServer(RuntimeHarness.FreePort());
         server.Start();
         var logger = new MemoryLogger();
         await using var helper = new HelperSessionClient(new DesktopSocketClient(logger),
@@ -96,7 +88,7 @@ public class HelperRelayTests
     {
         var logger = new MemoryLogger();
         await using var helper = new HelperSessionClient(new DesktopSocketClient(logger),
-            new MemorySettingsStore(new AssistantSettings { ServerUrl = $"ws://127.0.0.1:{FreePort()}/" }), logger);
+            new MemorySettingsStore(new AssistantSettings { ServerUrl = $"ws://127.0.0.1:{RuntimeHarness.FreePort()}/" }), logger);
         await helper.InitializeAsync();
 
         await helper.StartAsync();
