@@ -96,16 +96,8 @@ public sealed class Win32InputDispatcher : IInputDispatcher
 
     public async Task PasteTextAsync(string text, CancellationToken cancellationToken = default)
     {
-        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        // The clipboard needs an STA thread; a busy clipboard is retried 10 times, 50 ms apart.
-        var thread = new Thread(() =>
-        {
-            try { System.Windows.Forms.Clipboard.SetDataObject(text, true, 10, 50); completion.TrySetResult(); }
-            catch (Exception error) { completion.TrySetException(error); }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        await completion.Task.WaitAsync(TimeSpan.FromSeconds(3), cancellationToken);
+        // A busy clipboard is retried 10 times, 50 ms apart.
+        await WorkflowRuntimeHost.RunStaAsync(() => { System.Windows.Forms.Clipboard.SetDataObject(text, true, 10, 50); return ""; }, cancellationToken);
         await SendChordAsync([0x11, 0x56], cancellationToken);
     }
 

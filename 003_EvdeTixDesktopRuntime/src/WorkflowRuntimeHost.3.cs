@@ -286,7 +286,7 @@ public sealed partial class WorkflowRuntimeHost
             default: throw new NotSupportedException("Unknown desktop activity.");
         }
     }
-    private static Task<string> RunStaAsync(Func<string> action, CancellationToken token)
+    internal static Task<string> RunStaAsync(Func<string> action, CancellationToken token)
     {
         var completion=new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The clipboard needs an STA thread, and the apartment must be set before Start. As a
