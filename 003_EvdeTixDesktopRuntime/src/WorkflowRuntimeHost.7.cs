@@ -164,8 +164,9 @@ public sealed partial class WorkflowRuntimeHost
                 {
                     // The result replaces the table unless outputVariable names another one.
                     var column = Column();
+                    var (operation, wanted) = (Value(activity, scope, "operator", "equals"), Value(activity, scope, "value"));
                     IEnumerable<JsonNode?> kept = activity.Type == "datatable_filter"
-                        ? rows.Where(row => Compare(NodeText(row![column]), Value(activity, scope, "operator", "equals"), Value(activity, scope, "value")))
+                        ? rows.Where(row => Compare(NodeText(row![column]), operation, wanted))
                         : Value(activity, scope, "order", "ascending") == "descending"
                             ? rows.OrderByDescending(row => NodeText(row![column]), CellComparer.Instance)
                             : rows.OrderBy(row => NodeText(row![column]), CellComparer.Instance);
