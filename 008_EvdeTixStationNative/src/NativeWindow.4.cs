@@ -187,6 +187,41 @@ public sealed partial class NativeWindow : Window
         // A pasted value is one final action; later keystrokes/clicks are a new record stage rather than a duplicate paste.
         if (recording["data"]?["source"]?.ToString() == "composed") _lastRecordedTimestamp = null;
         if (kind is not ("click" or "type" or "hotkey" or "scroll")) return;
+        var activity = RecordedStep(kind, recording);
+        // Persist pauses as regular workflow data; replaying them avoids a timing-only condition in every exported path.
+        if (recording["timestamp"] is JsonValue ts && ts.TryGetValue<double>(out var now) && double.IsFinite(now))
+        {
+            // A timestamp that is not later than the previous one adds no pause, but it still
+            // becomes the new baseline.
+            if (_lastRecordedTimestamp is { } previous && now > previous)
+            {
+                // The timestamps are in seconds. For example, 10.0 then 12.3456 gives 2345.6,
+                // which rounds to 2346 ms. Gaps are capped at 3,600,000 ms, and gaps under 100 ms
+                // add no delay.
+                var milliseconds = (int)Math.Min(3_600_000, Math.Round((now - previous) * 1000));
+                if (milliseconds >= 100)
+                {
+                    var delay = ActivityCatalog.Create("delay");
+                    delay["name"] = "Recorded pause";
+                    delay["properties"]!["duration"] = milliseconds;
+                    delay["recordedPause"] = true;
+                    // The delay is inserted before the action it preceded, so replay waits first
+                    // and then acts.
+                    _recordingCursor!.Insert(delay);
+                }
+            }
+            _lastRecordedTimestamp = now;
+        }
+        _recordingCursor!.Insert(activity);
+        Changed(); RenderWorkflow();
+    }
+
+    /// <summary>
+    /// The activity for one recorded click, text, hotkey or scroll event, as the Station and the
+    /// Record steps window store it.
+    /// </summary>
+    internal static JsonObject RecordedStep(string kind, JsonObject recording)
+    {
         var activity = ActivityCatalog.Create(kind);
         var props = (JsonObject)activity["properties"]!;
         var data = recording["data"] as JsonObject ?? [];
@@ -225,32 +260,7 @@ public sealed partial class NativeWindow : Window
             props.Remove("keys"); props.Remove("key"); props.Remove("elementInfo"); props.Remove("selectorParts"); props.Remove("selector");
             activity["isDisabled"] = true;
         }
-        // Persist pauses as regular workflow data; replaying them avoids a timing-only condition in every exported path.
-        if (recording["timestamp"] is JsonValue ts && ts.TryGetValue<double>(out var now) && double.IsFinite(now))
-        {
-            // A timestamp that is not later than the previous one adds no pause, but it still
-            // becomes the new baseline.
-            if (_lastRecordedTimestamp is { } previous && now > previous)
-            {
-                // The timestamps are in seconds. For example, 10.0 then 12.3456 gives 2345.6,
-                // which rounds to 2346 ms. Gaps are capped at 3,600,000 ms, and gaps under 100 ms
-                // add no delay.
-                var milliseconds = (int)Math.Min(3_600_000, Math.Round((now - previous) * 1000));
-                if (milliseconds >= 100)
-                {
-                    var delay = ActivityCatalog.Create("delay");
-                    delay["name"] = "Recorded pause";
-                    delay["properties"]!["duration"] = milliseconds;
-                    delay["recordedPause"] = true;
-                    // The delay is inserted before the action it preceded, so replay waits first
-                    // and then acts.
-                    _recordingCursor!.Insert(delay);
-                }
-            }
-            _lastRecordedTimestamp = now;
-        }
-        _recordingCursor!.Insert(activity);
-        Changed(); RenderWorkflow();
+        return activity;
     }
 
     /// <summary>

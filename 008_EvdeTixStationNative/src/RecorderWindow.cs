@@ -83,7 +83,7 @@ public sealed class RecorderWindow : Window
                 _ = Guard(() => FinishAsync(recording["data"]?["error"]?.ToString()));
                 return;
             case "click" or "type" or "hotkey" or "scroll" when _recording:
-                _cursor!.Insert(Step(recording["event_type"]!.ToString(), recording));
+                _cursor!.Insert(NativeWindow.RecordedStep(recording["event_type"]!.ToString(), recording));
                 _status.Text = $"Recording… {++_steps} steps";
                 return;
         }
@@ -100,34 +100,6 @@ public sealed class RecorderWindow : Window
         _status.Text = warning;
         _button.Content = "Start recording";
         _button.IsEnabled = true;
-    }
-
-    /// <summary>
-    /// The recorded point, text, keys and scroll, and the element's selector and window as target.
-    /// A typed secret is kept out of the project: its step stays, empty and disabled.
-    /// </summary>
-    static JsonObject Step(string kind, JsonObject recording)
-    {
-        var activity = ActivityCatalog.Create(kind);
-        var props = (JsonObject)activity["properties"]!;
-        var data = recording["data"] as JsonObject ?? [];
-        var element = recording["element_info"] as JsonObject;
-        foreach (var key in new[] { "x", "y", "text", "keys", "direction", "amount" }) if (data[key] is not null) props[key] = data[key]!.DeepClone();
-        if (kind == "click") props["clickType"] = data["click_type"]?.DeepClone() ?? "left";
-        if (element is not null)
-        {
-            foreach (var (from, to) in new[] { ("selector", "selector"), ("selector_parts", "selectorParts"), ("window_title", "windowTitle") })
-                if (element[from] is not null) props[to] = element[from]!.DeepClone();
-            var selector = props["selector"]?.ToString();
-            props["selectorEngine"] = string.IsNullOrWhiteSpace(selector) || selector.StartsWith("coordinates:", StringComparison.OrdinalIgnoreCase) ? "coordinates" : "auto";
-        }
-        if (data["sensitive"]?.GetValue<bool>() == true || element?["is_password"]?.GetValue<bool>() == true)
-        {
-            props["sensitive"] = true;
-            props["text"] = "";
-            activity["isDisabled"] = true;
-        }
-        return activity;
     }
 
     async Task Guard(Func<Task> action)
