@@ -76,7 +76,7 @@ public sealed partial class NativeWindow : Window
         element.MouseLeave += (_, _) => HideHoverHelp();
     }
 
-    private static DependencyObject? HoverParent(DependencyObject source)
+    internal static DependencyObject? HoverParent(DependencyObject source)
     {
         // VisualTreeHelper.GetParent only accepts visuals. The logical Parent covers a visual root
         // such as a popup's child. Content elements like text runs only have a logical parent.

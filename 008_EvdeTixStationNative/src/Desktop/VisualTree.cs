@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using EvdeTix.Station.Native;
 
 namespace EvdeTix.Station.Desktop;
 
@@ -11,7 +12,7 @@ public static class VisualTree
     /// </summary>
     public static IEnumerable<DependencyObject> Ancestors(this DependencyObject? source, Type type)
     {
-        for (var item = Parent(source); item is not null; item = Parent(item))
+        for (var item = source is null ? null : NativeWindow.HoverParent(source); item is not null; item = NativeWindow.HoverParent(item))
             if (type.IsInstanceOfType(item)) yield return item;
     }
 
@@ -25,11 +26,4 @@ public static class VisualTree
             foreach (var descendant in child.FindDescendants<T>()) yield return descendant;
         }
     }
-
-    static DependencyObject? Parent(DependencyObject? item) => item switch
-    {
-        null => null,
-        Visual or System.Windows.Media.Media3D.Visual3D => VisualTreeHelper.GetParent(item) ?? LogicalTreeHelper.GetParent(item),
-        _ => LogicalTreeHelper.GetParent(item)
-    };
 }
