@@ -120,11 +120,7 @@ public sealed partial class NativeWindow : Window
         return new Window { WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent, Topmost = true, ShowInTaskbar = false, ShowActivated = false, IsHitTestVisible = false, SizeToContent = SizeToContent.WidthAndHeight, Left = position.X + 12, Top = position.Y + 12, Content = card };
     }
 
-    private static DependencyObject? Ancestor(DependencyObject? source, Type type)
-    {
-        for (var current = source; current is not null; current = HoverParent(current)) if (type.IsInstanceOfType(current)) return current;
-        return null;
-    }
+    private static DependencyObject? Ancestor(DependencyObject? source, Type type) => Ancestors(source, type).FirstOrDefault();
     private static T? Ancestor<T>(DependencyObject? source) where T : DependencyObject => Ancestor(source, typeof(T)) as T;
     private static IEnumerable<DependencyObject> Ancestors(DependencyObject? source, Type type)
     {
