@@ -306,7 +306,7 @@ public sealed partial class WorkflowRuntimeHost
                 // Headers come from the first row's cached values, so formulas count by their last
                 // calculated result. Names are compared ordinally, so "Name" and "name" are
                 // distinct.
-                string[] names = range.FirstRow().Cells().Select(cell=>NodeText(ExcelValue(cell.CachedValue))).ToArray(); if(names.Any(string.IsNullOrWhiteSpace) || names.Distinct(StringComparer.Ordinal).Count()!=names.Length) throw new ArgumentException("Header cells must be nonempty and unique.");
+                string[] names = range.FirstRow().Cells().Select(cell=>CellText(ExcelValue(cell.CachedValue))).ToArray(); if(names.Any(string.IsNullOrWhiteSpace) || names.Distinct(StringComparer.Ordinal).Count()!=names.Length) throw new ArgumentException("Header cells must be nonempty and unique.");
                 // Every record gets every header key, with JSON null for blank cells. The output
                 // has the shape {"columns":[...],"rows":[{...}]}.
                 JsonArray records=[]; foreach(IXLRangeRow row in range.Rows().Skip(1)){token.ThrowIfCancellationRequested();JsonObject item=[];for(int i=0;i<names.Length;i++)item[names[i]]=ExcelValue(row.Cell(i+1).CachedValue);records.Add(item);}
@@ -327,7 +327,7 @@ public sealed partial class WorkflowRuntimeHost
                     IXLCell cell = start.CellBelow(r + 1).CellRight(c); JsonNode? value = rows[r]![columns[c]];
                     // Missing keys and nulls clear contents only, so formatting stays. Numbers are
                     // tried before booleans, and everything else is written as text.
-                    if (value is null) cell.Clear(XLClearOptions.Contents); else if (value is JsonValue json && json.TryGetValue<double>(out double number)) cell.Value = number; else if (value is JsonValue boolean && boolean.TryGetValue<bool>(out bool truth)) cell.Value = truth; else cell.Value = NodeText(value);
+                    if (value is null) cell.Clear(XLClearOptions.Contents); else if (value is JsonValue json && json.TryGetValue<double>(out double number)) cell.Value = number; else if (value is JsonValue boolean && boolean.TryGetValue<bool>(out bool truth)) cell.Value = truth; else cell.Value = CellText(value);
                 }
             }
             // Writing uses the same save-to-temporary-then-move pattern as AtomicWriteAsync.

@@ -355,6 +355,9 @@ public sealed partial class WorkflowRuntimeHost
         return node is JsonValue typed && typed.TryGetValue<string>(out var text) ? text : node?.ToJsonString() ?? "null";
     }
 
+    /// <summary>A table cell's text: "" for a blank (null or missing) cell, otherwise its <see cref="NodeText"/>.</summary>
+    internal static string CellText(JsonNode? node) => node is null ? "" : NodeText(node);
+
     private static string ScreenValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key, string fallback = "")
     {
         return Value(activity, scope, key, fallback);

@@ -123,7 +123,7 @@ public sealed partial class WorkflowRuntimeHost
             var (_, tableRows, columns) = ReadTable(RequiredValue(activity, scope, "variable"), scope);
             // Rows are written with CRLF endings, and the column order comes from the table.
             var text = new StringBuilder(string.Join(delimiter, columns.Select(CsvQuote))).Append("\r\n");
-            foreach (var row in tableRows) { token.ThrowIfCancellationRequested(); text.Append(string.Join(delimiter, columns.Select(name => CsvQuote(NodeText(row![name]))))).Append("\r\n"); }
+            foreach (var row in tableRows) { token.ThrowIfCancellationRequested(); text.Append(string.Join(delimiter, columns.Select(name => CsvQuote(CellText(row![name]))))).Append("\r\n"); }
             await AtomicWriteAsync(path, text.ToString(), token);
             return ActivityExecutionResult.None;
         }

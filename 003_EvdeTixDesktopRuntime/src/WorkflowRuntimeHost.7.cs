@@ -154,7 +154,7 @@ public sealed partial class WorkflowRuntimeHost
             case "datatable_get_row":
                 return WriteVariableIfRequested(activity, scope, rows[Row()]!.ToJsonString());
             case "datatable_get_cell":
-                return WriteVariableIfRequested(activity, scope, NodeText(rows[Row()]![Column()]));
+                return WriteVariableIfRequested(activity, scope, CellText(rows[Row()]![Column()]));
             case "datatable_set_cell":
                 var target = Row();
                 rows[target]![Column()] = Value(activity, scope, "value");
@@ -166,10 +166,10 @@ public sealed partial class WorkflowRuntimeHost
                     var column = Column();
                     var (operation, wanted) = (Value(activity, scope, "operator", "equals"), Value(activity, scope, "value"));
                     IEnumerable<JsonNode?> kept = activity.Type == "datatable_filter"
-                        ? rows.Where(row => Compare(NodeText(row![column]), operation, wanted))
+                        ? rows.Where(row => Compare(CellText(row![column]), operation, wanted))
                         : Value(activity, scope, "order", "ascending") == "descending"
-                            ? rows.OrderByDescending(row => NodeText(row![column]), CellComparer.Instance)
-                            : rows.OrderBy(row => NodeText(row![column]), CellComparer.Instance);
+                            ? rows.OrderByDescending(row => CellText(row![column]), CellComparer.Instance)
+                            : rows.OrderBy(row => CellText(row![column]), CellComparer.Instance);
                     var result = new JsonObject { ["columns"] = JsonSerializer.SerializeToNode(columns), ["rows"] = new JsonArray(kept.Select(row => row!.DeepClone()).ToArray()) };
                     return DataOutput(Value(activity, scope, "outputVariable", name), result.ToJsonString(), scope);
                 }

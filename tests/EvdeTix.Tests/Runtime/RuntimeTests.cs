@@ -123,6 +123,7 @@ public class RuntimeTests
                 Step("parse_data", new { sourceVariable = "xml", format = "xml", query = "count(//i)", saveToVariable = "count" }),
                 Step("write_file", new { filePath = Path.Combine(folder, "in.csv"), content = "name,qty\r\nA1,2\r\n\"B, 2\",5\r\n" }),
                 Step("csv_operation", new { operation = "read", filePath = Path.Combine(folder, "in.csv"), variable = "rows" }),
+                Step("datatable_add_row", new { tableVariable = "rows", rowData = "{\"name\":\"C\",\"qty\":null}" }),
                 Step("excel_write", new { filePath = Path.Combine(folder, "out.xlsx"), sheetName = "Data", dataVariable = "rows" }),
                 Step("excel_read", new { filePath = Path.Combine(folder, "out.xlsx"), sheetName = "Data", saveToVariable = "sheet" }),
                 Step("csv_operation", new { operation = "write", filePath = Path.Combine(folder, "out.csv"), variable = "sheet" }),
@@ -133,8 +134,11 @@ public class RuntimeTests
 
         Assert.Equal("A1", result["sku"]);
         Assert.Equal("2", result["count"]);
-        Assert.Equal("\"name\",\"qty\"\r\n\"A1\",\"2\"\r\n\"B, 2\",\"5\"\r\n", File.ReadAllText(Path.Combine(folder, "copy.csv")));
+        Assert.Equal("\"name\",\"qty\"\r\n\"A1\",\"2\"\r\n\"B, 2\",\"5\"\r\n\"C\",\"\"\r\n", File.ReadAllText(Path.Combine(folder, "copy.csv")));
         Assert.Equal(3, JsonSerializer.Deserialize<string[]>(result["csvFiles"])!.Length);
+        // A blank header cell (column C) is refused rather than read as a column.
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => RunAsync(new { activities = new[] { Step("excel_read", new { filePath = Path.Combine(folder, "out.xlsx"), sheetName = "Data", range = "A1:C3", saveToVariable = "sheet" }) } }));
+        Assert.Contains("Header cells must be nonempty", error.Message);
     }
 
     [Fact]
