@@ -33,7 +33,16 @@ public sealed class StationAutomationServices : IAsyncDisposable
         var registry = new AutomationChannelRegistry();
         var selenium = new SeleniumAutomationChannel();
         registry.Register(selenium);
-        var services = new StationAutomationServices(registry, new InternalAutomationApi(registry, new StateProbeCatalog()), credential.Token);
+        // The states that /state/query and /state/wait answer are listed beside the token, in
+        // states.json (a JSON array of StateProbeDefinition); without it no state is registered.
+        var catalog = new StateProbeCatalog();
+        var statesPath = Path.Combine(Path.GetDirectoryName(credential.Path)!, "states.json");
+        foreach (var state in File.Exists(statesPath) ? JsonSerializer.Deserialize<StateProbeDefinition[]>(File.ReadAllText(statesPath), Json) ?? [] : [])
+        {
+            catalog.Register(state);
+        }
+
+        var services = new StationAutomationServices(registry, new InternalAutomationApi(registry, catalog), credential.Token);
         try
         {
             services._listener.Prefixes.Add($"http://127.0.0.1:{bridgePort}/");

@@ -15,6 +15,9 @@ public class AutomationBridgeTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var port = RuntimeHarness.FreePort();
+        Directory.CreateDirectory(Path.Combine(_root, "ZenbeLia", "bridge"));
+        File.WriteAllText(Path.Combine(_root, "ZenbeLia", "bridge", "states.json"),
+            """[{"name":"checkout_done","channel":"browser_selenium","sessionId":"s1","conditions":[{"kind":"element_present","name":"receipt","locator":{"strategy":"css","value":"#receipt"}}],"matchedSummary":"Done.","notMatchedSummary":"Not done."}]""");
         _services = await StationAutomationServices.StartAsync(_root, port, null);
         _client.BaseAddress = new Uri($"http://127.0.0.1:{port}/");
     }
@@ -55,14 +58,18 @@ public class AutomationBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Unregistered_channel_and_state_come_back_as_client_errors()
+    public async Task Listed_state_is_queried_through_its_channel_and_unregistered_ones_are_client_errors()
     {
         Authorize();
         var action = await _client.PostAsJsonAsync("actions", new AutomationActionRequest("click", "desktop_uia", "s1"));
         Assert.Equal(HttpStatusCode.BadRequest, action.StatusCode);
         Assert.Contains("desktop_uia", await action.Content.ReadAsStringAsync());
 
-        var query = await _client.PostAsJsonAsync("state/query", new StateProbeRequest("checkout_done"));
+        var listed = await _client.PostAsJsonAsync("state/query", new StateProbeRequest("checkout_done"));
+        Assert.Equal(HttpStatusCode.OK, listed.StatusCode);
+        Assert.Equal("unavailable", (await listed.Content.ReadFromJsonAsync<StateProbeResult>())!.Status);
+
+        var query = await _client.PostAsJsonAsync("state/query", new StateProbeRequest("order_paid"));
         Assert.Equal(HttpStatusCode.BadRequest, query.StatusCode);
         Assert.Contains("not registered", await query.Content.ReadAsStringAsync());
     }
