@@ -10,6 +10,7 @@ namespace EvdeTix.Station.Native;
 public static class ActivityCatalog
 {
     static readonly string[] MultilineKeys = ["text", "message", "prompt", "options", "content", "body", "script", "query", "rowData", "arguments", "outputMappings", "headers", "parameters"];
+    static JsonObject? SharedOptions;
     static readonly JsonObject[] Definitions = Load();
     static readonly Dictionary<string, bool> Breakpoints = [];
     static readonly HashSet<string> ExecutionCollapsed = [];
@@ -23,6 +24,7 @@ public static class ActivityCatalog
         using var stream = typeof(ActivityCatalog).Assembly.GetManifestResourceStream("EvdeTix.Station.Native.activities.json")
             ?? throw new InvalidOperationException("The activity catalog is missing from the Station build.");
         var catalog = JsonNode.Parse(stream)!.AsObject();
+        SharedOptions = catalog["options"]!.AsObject();
         var definitions = new List<JsonObject>();
         var order = 0;
         foreach (var category in catalog["categories"]!.AsArray().OfType<JsonObject>())
@@ -72,6 +74,11 @@ public static class ActivityCatalog
     };
 
     public static JsonObject? Find(string? type) => Definitions.FirstOrDefault(d => d["type"]!.ToString() == type);
+
+    /// <summary>The catalog's choices for a property: the activity's own list, else the list the catalog shares.</summary>
+    public static string[] Options(string? type, string key) =>
+        [.. ((Find(type)?["fields"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(f => f["key"]?.ToString() == key)?["options"] as JsonArray)?.Select(o => o!["value"]!.ToString())
+            ?? (SharedOptions![key] as JsonArray ?? []).Select(o => o!.ToString())];
 
     /// <summary>
     /// A new activity of the type with a fresh id, the display name, a copy of the default

@@ -324,13 +324,13 @@ public sealed partial class NativeWindow : Window
         finally { _selectorHighlight = null; }
     }
 
-    private UIElement SelectorAttributesCard(JsonObject draft, List<Action<JsonObject>> editors, Action highlight, Action test, Action chooseAgain)
+    private UIElement SelectorAttributesCard(JsonObject draft, string? type, List<Action<JsonObject>> editors, Action highlight, Action test, Action chooseAgain)
     {
         var panel = new StackPanel();
         panel.Children.Add(Label("Target", 14));
         panel.Children.Add(Label(FirstTargetText(draft, "selector", "targetSelector", "desktopSelector", "windowTitle") ?? "No target selected", 12, true));
         panel.Children.Add(Label("Targeting method", 12, true));
-        string[] engines = ["auto", "uia", "coordinates", "browser", "image", "ocr"];
+        var engines = ActivityCatalog.Options(type, "selectorEngine");
         var current = draft["selectorEngine"]?.ToString();
         var engine = new ComboBox { ItemsSource = engines, SelectedItem = engines.Contains(current) ? current : "auto", Margin = new Thickness(0, 0, 0, 8) };
         AutomationProperties.SetName(engine, "Targeting method");

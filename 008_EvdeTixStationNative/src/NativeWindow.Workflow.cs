@@ -168,8 +168,11 @@ public sealed partial class NativeWindow {
             // never applied.
             fields.Children.Clear();
             editors.Clear();
+            // Each key gets one editor: the card edits the engine and the parts, the loops below the rest.
+            var edited = new HashSet<string>();
             if (kind is "element" or "window" or "browser") {
-                fields.Children.Add(SelectorAttributesCard(draft, editors,
+                edited.UnionWith(["selectorEngine", "selectorParts"]);
+                fields.Children.Add(SelectorAttributesCard(draft, activity["type"]?.ToString(), editors,
                     () => _ = WithDialogBusy(ShowHighlight),
                     () => _ = WithDialogBusy(TestActivity),
                     () => _ = WithDialogBusy(async () => {
@@ -185,15 +188,15 @@ public sealed partial class NativeWindow {
             if (definition?["fields"] is JsonArray definitionFields) {
                 foreach (var field in definitionFields.OfType<JsonObject>()) {
                     var key = field["key"]?.ToString();
-                    if (key != null && key.Contains("selector", StringComparison.OrdinalIgnoreCase)) {
+                    if (key != null && key.Contains("selector", StringComparison.OrdinalIgnoreCase) && edited.Add(key)) {
                         editors.Add(SelectorField(fields, draft, key, field["label"]?.ToString()));
                     }
                 }
             }
-            // Only the four listed keys already present in the saved properties get an editor
-            // here; catalog fields above add the rest.
+            // Only the four listed keys already present in the saved properties, and not edited
+            // above, get an editor here; catalog fields above add the rest.
             foreach (var pair in ((JsonObject)activity["properties"]).ToList()) {
-                if (pair.Key is "selector" or "selectorParts" or "targetSelector" or "desktopSelector") {
+                if (pair.Key is "selector" or "selectorParts" or "targetSelector" or "desktopSelector" && edited.Add(pair.Key)) {
                     editors.Add(SelectorField(fields, draft, pair.Key, pair.Key));
                 }
             }

@@ -4,7 +4,7 @@ namespace EvdeTix.Desktop.Transport;
 
 public sealed class AssistantSettings
 {
-    public string ServerUrl { get; set; } = "ws://localhost:5080/";
+    public string ServerUrl { get; set; } = "ws://127.0.0.1:5080/";
     public string LicenseKey { get; set; } = string.Empty;
     public string PreferredConnectionCode { get; set; } = string.Empty;
     public bool AutoConnect { get; set; }
