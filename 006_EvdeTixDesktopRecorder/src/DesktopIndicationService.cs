@@ -27,6 +27,7 @@ public sealed class DesktopIndicationService : IDisposable
         try
         {
             var swallowUp = false;
+            var released = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             (int X, int Y) point;
             using (new LowLevelInputHook(
                 (message, x, y, _) =>
@@ -34,6 +35,7 @@ public sealed class DesktopIndicationService : IDisposable
                     if (message == LowLevelInputHook.LeftUp && swallowUp)
                     {
                         swallowUp = false;
+                        released.TrySetResult();
                         return true;
                     }
 
@@ -56,6 +58,8 @@ public sealed class DesktopIndicationService : IDisposable
                 }))
             {
                 point = await pick.Task.WaitAsync(PickTimeout);
+                // The hook stays until the picking click's button-up has been swallowed too.
+                if (!request.IndicateWithSpace) await released.Task;
             }
 
             var result = await Task.Run(() => _inspector.Inspect(point.X, point.Y));

@@ -352,9 +352,12 @@ public sealed class DesktopRecordingService : IDisposable
                 return;
             }
 
+            // A key that the runtime can't send (an OEM, media or browser key, or a dead key that
+            // gave no text) gives no step and leaves the gathered text as it is.
+            if (KeyName(input.Key) is not { } name) return;
             await FlushAllAsync();
             var focused = _owner._inspector.InspectFocused(OwnerPid);
-            var keys = modifiers.Select(KeyName).Distinct().Append(KeyName(input.Key)).ToArray();
+            var keys = modifiers.Select(KeyName).Distinct().Append(name).ToArray();
             await PublishAsync("hotkey", new { keys, x = focused?.X, y = focused?.Y }, focused, focused is null ? null : _owner.CapturePreview(focused, "hotkey"), input.Timestamp);
         }
 
@@ -402,10 +405,11 @@ public sealed class DesktopRecordingService : IDisposable
         private static bool IsPassword(ElementInspectionResult? target) => target?.Metadata.GetValueOrDefault("is_password") is true;
 
         /// <summary>
-        /// Names the runtime's hotkey step reads back: the modifiers and a few keys by their short
-        /// names, any other key by its Keys name.
+        /// Names that the runtime's hotkey step reads back: the modifiers and a few keys by their
+        /// short names, any other key below LShiftKey by its Keys name, and null for a key that the
+        /// runtime can't send.
         /// </summary>
-        private static string KeyName(uint key) => key switch
+        private static string? KeyName(uint key) => key switch
         {
             0x10 or 0xA0 or 0xA1 => "Shift",
             0x11 or 0xA2 or 0xA3 => "Ctrl",
@@ -417,7 +421,8 @@ public sealed class DesktopRecordingService : IDisposable
             0x20 => "Space",
             0x21 => "PageUp",
             0x22 => "PageDown",
-            _ => ((System.Windows.Forms.Keys)key).ToString()
+            > 0 and < 0xA0 when Enum.IsDefined((System.Windows.Forms.Keys)key) => ((System.Windows.Forms.Keys)key).ToString(),
+            _ => null
         };
     }
 }
