@@ -422,8 +422,11 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
         // Set first so that calls to ExecuteAsync are refused from here on.
         _stopped = true;
         // The driver is stopped before deletion so the browser no longer holds files in the
-        // profile.
+        // profile; the session and the driver service are then released.
         StopOwnedDriver();
+        Driver?.Dispose();
+        _service.Dispose();
+        bool profileLeft = false;
         if (_profile.Length > 0)
         {
             bool deleted = false;
@@ -436,8 +439,9 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                     if (attempt < 6) await Task.Delay(250);
                 }
             }
-            // Failing to delete raises an error only for temporary sessions.
-            if (!deleted && _temporary) throw new InvalidOperationException("Temporary browser profile could not be deleted.");
+            // Failing to delete raises an error only for temporary sessions, once the download
+            // folder has been removed too.
+            profileLeft = !deleted && _temporary;
         }
         // The download folder is removed only for temporary sessions.
         if (_temporary && _downloads.Length > 0)
@@ -453,5 +457,6 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
             }
             if (!deleted) throw new InvalidOperationException("Temporary download directory could not be deleted.");
         }
+        if (profileLeft) throw new InvalidOperationException("Temporary browser profile could not be deleted.");
     }
 }

@@ -44,6 +44,7 @@ public sealed partial class WorkflowRuntimeHost
         ValidateSupportedActivities(activities, 0, 0);
         // Declared child variables are the boundary; parent variables never leak in.
         var values = new Dictionary<string, string>(ExtractVariables(file.RootElement), StringComparer.OrdinalIgnoreCase);
+        var sensitive = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in JsonNode.Parse(GetString(activity, "arguments") ?? "{}") as JsonObject ?? throw new ArgumentException("Arguments must be a JSON object."))
         {
             // Only variables the child workflow declares can be set, so a misspelled input fails
@@ -52,6 +53,8 @@ public sealed partial class WorkflowRuntimeHost
             // String arguments have parent variables resolved against the parent scope. Other JSON
             // values are stored as JSON text, so {"count":3} stores "3".
             values[pair.Key] = pair.Value is JsonValue j && j.TryGetValue<string>(out var s) ? ResolveVariables(s, scope.Variables) : pair.Value?.ToJsonString();
+            // An input that takes a sensitive parent variable is sensitive in the child too.
+            if (pair.Value is JsonValue text && text.TryGetValue<string>(out var raw) && VariableToken.Matches(raw).Any(match => scope.SensitiveVariables.Contains(match.Groups["name"].Value))) sensitive.Add(pair.Key);
         }
         var mappings = JsonNode.Parse(GetString(activity, "outputMappings") ?? "{}") as JsonObject ?? throw new ArgumentException("Output mappings must be a JSON object.");
         if (mappings.Count > 100 || mappings.Any(p => p.Value is not JsonValue j || !j.TryGetValue<string>(out var s) || string.IsNullOrWhiteSpace(s))) throw new ArgumentException("Output mappings must map child variable names to parent variable names.");
@@ -63,8 +66,9 @@ public sealed partial class WorkflowRuntimeHost
         _invocations.Value = chain.Append(path).ToArray();
         try
         {
-            var child = new RuntimeExecutionScope("", values, 0, scope.Timing);
-            // Declared secure variables are marked sensitive in the child scope.
+            var child = new RuntimeExecutionScope("", values, 0, scope.Timing, sensitiveVariables: sensitive);
+            // Declared secure variables are marked sensitive in the child scope, beside the inputs
+            // that carry sensitive parent values.
             if (file.RootElement.TryGetProperty("variables", out var childVars))
                 foreach (var variable in childVars.EnumerateArray())
                     if (GetBoolean(variable, "isSecure") is true && TryGetString(variable, "name") is { } n) child.SensitiveVariables.Add(n);

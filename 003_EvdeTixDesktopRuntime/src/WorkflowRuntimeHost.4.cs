@@ -493,10 +493,10 @@ public sealed partial class WorkflowRuntimeHost
         DateTimeOffset deadline = DateTimeOffset.UtcNow.AddMilliseconds(timeoutMs);
         string? lastError = null;
 
-        // Because the loop tests with <=, a timeout of zero still gets one resolution attempt.
-        // Each attempt can itself retry for the resolver's own timeout, so real waits can run past
-        // timeoutMs.
-        while (DateTimeOffset.UtcNow <= deadline)
+        // The first attempt runs before the deadline is checked, so a timeout of zero still gets one
+        // resolution attempt. Each attempt can itself retry for the resolver's own timeout, so real
+        // waits can run past timeoutMs.
+        for (bool first = true; first || DateTimeOffset.UtcNow <= deadline; first = false)
         {
             cancellationToken.ThrowIfCancellationRequested();
             try

@@ -258,6 +258,37 @@ public class RuntimeTests
         Assert.Equal("after", result["y"]);
     }
 
+    [Fact]
+    public async Task Invoke_workflow_passes_arguments_and_keeps_a_secure_value_hidden_in_the_child()
+    {
+        var child = Path.Combine(TempDirectory(), "child.json");
+        File.WriteAllText(child, JsonSerializer.Serialize(new
+        {
+            variables = new[] { new { name = "login", value = "" }, new { name = "greeting", value = "" } },
+            activities = new[] { Step("set_variable", new { variableName = "greeting", value = "Hi {{login}}", breakpoint = true }) },
+        }));
+        var host = CreateHost();
+        var pauses = new List<DebugPause>();
+        var result = await host.ExecuteWithResultAsync(JsonSerializer.SerializeToElement(new
+        {
+            variables = new object[] { new { name = "password", value = "s3cret", isSecure = true } },
+            activities = new[] { Step("invoke_workflow", new { workflowPath = child, arguments = "{\"login\":\"{{password}}\"}", outputMappings = "{\"greeting\":\"reply\"}" }) },
+        }), notification =>
+        {
+            if (notification.Debug is { } pause) { pauses.Add(pause); host.Debugger.Resume(pause.PauseId, new Dictionary<string, string>(), false); }
+            return Task.CompletedTask;
+        }, CancellationToken.None);
+
+        Assert.Equal("Hi s3cret", result["reply"]);
+        Assert.False(Assert.Single(pauses).Variables.ContainsKey("login"));
+    }
+
+    [Fact]
+    public async Task Wait_element_with_a_zero_timeout_checks_the_target_once()
+    {
+        await RunAsync(new { activities = new[] { Step("wait_element", new { selectorEngine = "coordinates", x = 5, y = 5, timeout = 0 }) } });
+    }
+
     public static TheoryData<object, string> RefusedWorkflows => new()
     {
         { Step("send_fax", new { }), "not supported" },
