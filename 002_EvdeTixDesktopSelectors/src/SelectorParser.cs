@@ -81,7 +81,8 @@ public sealed class SelectorParser
 
                     var (rawKey, rawValue) = SelectorText.SplitFirstEscaped(segment, '=');
                     var key = rawKey.Trim();
-                    var value = SelectorText.Unescape(rawValue.Trim());
+                    // The split above has already consumed the escapes, so the value is taken as is.
+                    var value = rawValue.Trim();
                     if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(value))
                     {
                         continue;

@@ -50,11 +50,6 @@ public sealed class SelectorVariantBuilder
 
         if (mode == SelectorPolicyMode.Resilient && criteria.TryGetValue("auto_id", out var autoId))
         {
-            variants.Add(new SelectorCandidateVariant(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["auto_id"] = autoId
-            }, "auto_id_only"));
-
             var relaxed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["auto_id"] = autoId
@@ -65,8 +60,17 @@ public sealed class SelectorVariantBuilder
                 relaxed["control_type"] = controlType;
             }
 
-            // Without control_type this equals auto_id_only, and deduplication below removes it.
-            variants.Add(new SelectorCandidateVariant(relaxed, "auto_id_plus_control_type"));
+            // The stricter pair comes before auto_id_only. Without control_type it would equal
+            // auto_id_only, so only that one is added.
+            if (relaxed.Count > 1)
+            {
+                variants.Add(new SelectorCandidateVariant(relaxed, "auto_id_plus_control_type"));
+            }
+
+            variants.Add(new SelectorCandidateVariant(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["auto_id"] = autoId
+            }, "auto_id_only"));
         }
 
         if (mode == SelectorPolicyMode.Resilient

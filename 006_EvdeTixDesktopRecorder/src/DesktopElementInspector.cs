@@ -91,9 +91,9 @@ public sealed class DesktopElementInspector
         var window = definition.WindowTitle ?? string.Empty;
         var confidence = _scorer.Score(_parser.ToCriteria(definition), window, SelectorPolicyMode.Balanced);
         var quality = Quality(confidence);
-        // The parser unescapes a criterion twice and the window once, so a backslash is doubled per
-        // pass. An escaped '=' also keeps "@window=" inside a value from reading as the anchor.
-        var selector = "uia:" + string.Join(",", parts.Select(part => $"{part.Key}={part.Value.Replace("\\", "\\\\\\\\").Replace(",", "\\,").Replace("=", "\\=")}"))
+        // The parser unescapes a criterion and the window once each, so a backslash is doubled. An
+        // escaped '=' also keeps "@window=" inside a value from reading as the anchor.
+        var selector = "uia:" + string.Join(",", parts.Select(part => $"{part.Key}={part.Value.Replace("\\", "\\\\").Replace(",", "\\,").Replace("=", "\\=")}"))
             + (string.IsNullOrWhiteSpace(window) ? string.Empty : "@window=" + window.Replace("\\", "\\\\"));
         var owned = int.TryParse(element.ProcessId, out var processId) && (processId == Environment.ProcessId || (ownerPid > 0 && processId == ownerPid));
         var metadata = new Dictionary<string, object?>

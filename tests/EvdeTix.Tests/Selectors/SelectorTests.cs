@@ -14,6 +14,7 @@ public class SelectorTests
         Assert.Equal(["auto_id", "title", "control_type"], result.Definition.Parts.Select(part => part.Key));
         Assert.Equal("Save, all", result.Definition.Parts[1].Value);
         Assert.Empty(result.Warnings);
+        Assert.Equal(@"C:\Reports", new SelectorParser().Parse(@"uia:name=C:\\Reports").Definition.Parts[0].Value);
     }
 
     [Fact]
