@@ -70,6 +70,12 @@ public partial class App : System.Windows.Application
         {
             // Any startup failure goes to stderr and exits with code 2.
             WriteWorkerMessage($"EVDETIX_ASSISTANT_FAILED: {exception.Message}", error: true);
+            // A worker that was already created releases its connection, as on the normal path.
+            if (_worker is not null)
+            {
+                await _worker.DisposeAsync();
+                _worker = null;
+            }
             Environment.ExitCode = 2;
             Shutdown(2);
         }

@@ -686,7 +686,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         // Registered or Paired releases WaitForRegistrationAsync. TrySetResult makes repeated
         // states harmless.
         if (state.ConnectionState is ConnectionLifecycleState.Registered or ConnectionLifecycleState.Paired) _registered.TrySetResult();
-        Application.Current.Dispatcher.Invoke(() =>
+        Application.Current?.Dispatcher.Invoke(() =>
         {
             ConnectionStateText = state.ConnectionState.ToString();
             PairingStateText = state.IsPaired ? "Paired with web app" : "Awaiting pair";
