@@ -63,12 +63,13 @@ public sealed partial class NativeWindow : Window
             {
                 // A click on the grip glyph or on an already selected row starts a drag instead of
                 // reselecting.
-                gripSelection=Ancestor(source,typeof(System.Windows.Shapes.Path))is not null||table.SelectedItems.Contains(item);
+                gripSelection=Ancestor(source,typeof(DataGridCell))is DataGridCell{Column.DisplayIndex:0}||table.SelectedItems.Contains(item);
                 if(!gripSelection&&table.SelectedItems.Count>1&&Mouse.Captured!=table)table.UnselectAll();
                 table.CurrentCell=new(item,table.Columns[1]);
                 // Handled stops the grid from collapsing a multi-row selection before the drag
                 // begins.
-                if(gripSelection){start=e.GetPosition(null);dragged=table.SelectedItems.OfType<VariableCell>().ToList().OrderBy(v=>Array.IndexOf(variables.ToArray(),variables.OfType<JsonObject>().First(j=>j["id"]?.ToString()==v.Id))).FirstOrDefault(v=>v.Id==item.Id);e.Handled=true;}
+                // A grip pressed on a row that is not selected selects that row alone first.
+                if(gripSelection){if(!table.SelectedItems.Contains(item))table.SelectedItem=item;start=e.GetPosition(null);dragged=table.SelectedItems.OfType<VariableCell>().ToList().OrderBy(v=>Array.IndexOf(variables.ToArray(),v.Node)).FirstOrDefault(v=>v.Id==item.Id);e.Handled=true;}
                 return;
             }
             if(Ancestor(source,typeof(DataGridCell))is not DataGridCell cell||cell.Column.DisplayIndex!=0)return;
@@ -94,7 +95,7 @@ public sealed partial class NativeWindow : Window
         };
         // A drag starts only after a 6-unit move. Rows are ordered as in the document so the block
         // keeps its relative order. The phantom window stays up for the blocking DoDragDrop call.
-        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>Array.IndexOf(variables.ToArray(),variables.OfType<JsonObject>().First(j=>j["id"]?.ToString()==v.Id))).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(MultipleSelection,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
+        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>Array.IndexOf(variables.ToArray(),v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(MultipleSelection,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
         table.AllowDrop=true;table.Drop+=(s,e)=>
         {
             // Reorders by dropping the moving rows in document order and reinserting them as one

@@ -87,9 +87,10 @@ public sealed partial class NativeWindow : Window
         projectsHeader.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
 
         var automationFiles = _store.AutomationFiles().ToArray();
+        var projectCount = new System.Windows.Controls.TextBlock { Text = automationFiles.Length.ToString(), FontSize = 12, Margin = new Thickness(8, 0, 0, 0), Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
         var lblLeft = Row(
             new System.Windows.Controls.TextBlock { Text = "Projects", FontSize = 16, FontWeight = FontWeights.Medium },
-            new System.Windows.Controls.TextBlock { Text = automationFiles.Length.ToString(), FontSize = 12, Margin = new Thickness(8, 0, 0, 0), Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center }
+            projectCount
         );
         projectsHeader.Children.Add(lblLeft);
 
@@ -126,8 +127,8 @@ public sealed partial class NativeWindow : Window
         foreach (var file in automationFiles)
         {
             System.Text.Json.Nodes.JsonObject? doc;
-            // Files that cannot be read or parsed are skipped without notice. The count shown
-            // above still includes them.
+            // Files that cannot be read or parsed are skipped, and the count shown above is set
+            // to the projects listed once the loop ends.
             try { doc = WorkspaceStore.Parse(File.ReadAllText(file)); }
             catch { continue; }
             added = true;
@@ -174,8 +175,8 @@ public sealed partial class NativeWindow : Window
             projectList.Children.Add(rowCard);
         }
 
-        // Set only when at least one file parsed. If every file fails to parse, the empty state
-        // shows even though the count is above zero.
+        projectCount.Text = searchEntries.Count.ToString();
+        // Set only when at least one file parsed, so the empty state shows with a count of zero.
         if (!added)
         {
             var empty = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };

@@ -207,7 +207,8 @@ namespace EvdeTix.Station.Native
                     // closes.
                     new RecorderWindow(_runtimePath) { Owner = this, InsertAfterActivity = activity }.ShowDialog();
                     LoadWorkflow(SavePath);
-                    _selected = activity;
+                    // The activity is looked up again, since a reload replaces the document's objects.
+                    _selected = Find((JsonArray)_document["activities"]!, activity["id"]!.ToString());
                     RenderWorkflow();
                 });
                 AddContextItem(context, "Group activities (Ctrl+G)", () => GroupSelection());

@@ -211,7 +211,7 @@ public sealed partial class NativeWindow : Window
         method.SelectionChanged += (_, _) =>
         {
             bool fast = method.SelectedIndex == 0;
-            properties["typingMode"] = method.SelectedIndex is 0 or 1 ? "type" : "clipboard";
+            properties["typingMode"] = method.SelectedIndex switch { 0 => "type", 1 => "bulk", _ => "clipboard" };
             // When Type is chosen, a blank or non-numeric delay, or one below 1, is reset to 20
             // ms.
             if (fast && (!int.TryParse(delay.Text, out int value) || value < 1)) delay.Text = "20";

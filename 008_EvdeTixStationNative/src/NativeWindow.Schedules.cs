@@ -130,7 +130,7 @@ public sealed partial class NativeWindow {
         // the enum here, when fields toggle and on save.
         var frequency = new ComboBox { ItemsSource = frequencies, SelectedIndex = (int)(item?.Frequency ?? ScheduleFrequency.Once) };
         var date = new DatePicker { SelectedDate = nextRun?.Date ?? defaultRun.Date };
-        var time = new TextBox { Text = item?.Frequency == ScheduleFrequency.Daily ? item.LocalTime.ToString("HH:mm") : (nextRun?.DateTime ?? defaultRun).ToString("HH:mm", CultureInfo.InvariantCulture) };
+        var time = new TextBox { Text = item?.Frequency == ScheduleFrequency.Daily ? item.LocalTime.ToString("HH:mm", CultureInfo.InvariantCulture) : (nextRun?.DateTime ?? defaultRun).ToString("HH:mm", CultureInfo.InvariantCulture) };
         // A non-positive stored interval shows 15 as the default.
         var minutes = new TextBox { Text = (item?.IntervalMinutes > 0 ? item.IntervalMinutes : 15).ToString(CultureInfo.InvariantCulture) };
         var enabled = new CheckBox { Content = "Enabled", IsChecked = item?.Enabled ?? true, Margin = new Thickness(0, 8, 0, 8) };

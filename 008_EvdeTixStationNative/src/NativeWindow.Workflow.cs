@@ -129,6 +129,8 @@ public sealed partial class NativeWindow {
         controls.Children.Add(Action("Cancel", dialog.Close, false, false));
 
         async Task TestActivity() {
+            // Unsaved field values go to the draft first, so the fields rebuilt below keep them.
+            foreach (var apply in editors) apply(draft);
             var result = await ExecuteActivityForTest(activity, dialog);
             if (result != null) {
                 // A test result replaces the live properties, not the draft.

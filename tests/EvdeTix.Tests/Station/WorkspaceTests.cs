@@ -97,6 +97,8 @@ public class WorkspaceTests : IDisposable
     {
         var source = Project(Step("a"), Step("b"), Step("c"));
         source["activities"]![1]!["properties"]!["text"] = "{{token}}";
+        source["activities"]![0]!["properties"]!["cells"] = new JsonArray("{{sheet}}!A1");
+        source["variables"]!.AsArray().Add(new JsonObject { ["id"] = "v2", ["name"] = "sheet", ["value"] = "Jan" });
         var group = VisualGroups.Create(source, source["activities"]!.AsArray(), new HashSet<string> { "a", "b" });
         var groupId = group["id"]!.ToString();
         Assert.Equal("Group 1", group["name"]!.ToString());
@@ -108,7 +110,7 @@ public class WorkspaceTests : IDisposable
         Assert.Equal("", exported["variables"]![0]!["value"]!.ToString());
 
         var target = WorkspaceStore.Empty();
-        Assert.Equal(new[] { "token" }, VisualGroups.MissingVariables(target, exported));
+        Assert.Equal(new[] { "token", "sheet" }, VisualGroups.MissingVariables(target, exported));
         VisualGroups.Import(target, target["activities"]!.AsArray(), exported);
         var imported = target["activities"]!.AsArray().OfType<JsonObject>().ToArray();
         var newGroup = target["visualGroups"]![0]!["id"]!.ToString();
