@@ -50,21 +50,15 @@ public sealed class SelectorVariantBuilder
 
         if (mode == SelectorPolicyMode.Resilient && criteria.TryGetValue("auto_id", out var autoId))
         {
-            var relaxed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["auto_id"] = autoId
-            };
-
-            if (criteria.TryGetValue("control_type", out var controlType))
-            {
-                relaxed["control_type"] = controlType;
-            }
-
             // The stricter pair comes before auto_id_only. Without control_type it would equal
             // auto_id_only, so only that one is added.
-            if (relaxed.Count > 1)
+            if (criteria.TryGetValue("control_type", out var controlType))
             {
-                variants.Add(new SelectorCandidateVariant(relaxed, "auto_id_plus_control_type"));
+                variants.Add(new SelectorCandidateVariant(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                {
+                    ["auto_id"] = autoId,
+                    ["control_type"] = controlType
+                }, "auto_id_plus_control_type"));
             }
 
             variants.Add(new SelectorCandidateVariant(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)

@@ -52,9 +52,10 @@ public sealed partial class WorkflowRuntimeHost
             if (!values.ContainsKey(pair.Key)) throw new ArgumentException($"Declare child input '{pair.Key}' in its workflow first.");
             // String arguments have parent variables resolved against the parent scope. Other JSON
             // values are stored as JSON text, so {"count":3} stores "3".
-            values[pair.Key] = pair.Value is JsonValue j && j.TryGetValue<string>(out var s) ? ResolveVariables(s, scope.Variables) : pair.Value?.ToJsonString();
+            var text = pair.Value is JsonValue j && j.TryGetValue<string>(out var s) ? s : null;
+            values[pair.Key] = text is not null ? ResolveVariables(text, scope.Variables) : pair.Value?.ToJsonString();
             // An input that takes a sensitive parent variable is sensitive in the child too.
-            if (pair.Value is JsonValue text && text.TryGetValue<string>(out var raw) && VariableToken.Matches(raw).Any(match => scope.SensitiveVariables.Contains(match.Groups["name"].Value))) sensitive.Add(pair.Key);
+            if (text is not null && NamesSensitiveVariable(text, scope)) sensitive.Add(pair.Key);
         }
         var mappings = JsonNode.Parse(GetString(activity, "outputMappings") ?? "{}") as JsonObject ?? throw new ArgumentException("Output mappings must be a JSON object.");
         if (mappings.Count > 100 || mappings.Any(p => p.Value is not JsonValue j || !j.TryGetValue<string>(out var s) || string.IsNullOrWhiteSpace(s))) throw new ArgumentException("Output mappings must map child variable names to parent variable names.");

@@ -261,8 +261,7 @@ public sealed partial class WorkflowRuntimeHost
             // The check runs on the raw text so that references to sensitive variables are still
             // visible by name. After resolution the tokens would be replaced by their values and
             // could no longer be recognised.
-            if (GetBoolean(activity, "sensitive")
-                || VariableToken.Matches(raw).Any(match => scope.SensitiveVariables.Contains(match.Groups["name"].Value)))
+            if (GetBoolean(activity, "sensitive") || NamesSensitiveVariable(raw, scope))
             {
                 throw new InvalidOperationException("Traditional paste is disabled for secure text. Use Type or Paste text.");
             }
@@ -340,6 +339,10 @@ public sealed partial class WorkflowRuntimeHost
         await Task.Delay(Math.Clamp(GetInt(activity, "delayAfter") ?? 0, 0, 60_000), cancellationToken);
         return ActivityExecutionResult.None;
     }
+
+    /// <summary>Whether the unresolved text has a {{token}} naming a variable marked sensitive.</summary>
+    private static bool NamesSensitiveVariable(string raw, RuntimeExecutionScope scope)
+        => VariableToken.Matches(raw).Any(match => scope.SensitiveVariables.Contains(match.Groups["name"].Value));
 
     /// <summary>
     /// Matching is case-sensitive. Null or empty means bulk, "slow" is per-key typing, and anything

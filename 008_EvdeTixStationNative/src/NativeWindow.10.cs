@@ -69,7 +69,7 @@ public sealed partial class NativeWindow : Window
                 // Handled stops the grid from collapsing a multi-row selection before the drag
                 // begins.
                 // A grip pressed on a row that is not selected selects that row alone first.
-                if(gripSelection){if(!table.SelectedItems.Contains(item))table.SelectedItem=item;start=e.GetPosition(null);dragged=table.SelectedItems.OfType<VariableCell>().ToList().OrderBy(v=>Array.IndexOf(variables.ToArray(),v.Node)).FirstOrDefault(v=>v.Id==item.Id);e.Handled=true;}
+                if(gripSelection){if(!table.SelectedItems.Contains(item))table.SelectedItem=item;start=e.GetPosition(null);dragged=table.SelectedItems.OfType<VariableCell>().ToList().OrderBy(v=>variables.IndexOf(v.Node)).FirstOrDefault(v=>v.Id==item.Id);e.Handled=true;}
                 return;
             }
             if(Ancestor(source,typeof(DataGridCell))is not DataGridCell cell||cell.Column.DisplayIndex!=0)return;
@@ -95,7 +95,7 @@ public sealed partial class NativeWindow : Window
         };
         // A drag starts only after a 6-unit move. Rows are ordered as in the document so the block
         // keeps its relative order. The phantom window stays up for the blocking DoDragDrop call.
-        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>Array.IndexOf(variables.ToArray(),v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(MultipleSelection,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
+        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>variables.IndexOf(v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(MultipleSelection,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
         table.AllowDrop=true;table.Drop+=(s,e)=>
         {
             // Reorders by dropping the moving rows in document order and reinserting them as one

@@ -87,7 +87,7 @@ public sealed partial class NativeWindow : Window
         projectsHeader.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
 
         var automationFiles = _store.AutomationFiles().ToArray();
-        var projectCount = new System.Windows.Controls.TextBlock { Text = automationFiles.Length.ToString(), FontSize = 12, Margin = new Thickness(8, 0, 0, 0), Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
+        var projectCount = new System.Windows.Controls.TextBlock { FontSize = 12, Margin = new Thickness(8, 0, 0, 0), Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
         var lblLeft = Row(
             new System.Windows.Controls.TextBlock { Text = "Projects", FontSize = 16, FontWeight = FontWeights.Medium },
             projectCount

@@ -52,7 +52,7 @@ public static class VisualGroups{
   // From "Hi {{ user.name }}" this collects "user", in strings inside arrays too. A string under a
   // key containing "variable" counts only when it is a whole identifier, and non-string values
   // add nothing.
-  void Scan(JsonNode?node){if(node is JsonObject o){foreach(var p in o){if(p.Value is JsonValue v&&v.TryGetValue<string>(out var text)){foreach(Match m in Regex.Matches(text,@"\{\{\s*([A-Za-z_]\w*)"))references.Add(m.Groups[1].Value);if(p.Key.Contains("variable",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch(text,@"^[A-Za-z_]\w*$"))references.Add(text);}else Scan(p.Value);}}else if(node is JsonArray array)foreach(var n in array)Scan(n);else if(node is JsonValue item&&item.TryGetValue<string>(out var inArray))foreach(Match m in Regex.Matches(inArray,@"\{\{\s*([A-Za-z_]\w*)"))references.Add(m.Groups[1].Value);}
+  void Scan(JsonNode?node){if(node is JsonObject o){foreach(var p in o){if(p.Key.Contains("variable",StringComparison.OrdinalIgnoreCase)&&p.Value is JsonValue v&&v.TryGetValue<string>(out var name)&&Regex.IsMatch(name,@"^[A-Za-z_]\w*$"))references.Add(name);Scan(p.Value);}}else if(node is JsonArray array)foreach(var n in array)Scan(n);else if(node is JsonValue value&&value.TryGetValue<string>(out var text))foreach(Match m in Regex.Matches(text,@"\{\{\s*([A-Za-z_]\w*)"))references.Add(m.Groups[1].Value);}
   foreach(var a in output["activities"]!.AsArray().OfType<JsonObject>())Scan(a["properties"]);
   void ScanArray(JsonArray array){foreach(var activity in array.OfType<JsonObject>()){Scan(activity["properties"]);foreach(var key in WorkspaceStore.BranchKeys)if(activity[key]is JsonArray child)ScanArray(child);}}
   ScanArray(output["activities"]!.AsArray());
