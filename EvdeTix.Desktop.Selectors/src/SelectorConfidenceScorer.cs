@@ -17,11 +17,11 @@ public sealed class SelectorConfidenceScorer
         // Positive signals
         if (criteria.TryGetValue("auto_id", out var autoId) && !string.IsNullOrWhiteSpace(autoId))
             confidence += 45;
-        if (criteria.TryGetValue("control_type", out var ct) && !string.IsNullOrWhiteSpace(ct))
+        if (criteria.TryGetValue("control_type", out var controlType) && !string.IsNullOrWhiteSpace(controlType))
             confidence += 15;
         if (criteria.TryGetValue("title", out var title) && !string.IsNullOrWhiteSpace(title))
             confidence += 20;
-        if (criteria.TryGetValue("class_name", out var cls) && !string.IsNullOrWhiteSpace(cls))
+        if (criteria.TryGetValue("class_name", out var className) && !string.IsNullOrWhiteSpace(className))
             confidence += 10;
         if (!string.IsNullOrWhiteSpace(windowTitle))
             confidence += 10;
