@@ -19,10 +19,8 @@ public static class SelectorCandidateChooser
             .ToArray();
         foreach (var variant in variants)
         {
-            var variantKeys = variant.Criteria.Keys;
             // Variants without an auto_id, title or name are never used on their own.
-            if (!variantKeys.Any(key => key is "auto_id" or "title" or "name")) continue;
-            var variantReason = variant.Reason;
+            if (!variant.Criteria.Keys.Any(key => key is "auto_id" or "title" or "name")) continue;
             var confidence = scorer.Score(variant.Criteria, windowTitle, mode);
             // Variants scored below the policy are skipped rather than tried.
             if (!confidence.MeetsPolicy) continue;
@@ -32,9 +30,9 @@ public static class SelectorCandidateChooser
                 .ToArray();
             // Several matches refuse outright, with no fallback to a later, looser variant.
             if (matches.Length > 1)
-                return new SelectorChoice(null, matches.Length, $"Ambiguous selector: {matches.Length} visible matches for {variantReason}. Add an ancestor or more specific name; no input was sent.", confidence);
+                return new SelectorChoice(null, matches.Length, $"Ambiguous selector: {matches.Length} visible matches for {variant.Reason}. Add an ancestor or more specific name; no input was sent.", confidence);
             if (matches.Length == 1)
-                return new SelectorChoice(matches[0], 1, $"Resolved unique visible target using {variantReason}.", confidence);
+                return new SelectorChoice(matches[0], 1, $"Resolved unique visible target using {variant.Reason}.", confidence);
         }
         return new SelectorChoice(null, 0, "No unique visible target meets the selected policy. No input was sent.");
     }

@@ -110,9 +110,7 @@ public sealed class SelectorMatcher
         if (actualNormalized.StartsWith("appid:", System.StringComparison.Ordinal)
             || expectedNormalized.StartsWith("appid:", System.StringComparison.Ordinal))
         {
-            var normalizedActual = SelectorNormalizer.NormalizeAppId(actual);
-            var normalizedExpected = SelectorNormalizer.NormalizeAppId(expected);
-            return normalizedActual == normalizedExpected;
+            return SelectorNormalizer.NormalizeAppId(actual) == SelectorNormalizer.NormalizeAppId(expected);
         }
         // An empty actual ID never matches, not even against a "*" pattern.
         return !string.IsNullOrWhiteSpace(actual) && SelectorNormalizer.WildcardMatch(actual!, expected);
