@@ -17,7 +17,7 @@ namespace EvdeTix.Desktop.Assistant;
 public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
     private readonly ISettingsStore _settingsStore;
-    private readonly IDesktopMessageClient _socketClient;
+    private readonly IDesktopMessageClient _messageClient;
     private readonly HelperSessionClient _sessionClient;
     private readonly WorkflowRuntimeHost _runtimeHost;
     private readonly DesktopIndicationService _indicationService;
@@ -59,11 +59,11 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         // The pipe client is used only when the pipe name is non-blank and the owner id parses as
         // an int. Otherwise the socket client is used.
         var pipeName = Environment.GetEnvironmentVariable("ZENBELIA_PIPE");
-        _socketClient = string.IsNullOrWhiteSpace(pipeName) ||
-                        !int.TryParse(Environment.GetEnvironmentVariable("ZENBELIA_PIPE_OWNER"), out var ownerPid)
+        _messageClient = string.IsNullOrWhiteSpace(pipeName) ||
+                         !int.TryParse(Environment.GetEnvironmentVariable("ZENBELIA_PIPE_OWNER"), out var ownerPid)
             ? new DesktopSocketClient(_logger) : new DesktopPipeClient(pipeName, ownerPid, _logger);
         _settingsStore = settingsStore ?? new JsonSettingsStore();
-        _sessionClient = new HelperSessionClient(_socketClient, _settingsStore, _logger);
+        _sessionClient = new HelperSessionClient(_messageClient, _settingsStore, _logger);
         var selectorResolver = new UiAutomationSelectorResolver();
         var selectorTargeting = new SelectorTargetingService(selectorResolver);
         var ocrInstallation = OcrInstallation.ResolveDirectory(AppContext.BaseDirectory);

@@ -9,14 +9,14 @@ public static class RuntimeNotificationMapper
     {
         // Only a completed log activity carries its result text; every other notification sends
         // null.
-        var returnValue = notification.Status == "completed" && notification.Activity?.Type == "log"
+        var logMessage = notification.Status == "completed" && notification.Activity?.Type == "log"
             ? notification.ResultText
             : null;
         // A 5000-character log keeps its first 4000 characters plus the truncation marker.
-        if (returnValue?.Length > 4000)
+        if (logMessage?.Length > 4000)
         {
-            returnValue =
-                returnValue[..4000] + "… [truncated]";
+            logMessage =
+                logMessage[..4000] + "… [truncated]";
         }
 
         // Zero-based Index becomes one-based (0 → 1, null stays null). The id is taken only from
@@ -34,9 +34,9 @@ public static class RuntimeNotificationMapper
             notification.EndedAt?.ToString("O"),
             notification.DurationMs,
             notification.SelectorTrace,
-            returnValue,
-            notification.Debug is { } p
-                ? new DebugPausePayload(p.PauseId, p.Variables, p.OmittedVariables, p.Dialog)
+            logMessage,
+            notification.Debug is { } pause
+                ? new DebugPausePayload(pause.PauseId, pause.Variables, pause.OmittedVariables, pause.Dialog)
                 : null,
             notification.Activity?.Raw is { ValueKind: System.Text.Json.JsonValueKind.Object } raw &&
             raw.TryGetProperty("id", out var idEl) &&
