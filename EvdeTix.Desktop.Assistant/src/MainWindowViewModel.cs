@@ -414,16 +414,16 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
                 var bounds = Win32WindowManager.GetVisibleWindowBounds(payload.WindowTitle ?? "");
                 if (bounds is { } value)
                 {
-                    var overlay = new global::EvdeTix.Desktop.Recorder.OverlayHighlightService();
-                    await overlay.ShowAsync(new global::EvdeTix.Desktop.Recorder.HighlightPresentation(new ElementBounds(value.Left,
+                    var overlay = new OverlayHighlightService();
+                    await overlay.ShowAsync(new HighlightPresentation(new ElementBounds(value.Left,
                         value.Top, value.Left + value.Width, value.Top + value.Height), null, null, "#ef4444", 2000, false));
                 }
                 await _sessionClient.SendHighlightResultAsync(new HighlightResultPayload(
                     bounds is null ? 0 : 1, bounds?.Title, null, null, false, payload.RequestId, null));
                 return;
             }
-            var selectorParts = payload.SelectorParts?.Select(part => new EvdeTix.Desktop.Selectors.SelectorPart(
-                part.Key, part.Value, part.Enabled, part.Label)).ToArray() ?? Array.Empty<EvdeTix.Desktop.Selectors.SelectorPart>();
+            var selectorParts = payload.SelectorParts?.Select(part => new SelectorPart(
+                part.Key, part.Value, part.Enabled, part.Label)).ToArray() ?? Array.Empty<SelectorPart>();
             // Coordinates are passed on only when both are given and the point lies on some
             // display. Otherwise they are sent as null.
             var x = payload.X ?? 0;
