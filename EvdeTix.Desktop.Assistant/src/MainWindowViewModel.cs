@@ -414,8 +414,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
                 var bounds = Win32WindowManager.GetVisibleWindowBounds(payload.WindowTitle ?? "");
                 if (bounds is { } value)
                 {
-                    var overlay = new OverlayHighlightService();
-                    await overlay.ShowAsync(new HighlightPresentation(new ElementBounds(value.Left,
+                    await new OverlayHighlightService().ShowAsync(new HighlightPresentation(new ElementBounds(value.Left,
                         value.Top, value.Left + value.Width, value.Top + value.Height), null, null, "#ef4444", 2000, false));
                 }
                 await _sessionClient.SendHighlightResultAsync(new HighlightResultPayload(
@@ -507,10 +506,9 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         // to wind down first.
         await CancelExecutionAsync();
         _executionCts = new CancellationTokenSource();
-        var cancellationToken = _executionCts.Token;
         // The task is stored before it is awaited so that CancelExecutionAsync can await the same
         // task.
-        _executionTask = ExecuteWorkflowInternalAsync(payload, cancellationToken);
+        _executionTask = ExecuteWorkflowInternalAsync(payload, _executionCts.Token);
         try
         {
             await _executionTask;
@@ -647,8 +645,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         });
 
         if (notification.Debug is not null) _activePause = notification.Debug;
-        var payload = RuntimeNotificationMapper.Map(notification);
-        return _sessionClient.SendExecutionStatusAsync(payload, cancellationToken);
+        return _sessionClient.SendExecutionStatusAsync(RuntimeNotificationMapper.Map(notification), cancellationToken);
     }
 
     private async Task CancelExecutionAsync()
