@@ -31,8 +31,7 @@ public sealed class InternalAutomationApi : IInternalAutomationApi
             throw new KeyNotFoundException($"State '{state}' is not registered.");
         }
 
-        var adapter = _registry.GetRequired(definition.Channel);
-        return await adapter.QueryStateAsync(definition, cancellationToken);
+        return await _registry.GetRequired(definition.Channel).QueryStateAsync(definition, cancellationToken);
     }
 
     public async Task<StateProbeResult> WaitForStateAsync(string state, TimeSpan timeout, TimeSpan pollInterval, CancellationToken cancellationToken = default)

@@ -181,16 +181,14 @@ public sealed class SeleniumAutomationChannel : IAutomationChannelAdapter, IAsyn
                             driver.Url);
 
                     case "click":
-                        var clickTarget = GetRequiredBrowserTarget(request);
-                        FindOne(driver, clickTarget).Click();
+                        FindOne(driver, GetRequiredBrowserTarget(request)).Click();
                         return new AutomationActionResult(
                             true,
                             Channel,
                             "Browser element clicked.");
 
                     case "type":
-                        var typeTarget = GetRequiredBrowserTarget(request);
-                        var element = FindOne(driver, typeTarget);
+                        var element = FindOne(driver, GetRequiredBrowserTarget(request));
                         // Existing content is cleared first, so the field ends up holding exactly
                         // the value. A null value leaves the field empty.
                         element.Clear();
@@ -201,8 +199,7 @@ public sealed class SeleniumAutomationChannel : IAutomationChannelAdapter, IAsyn
                             "Text entered in the browser element.");
 
                     case "read":
-                        var readTarget = GetRequiredBrowserTarget(request);
-                        var source = FindOne(driver, readTarget);
+                        var source = FindOne(driver, GetRequiredBrowserTarget(request));
                         // The value attribute is preferred for inputs. When it is null or empty,
                         // the visible text is returned instead.
                         var value = source.GetAttribute("value");
