@@ -21,8 +21,7 @@ public static class Program
                 return 0;
             }
             RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
-            var application = new Application();
-            return application.Run(new SetupWindow());
+            return new Application().Run(new SetupWindow());
         }
         catch (Exception error)
         {
