@@ -17,7 +17,7 @@ namespace EvdeTix.Desktop.Assistant;
 public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
     private readonly ISettingsStore _settingsStore;
-    private readonly IDesktopMessageClient _socketClient;
+    private readonly IDesktopMessageClient _messageClient;
     private readonly HelperSessionClient _sessionClient;
     private readonly WorkflowRuntimeHost _runtimeHost;
     private readonly DesktopIndicationService _indicationService;
@@ -59,11 +59,11 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         // The pipe client is used only when the pipe name is non-blank and the owner id parses as
         // an int. Otherwise the socket client is used.
         var pipeName = Environment.GetEnvironmentVariable("ZENBELIA_PIPE");
-        _socketClient = string.IsNullOrWhiteSpace(pipeName) ||
-                        !int.TryParse(Environment.GetEnvironmentVariable("ZENBELIA_PIPE_OWNER"), out var ownerPid)
+        _messageClient = string.IsNullOrWhiteSpace(pipeName) ||
+                         !int.TryParse(Environment.GetEnvironmentVariable("ZENBELIA_PIPE_OWNER"), out var ownerPid)
             ? new DesktopSocketClient(_logger) : new DesktopPipeClient(pipeName, ownerPid, _logger);
         _settingsStore = settingsStore ?? new JsonSettingsStore();
-        _sessionClient = new HelperSessionClient(_socketClient, _settingsStore, _logger);
+        _sessionClient = new HelperSessionClient(_messageClient, _settingsStore, _logger);
         var selectorResolver = new UiAutomationSelectorResolver();
         var selectorTargeting = new SelectorTargetingService(selectorResolver);
         var ocrInstallation = OcrInstallation.ResolveDirectory(AppContext.BaseDirectory);
@@ -414,16 +414,15 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
                 var bounds = Win32WindowManager.GetVisibleWindowBounds(payload.WindowTitle ?? "");
                 if (bounds is { } value)
                 {
-                    var overlay = new global::EvdeTix.Desktop.Recorder.OverlayHighlightService();
-                    await overlay.ShowAsync(new global::EvdeTix.Desktop.Recorder.HighlightPresentation(new ElementBounds(value.Left,
+                    await new OverlayHighlightService().ShowAsync(new HighlightPresentation(new ElementBounds(value.Left,
                         value.Top, value.Left + value.Width, value.Top + value.Height), null, null, "#ef4444", 2000, false));
                 }
                 await _sessionClient.SendHighlightResultAsync(new HighlightResultPayload(
                     bounds is null ? 0 : 1, bounds?.Title, null, null, false, payload.RequestId, null));
                 return;
             }
-            var selectorParts = payload.SelectorParts?.Select(part => new EvdeTix.Desktop.Selectors.SelectorPart(
-                part.Key, part.Value, part.Enabled, part.Label)).ToArray() ?? Array.Empty<EvdeTix.Desktop.Selectors.SelectorPart>();
+            var selectorParts = payload.SelectorParts?.Select(part => new SelectorPart(
+                part.Key, part.Value, part.Enabled, part.Label)).ToArray() ?? Array.Empty<SelectorPart>();
             // Coordinates are passed on only when both are given and the point lies on some
             // display. Otherwise they are sent as null.
             var x = payload.X ?? 0;
@@ -507,10 +506,9 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         // to wind down first.
         await CancelExecutionAsync();
         _executionCts = new CancellationTokenSource();
-        var cancellationToken = _executionCts.Token;
         // The task is stored before it is awaited so that CancelExecutionAsync can await the same
         // task.
-        _executionTask = ExecuteWorkflowInternalAsync(payload, cancellationToken);
+        _executionTask = ExecuteWorkflowInternalAsync(payload, _executionCts.Token);
         try
         {
             await _executionTask;
@@ -647,8 +645,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
         });
 
         if (notification.Debug is not null) _activePause = notification.Debug;
-        var payload = RuntimeNotificationMapper.Map(notification);
-        return _sessionClient.SendExecutionStatusAsync(payload, cancellationToken);
+        return _sessionClient.SendExecutionStatusAsync(RuntimeNotificationMapper.Map(notification), cancellationToken);
     }
 
     private async Task CancelExecutionAsync()
