@@ -12,10 +12,10 @@ public sealed class UiAutomationElementActionService : IElementActionService
         token.ThrowIfCancellationRequested();
         // A point lookup returns whatever element is topmost there, which is why identity is
         // checked next.
-        var e = snapshot.Handle != nint.Zero ? AutomationElement.FromHandle(snapshot.Handle)
+        var element = snapshot.Handle != nint.Zero ? AutomationElement.FromHandle(snapshot.Handle)
             : snapshot.Bounds is { } point ? AutomationElement.FromPoint(new System.Windows.Point(point.CenterX, point.CenterY))
             : throw new InvalidOperationException("Control has no current UIA location.");
-        var current = e.Current;
+        var current = element.Current;
         // The control type is compared by the last segment of its programmatic name, so
         // "ControlType.Button" matches "Button".
         var changed = current.ProcessId.ToString() != snapshot.ProcessId
@@ -27,11 +27,11 @@ public sealed class UiAutomationElementActionService : IElementActionService
         switch (action)
         {
             case "set_value":
-                if (!e.TryGetCurrentPattern(ValuePattern.Pattern, out var valuePattern) || ((ValuePattern)valuePattern).Current.IsReadOnly) throw new NotSupportedException("Control does not expose a writable UIA Value pattern.");
+                if (!element.TryGetCurrentPattern(ValuePattern.Pattern, out var valuePattern) || ((ValuePattern)valuePattern).Current.IsReadOnly) throw new NotSupportedException("Control does not expose a writable UIA Value pattern.");
                 ((ValuePattern)valuePattern).SetValue(value);
                 break;
             case "set_checked":
-                if (!e.TryGetCurrentPattern(TogglePattern.Pattern, out var togglePattern)) throw new NotSupportedException("Control does not expose UIA Toggle.");
+                if (!element.TryGetCurrentPattern(TogglePattern.Pattern, out var togglePattern)) throw new NotSupportedException("Control does not expose UIA Toggle.");
                 var toggle = (TogglePattern)togglePattern;
                 // Any value other than exactly "true" means unchecked.
                 var desired = value == "true" ? ToggleState.On : ToggleState.Off;
@@ -42,8 +42,8 @@ public sealed class UiAutomationElementActionService : IElementActionService
                 break;
             case "select_item":
                 // Expanding first lets a collapsed list expose its items for the search.
-                if (e.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out var expandPattern)) ((ExpandCollapsePattern)expandPattern).Expand();
-                var matches = e.FindAll(TreeScope.Descendants, new PropertyCondition(AutomationElement.NameProperty, value));
+                if (element.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out var expandPattern)) ((ExpandCollapsePattern)expandPattern).Expand();
+                var matches = element.FindAll(TreeScope.Descendants, new PropertyCondition(AutomationElement.NameProperty, value));
                 // Exactly one exact-name match is required, so a duplicate name never selects the
                 // wrong item.
                 if (matches.Count != 1 || !matches[0].TryGetCurrentPattern(SelectionItemPattern.Pattern, out var selectPattern)) throw new InvalidOperationException("Select Item requires exactly one matching item exposing UIA SelectionItem.");

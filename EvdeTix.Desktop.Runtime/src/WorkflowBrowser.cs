@@ -251,10 +251,10 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                 if (request.Type == "find_elements")
                 {
                     if (matches.Count > 10_000) throw new InvalidOperationException("Element result exceeds 10,000 rows.");
-                    string list = JsonSerializer.Serialize(matches.Select((e, index) => new
+                    string list = JsonSerializer.Serialize(matches.Select((match, index) => new
                     {
-                        index, e.TagName, Text = e.Text, Value = e.GetDomAttribute("type") == "password" ? null : e.GetDomProperty("value"),
-                        e.Enabled, e.Selected
+                        index, match.TagName, Text = match.Text, Value = match.GetDomAttribute("type") == "password" ? null : match.GetDomProperty("value"),
+                        match.Enabled, match.Selected
                     }));
                     // 1 MiB is 1,048,576 bytes of UTF-8.
                     if (Encoding.UTF8.GetByteCount(list) > 1_048_576) throw new InvalidOperationException("Element result exceeds 1 MiB.");
@@ -308,8 +308,8 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                         return "done";
                     case "select_item":
                         if (element.TagName != "select") throw new NotSupportedException("Browser Select Item requires a select element.");
-                        IWebElement[] options = element.FindElements(By.TagName("option")).Where(e =>
-                            Prop("matchBy", "text") == "value" ? e.GetDomAttribute("value") == Prop("value") : e.Text == Prop("value")).ToArray();
+                        IWebElement[] options = element.FindElements(By.TagName("option")).Where(option =>
+                            Prop("matchBy", "text") == "value" ? option.GetDomAttribute("value") == Prop("value") : option.Text == Prop("value")).ToArray();
                         if (options.Length != 1) throw new InvalidOperationException("Selection must match exactly one option.");
                         options[0].Click();
                         if (!options[0].Selected) throw new InvalidOperationException("Option was not selected.");
@@ -328,7 +328,7 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                         // Each data row becomes an object keyed by header. For example, headers
                         // ["Name","Qty"] and row ["A","2"] give {"Name":"A","Qty":"2"}.
                         string table = JsonSerializer.Serialize(new { headers, rows = rows.Skip(1).Select(row =>
-                            headers.Select((name, i) => new KeyValuePair<string, string>(name, row[i])).ToDictionary(p => p.Key, p => p.Value)) });
+                            headers.Select((name, i) => new KeyValuePair<string, string>(name, row[i])).ToDictionary(pair => pair.Key, pair => pair.Value)) });
                         if (Encoding.UTF8.GetByteCount(table) > 1_048_576) throw new InvalidOperationException("Table result exceeds 1 MiB.");
                         return "value:" + table;
                     case "click":
@@ -352,7 +352,7 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                             throw new NotSupportedException("Traditional paste needs a focused Windows desktop field. For Browser DOM use Type or Paste text.");
                         // hotkeyAfter may separate keys with '+', ',' or spaces. An empty value
                         // gives an empty chord, and nothing is sent.
-                        string partyChord = BrowserChord(Prop("hotkeyAfter").Split(new[] { '+', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                        string afterChord = BrowserChord(Prop("hotkeyAfter").Split(new[] { '+', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
                         if (Prop("clearBefore") == "true" || Prop("clearBeforeType") == "true" ||
                             Prop("emptyField") == "true") element.Clear();
                         // The text falls back to "value" and then to "keys".
@@ -374,7 +374,7 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                             }
                         }
                         // Keys.Null releases any modifiers that the chord holds down.
-                        if (partyChord.Length > 0) element.SendKeys(partyChord + Keys.Null);
+                        if (afterChord.Length > 0) element.SendKeys(afterChord + Keys.Null);
                         if (Prop("deselectAfter") == "true")
                             new Actions(driver).SendKeys(Keys.Escape).Perform();
                         return "done";
@@ -385,13 +385,13 @@ public sealed class WorkflowBrowser : IWorkflowBrowser, IAsyncDisposable
                     case "get_element":
                         // "value" reads the DOM property and "enabled" reads the element state.
                         // Any other name reads the DOM attribute, and a missing one gives "".
-                        string value = Prop("attribute", "text");
-                        return "value:" + (value switch
+                        string attribute = Prop("attribute", "text");
+                        return "value:" + (attribute switch
                         {
                             "text" => element.Text,
                             "value" => element.GetDomProperty("value") ?? "",
                             "enabled" => element.Enabled ? "true" : "false",
-                            _ => element.GetDomAttribute(value) ?? ""
+                            _ => element.GetDomAttribute(attribute) ?? ""
                         });
                     default: throw new NotSupportedException("Activity is not connected to the browser channel.");
                 }

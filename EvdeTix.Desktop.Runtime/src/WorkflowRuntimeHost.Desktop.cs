@@ -38,7 +38,7 @@ public sealed partial class WorkflowRuntimeHost
         if (new FileInfo(path).Length > 5 * 1024 * 1024) throw new ArgumentException("Invoked workflow exceeds 5 MiB.");
         using var file = JsonDocument.Parse(await File.ReadAllTextAsync(path, token));
         // A missing version is accepted; only an explicit version other than 1 is rejected.
-        if (file.RootElement.TryGetProperty("version", out var v) && v.GetInt32() != 1) throw new ArgumentException("Unsupported workflow version.");
+        if (file.RootElement.TryGetProperty("version", out var version) && version.GetInt32() != 1) throw new ArgumentException("Unsupported workflow version.");
         var activities = ExtractActivities(file.RootElement);
         if (activities.Count == 0) throw new ArgumentException("Invoked file has no activities.");
         ValidateSupportedActivities(activities, 0, 0);
@@ -52,16 +52,16 @@ public sealed partial class WorkflowRuntimeHost
             if (!values.ContainsKey(pair.Key)) throw new ArgumentException($"Declare child input '{pair.Key}' in its workflow first.");
             // String arguments have parent variables resolved against the parent scope. Other JSON
             // values are stored as JSON text, so {"count":3} stores "3".
-            var text = pair.Value is JsonValue j && j.TryGetValue<string>(out var s) ? s : null;
+            var text = pair.Value is JsonValue json && json.TryGetValue<string>(out var argument) ? argument : null;
             values[pair.Key] = text is not null ? ResolveVariables(text, scope.Variables) : pair.Value?.ToJsonString();
             // An input that takes a sensitive parent variable is sensitive in the child too.
             if (text is not null && NamesSensitiveVariable(text, scope)) sensitive.Add(pair.Key);
         }
         var mappings = JsonNode.Parse(GetString(activity, "outputMappings") ?? "{}") as JsonObject ?? throw new ArgumentException("Output mappings must be a JSON object.");
-        if (mappings.Count > 100 || mappings.Any(p => p.Value is not JsonValue j || !j.TryGetValue<string>(out var s) || string.IsNullOrWhiteSpace(s))) throw new ArgumentException("Output mappings must map child variable names to parent variable names.");
+        if (mappings.Count > 100 || mappings.Any(mapping => mapping.Value is not JsonValue json || !json.TryGetValue<string>(out var parentName) || string.IsNullOrWhiteSpace(parentName))) throw new ArgumentException("Output mappings must map child variable names to parent variable names.");
         // Two child outputs may not target the same parent name, compared case-insensitively, so
         // neither can overwrite the other.
-        if (mappings.Select(p => p.Value!.GetValue<string>()).Distinct(StringComparer.OrdinalIgnoreCase).Count() != mappings.Count) throw new ArgumentException("Output destination names must be unique.");
+        if (mappings.Select(mapping => mapping.Value!.GetValue<string>()).Distinct(StringComparer.OrdinalIgnoreCase).Count() != mappings.Count) throw new ArgumentException("Output destination names must be unique.");
         // The path is pushed only once validation has passed and is restored in finally, so nested
         // invocations see the chain and later sibling invocations do not.
         _invocations.Value = chain.Append(path).ToArray();
@@ -72,17 +72,17 @@ public sealed partial class WorkflowRuntimeHost
             // that carry sensitive parent values.
             if (file.RootElement.TryGetProperty("variables", out var childVars))
                 foreach (var variable in childVars.EnumerateArray())
-                    if (GetBoolean(variable, "isSecure") is true && TryGetString(variable, "name") is { } n) child.SensitiveVariables.Add(n);
+                    if (GetBoolean(variable, "isSecure") is true && TryGetString(variable, "name") is { } name) child.SensitiveVariables.Add(name);
             await ExecuteActivitiesAsync(activities, child, notify, token);
             // Every mapped output is checked before any is copied, so a missing output leaves the
             // parent scope unchanged.
-            foreach (var m in mappings) if (!values.ContainsKey(m.Key)) throw new InvalidOperationException($"Invoked workflow did not produce '{m.Key}'. No outputs were copied.");
-            foreach (var m in mappings)
+            foreach (var mapping in mappings) if (!values.ContainsKey(mapping.Key)) throw new InvalidOperationException($"Invoked workflow did not produce '{mapping.Key}'. No outputs were copied.");
+            foreach (var mapping in mappings)
             {
-                var parent = m.Value!.GetValue<string>();
-                scope.Variables[parent] = values[m.Key];
+                var parent = mapping.Value!.GetValue<string>();
+                scope.Variables[parent] = values[mapping.Key];
                 // Sensitivity follows the value into the parent variable.
-                if (child.SensitiveVariables.Contains(m.Key)) scope.SensitiveVariables.Add(parent);
+                if (child.SensitiveVariables.Contains(mapping.Key)) scope.SensitiveVariables.Add(parent);
             }
             return ActivityExecutionResult.None;
         }

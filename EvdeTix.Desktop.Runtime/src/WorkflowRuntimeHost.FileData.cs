@@ -150,16 +150,16 @@ public sealed partial class WorkflowRuntimeHost
                     // A segment such as "[2]" has an empty key, so the index applies to the
                     // current node. Otherwise the lookup replaces the node with the property
                     // value.
-                    if (key.Length > 0 && (node is not JsonObject obj || !obj.TryGetPropertyValue(key, out node))) throw new ArgumentException("JSON path was not found.");
+                    if (key.Length > 0 && (node is not JsonObject objectNode || !objectNode.TryGetPropertyValue(key, out node))) throw new ArgumentException("JSON path was not found.");
                     if (match.Groups["index"].Success)
                     {
-                        if (!int.TryParse(match.Groups["index"].Value, out var index) || node is not JsonArray arr || index >= arr.Count) throw new ArgumentException("JSON array index is out of range.");
-                        node = arr[index];
+                        if (!int.TryParse(match.Groups["index"].Value, out var index) || node is not JsonArray arrayNode || index >= arrayNode.Count) throw new ArgumentException("JSON array index is out of range.");
+                        node = arrayNode[index];
                     }
                 }
                 // A string value is returned without quotes, any other node as compact JSON, and a
                 // JSON null or missing value as "null".
-                var text = node is JsonValue value && value.TryGetValue(out string? s) ? s : node?.ToJsonString() ?? "null";
+                var text = node is JsonValue value && value.TryGetValue(out string? content) ? content : node?.ToJsonString() ?? "null";
                 return WriteVariableIfRequested(activity, scope, text);
             }
             if (FileValue(activity, scope, "format", "") == "xml")

@@ -44,12 +44,12 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     private static ActivityExecutionResult ExecuteDate(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope)
     {
-        string V(string n, string d) => Value(activity, scope, n, d);
+        string V(string key, string fallback) => Value(activity, scope, key, fallback);
         string result = activity.Type switch
         {
             "datetime_now" => (V("timezone", "local") switch { "local" => DateTimeOffset.Now, "utc" => DateTimeOffset.UtcNow, _ => throw new ArgumentException("Unknown timezone.") }).ToString("O", CultureInfo.InvariantCulture),
             "datetime_format" => ScreenDateValue(activity, scope, "datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
-            "datetime_parse" => DateTimeOffset.TryParseExact(V("dateString", ""), DateFormat(V("format", "YYYY-MM-DD")), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset p) ? p.ToString("O", CultureInfo.InvariantCulture) : throw new ArgumentException("Date string does not match the supplied format or is not a valid date."),
+            "datetime_parse" => DateTimeOffset.TryParseExact(V("dateString", ""), DateFormat(V("format", "YYYY-MM-DD")), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed) ? parsed.ToString("O", CultureInfo.InvariantCulture) : throw new ArgumentException("Date string does not match the supplied format or is not a valid date."),
             "datetime_add" => Date(),
             "datetime_diff" => Span(),
             _ => throw new ArgumentException("Unknown datetime activity."),
@@ -82,7 +82,7 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     private async Task<ActivityExecutionResult> ExecuteDialogAsync(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, Func<RuntimeExecutionNotification, Task> notify, CancellationToken token)
     {
-        string V(string n, string d) => Value(activity, scope, n, d);
+        string V(string key, string fallback) => Value(activity, scope, key, fallback);
         if (notify is null) throw new InvalidOperationException("Interactive activities need a connected Station interface.");
         bool message = activity.Type == "message_box"; bool prompt = activity.Type == "wait_for_input";
         // Prompts default to "wait_result". A message box with no saveToVariable gets a throwaway
@@ -110,7 +110,7 @@ public sealed partial class WorkflowRuntimeHost
             // Only this deadline is linked in. If it fires while the caller's token is still live,
             // the cancellation surfaces as a TimeoutException instead.
             if (milliseconds > 0) deadline.CancelAfter(milliseconds);
-            await Debugger.WaitAsync(scope.Variables, p => notify(new("paused", null, null, Debug: p)), deadline.Token, dialog);
+            await Debugger.WaitAsync(scope.Variables, pause => notify(new("paused", null, null, Debug: pause)), deadline.Token, dialog);
             string value = scope.Variables[target] ?? "";
             if (kind == "password") scope.SensitiveVariables.Add(target);
             // The returned value is checked again after the wait, so a message must be a declared

@@ -187,9 +187,9 @@ public sealed partial class WorkflowRuntimeHost
         public static CellComparer Instance { get; } = new();
         public int Compare(string? left, string? right)
         {
-            var leftNumber = double.TryParse(left, NumberStyles.Float, CultureInfo.InvariantCulture, out var a);
-            var rightNumber = double.TryParse(right, NumberStyles.Float, CultureInfo.InvariantCulture, out var b);
-            return leftNumber && rightNumber ? a.CompareTo(b) : leftNumber != rightNumber ? (leftNumber ? -1 : 1) : string.CompareOrdinal(left, right);
+            var leftNumber = double.TryParse(left, NumberStyles.Float, CultureInfo.InvariantCulture, out var leftValue);
+            var rightNumber = double.TryParse(right, NumberStyles.Float, CultureInfo.InvariantCulture, out var rightValue);
+            return leftNumber && rightNumber ? leftValue.CompareTo(rightValue) : leftNumber != rightNumber ? (leftNumber ? -1 : 1) : string.CompareOrdinal(left, right);
         }
     }
 
@@ -232,7 +232,7 @@ public sealed partial class WorkflowRuntimeHost
         command.CommandText = query;
         foreach (var (name, value) in parameters)
             command.Parameters.AddWithValue(name[0] is '@' or ':' or '$' ? name : "@" + name,
-                value is null ? DBNull.Value : value is JsonValue text && text.TryGetValue<string>(out var s) ? ResolveVariables(s, scope.Variables) : value.ToJsonString());
+                value is null ? DBNull.Value : value is JsonValue text && text.TryGetValue<string>(out var template) ? ResolveVariables(template, scope.Variables) : value.ToJsonString());
         await using var reader = await command.ExecuteReaderAsync(token);
         if (reader.FieldCount == 0) return WriteVariableIfRequested(activity, scope, reader.RecordsAffected.ToString(CultureInfo.InvariantCulture));
         var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
