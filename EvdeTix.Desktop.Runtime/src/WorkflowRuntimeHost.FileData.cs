@@ -37,7 +37,7 @@ public sealed partial class WorkflowRuntimeHost
         if (activity.Type == "file_operation")
         {
             var source = Path.GetFullPath(RequiredValue(activity, scope, "sourcePath"));
-            switch (FileValue(activity, scope, "operation", "copy"))
+            switch (Value(activity, scope, "operation", "copy"))
             {
                 case "copy":
                     var destination = Path.GetFullPath(RequiredValue(activity, scope, "destPath"));
@@ -78,10 +78,10 @@ public sealed partial class WorkflowRuntimeHost
         }
         if (activity.Type == "json_operation")
         {
-            var operation = FileValue(activity, scope, "operation", "read");
+            var operation = Value(activity, scope, "operation", "read");
             var text = operation is "read"
                 ? await File.ReadAllTextAsync(RequiredValue(activity, scope, "filePath"), token)
-                : operation is "write" ? FileVariableValue(activity, scope, "variable") : operation is "parse" ? FileValue(activity, scope, "content", "") : throw new ArgumentException("Unknown JSON operation.");
+                : operation is "write" ? FileVariableValue(activity, scope, "variable") : operation is "parse" ? Value(activity, scope, "content", "") : throw new ArgumentException("Unknown JSON operation.");
             // Parsing first means invalid JSON throws before anything is written or stored. The
             // output is the compact re-serialized form, not the original text.
             using var document = JsonDocument.Parse(text);
@@ -91,12 +91,12 @@ public sealed partial class WorkflowRuntimeHost
         }
         if (activity.Type == "csv_operation")
         {
-            var delimiter = FileValue(activity, scope, "delimiter", ",");
+            var delimiter = Value(activity, scope, "delimiter", ",");
             // Quotes and newlines are reserved for quoting and row breaks, so a delimiter
             // containing them would make fields ambiguous.
             if (delimiter.Length == 0 || delimiter.IndexOfAny(['\r', '\n', '"']) >= 0) throw new ArgumentException("CSV delimiter must be nonempty and contain no quotes or newlines.");
             var path = RequiredValue(activity, scope, "filePath");
-            if (FileValue(activity, scope, "operation", "read") == "read")
+            if (Value(activity, scope, "operation", "read") == "read")
             {
                 using var parser = new TextFieldParser(new StringReader(await File.ReadAllTextAsync(path, token))) { HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false };
                 parser.SetDelimiters(delimiter);
@@ -119,7 +119,7 @@ public sealed partial class WorkflowRuntimeHost
                 // {"columns":["a","b"],"rows":[{"a":"1","b":"2"}]}. Every cell stays a string.
                 return DataOutput(RequiredValue(activity, scope, "variable"), new JsonObject { ["columns"] = JsonSerializer.SerializeToNode(headers), ["rows"] = rows }.ToJsonString(), scope);
             }
-            if (FileValue(activity, scope, "operation", "") != "write") throw new ArgumentException("Unknown CSV operation.");
+            if (Value(activity, scope, "operation", "") != "write") throw new ArgumentException("Unknown CSV operation.");
             var (_, tableRows, columns) = ReadTable(RequiredValue(activity, scope, "variable"), scope);
             // Rows are written with CRLF endings, and the column order comes from the table.
             var text = new StringBuilder(string.Join(delimiter, columns.Select(CsvQuote))).Append("\r\n");
@@ -130,8 +130,8 @@ public sealed partial class WorkflowRuntimeHost
         if (activity.Type == "parse_data")
         {
             var source = FileVariableValue(activity, scope, "sourceVariable");
-            var query = FileValue(activity, scope, "query", "").Trim();
-            if (FileValue(activity, scope, "format", "json") == "json")
+            var query = Value(activity, scope, "query", "").Trim();
+            if (Value(activity, scope, "format", "json") == "json")
             {
                 JsonNode? node = JsonNode.Parse(source);
                 // This strips a leading "$" and then a ".", so "$.data.items[0].name" becomes the
@@ -162,7 +162,7 @@ public sealed partial class WorkflowRuntimeHost
                 var text = node is JsonValue value && value.TryGetValue(out string? content) ? content : node?.ToJsonString() ?? "null";
                 return WriteVariableIfRequested(activity, scope, text);
             }
-            if (FileValue(activity, scope, "format", "") == "xml")
+            if (Value(activity, scope, "format", "") == "xml")
             {
                 // DTDs are prohibited and external resolution is off, and the input is capped at 8
                 // Mi characters.
@@ -186,16 +186,16 @@ public sealed partial class WorkflowRuntimeHost
             var uri = new Uri(RequiredValue(activity, scope, "url"), UriKind.Absolute);
             // URLs with user info are rejected so credentials are not sent inside the address.
             if (uri.Scheme is not "http" and not "https" || uri.UserInfo.Length > 0) throw new ArgumentException("Use an HTTP(S) URL without embedded credentials.");
-            var method = FileValue(activity, scope, "method", "GET").ToUpperInvariant();
+            var method = Value(activity, scope, "method", "GET").ToUpperInvariant();
             if (method is not ("GET" or "POST" or "PUT" or "DELETE" or "PATCH")) throw new ArgumentException("Unknown HTTP method.");
-            if (!int.TryParse(FileValue(activity, scope, "timeoutMs", "30000"), out var timeoutMs) || timeoutMs is < 100 or > 300000) throw new ArgumentException("HTTP timeout must be between 100 and 300,000 ms.");
+            if (!int.TryParse(Value(activity, scope, "timeoutMs", "30000"), out var timeoutMs) || timeoutMs is < 100 or > 300000) throw new ArgumentException("HTTP timeout must be between 100 and 300,000 ms.");
             // Linking the caller's token to the timeout lets the catch below turn only the timeout
             // case into a TimeoutException.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
             timeout.CancelAfter(timeoutMs);
             using var request = new HttpRequestMessage(new HttpMethod(method), uri);
-            if (method is "POST" or "PUT" or "PATCH") request.Content = new StringContent(FileValue(activity, scope, "body", ""), Encoding.UTF8);
-            var headerJson = FileValue(activity, scope, "headers", "{}"); if (string.IsNullOrWhiteSpace(headerJson)) headerJson = "{}";
+            if (method is "POST" or "PUT" or "PATCH") request.Content = new StringContent(Value(activity, scope, "body", ""), Encoding.UTF8);
+            var headerJson = Value(activity, scope, "headers", "{}"); if (string.IsNullOrWhiteSpace(headerJson)) headerJson = "{}";
             foreach (var pair in JsonSerializer.Deserialize<Dictionary<string,string>>(headerJson) ?? throw new ArgumentException("Headers must be a JSON object."))
             {
                 if (pair.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase) && request.Content is not null) request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(pair.Value);

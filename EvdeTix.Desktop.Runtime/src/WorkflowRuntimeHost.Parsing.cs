@@ -358,25 +358,15 @@ public sealed partial class WorkflowRuntimeHost
     /// <summary>A table cell's text: "" for a blank (null or missing) cell, otherwise its <see cref="NodeText"/>.</summary>
     internal static string CellText(JsonNode? node) => node is null ? "" : NodeText(node);
 
-    private static string ScreenValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key, string fallback = "")
-    {
-        return Value(activity, scope, key, fallback);
-    }
-
     private static DateTimeOffset ScreenDateValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key)
     {
-        var text = ScreenValue(activity, scope, key, "");
+        var text = Value(activity, scope, key, "");
         // The value may name a variable, in which case that variable's text is parsed instead.
         if (scope.Variables.TryGetValue(text, out var boundValue)) text = boundValue ?? "";
         // Text without an offset, including a date-only value, is taken as UTC.
         if (!DateTimeOffset.TryParseExact(text, ["O", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", "yyyy-MM-dd"], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value))
             throw new ArgumentException((key + " must reference an ISO date/time variable."));
         return value;
-    }
-
-    private static string FileValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key, string fallback = "")
-    {
-        return Value(activity, scope, key, fallback);
     }
 
     private static string FileVariableValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key)
@@ -401,15 +391,5 @@ public sealed partial class WorkflowRuntimeHost
     private static string? ControlString(JsonElement props, JsonElement raw, string key)
     {
         return TryGetString(props, key) ?? TryGetString(raw, key);
-    }
-
-    private static string QueryValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key, string fallback = "")
-    {
-        return Value(activity, scope, key, fallback);
-    }
-
-    private static int QueryInteger(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key, int? fallback = null)
-    {
-        return IntegerValue(activity, scope, key, fallback);
     }
 }
