@@ -90,14 +90,14 @@ public sealed partial class WorkflowRuntimeHost
     }
     private void ValidateOcrConfiguration(JsonElement raw, string type)
     {
-        var props = GetProperties(raw); var request = new OcrRequest(ControlInt(props,raw,"x"),ControlInt(props,raw,"y"),ControlInt(props,raw,"width"),ControlInt(props,raw,"height"),ControlString(props,raw,"ocrLanguage")??"eng",ControlString(props,raw,"imagePath"));
+        var props = GetProperties(raw); var request = new OcrRequest(PropertyInt(props,raw,"x"),PropertyInt(props,raw,"y"),PropertyInt(props,raw,"width"),PropertyInt(props,raw,"height"),PropertyString(props,raw,"ocrLanguage")??"eng",PropertyString(props,raw,"imagePath"));
         GetOcrModule().ValidateRequest(request);
         if (type == "click")
         {
             // An image file has no screen position to click on.
             if (!string.IsNullOrWhiteSpace(request.ImagePath)) throw new ArgumentException("OCR clicks need a live screen region. No activities were executed.");
-            if (string.IsNullOrWhiteSpace(ControlString(props,raw,"ocrText"))) throw new ArgumentException("OCR target text is required. No activities were executed.");
-            if (ControlString(props,raw,"ocrText")!.Length > 512) throw new ArgumentException("OCR click text is limited to 512 characters. No activities were executed.");
+            if (string.IsNullOrWhiteSpace(PropertyString(props,raw,"ocrText"))) throw new ArgumentException("OCR target text is required. No activities were executed.");
+            if (PropertyString(props,raw,"ocrText")!.Length > 512) throw new ArgumentException("OCR click text is limited to 512 characters. No activities were executed.");
             // Confidence defaults to 70 and is inclusive 0–100. Activity properties take
             // precedence over the top-level value.
             if ((TryGetInt(props,"ocrMinConfidence")??TryGetInt(raw,"ocrMinConfidence")??70) is <0 or >100) throw new ArgumentException("OCR confidence must be between 0 and 100. No activities were executed.");

@@ -31,7 +31,7 @@ namespace EvdeTix.Desktop.Runtime;
 
 public sealed partial class WorkflowRuntimeHost
 {
-    private async Task<ActivityExecutionResult> ExecuteDefaultFileDataAsync(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, CancellationToken token)
+    private async Task<ActivityExecutionResult> ExecuteFileDataAsync(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, CancellationToken token)
     {
      token.ThrowIfCancellationRequested();
         if (activity.Type == "file_operation")
@@ -81,7 +81,7 @@ public sealed partial class WorkflowRuntimeHost
             var operation = Value(activity, scope, "operation", "read");
             var text = operation is "read"
                 ? await File.ReadAllTextAsync(RequiredValue(activity, scope, "filePath"), token)
-                : operation is "write" ? FileVariableValue(activity, scope, "variable") : operation is "parse" ? Value(activity, scope, "content", "") : throw new ArgumentException("Unknown JSON operation.");
+                : operation is "write" ? VariableValue(activity, scope, "variable") : operation is "parse" ? Value(activity, scope, "content", "") : throw new ArgumentException("Unknown JSON operation.");
             // Parsing first means invalid JSON throws before anything is written or stored. The
             // output is the compact re-serialized form, not the original text.
             using var document = JsonDocument.Parse(text);
@@ -129,7 +129,7 @@ public sealed partial class WorkflowRuntimeHost
         }
         if (activity.Type == "parse_data")
         {
-            var source = FileVariableValue(activity, scope, "sourceVariable");
+            var source = VariableValue(activity, scope, "sourceVariable");
             var query = Value(activity, scope, "query", "").Trim();
             if (Value(activity, scope, "format", "json") == "json")
             {

@@ -48,7 +48,7 @@ public sealed partial class WorkflowRuntimeHost
         string result = activity.Type switch
         {
             "datetime_now" => (V("timezone", "local") switch { "local" => DateTimeOffset.Now, "utc" => DateTimeOffset.UtcNow, _ => throw new ArgumentException("Unknown timezone.") }).ToString("O", CultureInfo.InvariantCulture),
-            "datetime_format" => ScreenDateValue(activity, scope, "datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
+            "datetime_format" => DateValue(activity, scope, "datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
             "datetime_parse" => DateTimeOffset.TryParseExact(V("dateString", ""), DateFormat(V("format", "YYYY-MM-DD")), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed) ? parsed.ToString("O", CultureInfo.InvariantCulture) : throw new ArgumentException("Date string does not match the supplied format or is not a valid date."),
             "datetime_add" => Date(),
             "datetime_diff" => Span(),
@@ -59,7 +59,7 @@ public sealed partial class WorkflowRuntimeHost
         string Date()
         {
             if (!double.TryParse(V("amount", "1"), NumberStyles.Float, CultureInfo.InvariantCulture, out double amount) || !double.IsFinite(amount)) throw new ArgumentException("Amount must be finite.");
-            DateTimeOffset value = ScreenDateValue(activity, scope, "datetimeVariable");
+            DateTimeOffset value = DateValue(activity, scope, "datetimeVariable");
             return (V("unit", "days") switch
             {
                 "seconds" => value.AddSeconds(amount), "minutes" => value.AddMinutes(amount), "hours" => value.AddHours(amount), "days" => value.AddDays(amount), "weeks" => value.AddDays(amount * 7d), "months" => value.AddMonths(Whole()), "years" => value.AddYears(Whole()), _ => throw new ArgumentException("Unknown date unit.")
@@ -72,7 +72,7 @@ public sealed partial class WorkflowRuntimeHost
         {
             // The result is datetime2 minus datetime1, so it is positive when datetime2 is later.
             // A gap of 1 day 12 hours gives "1.5" in days.
-            TimeSpan difference = ScreenDateValue(activity, scope, "datetime2") - ScreenDateValue(activity, scope, "datetime1");
+            TimeSpan difference = DateValue(activity, scope, "datetime2") - DateValue(activity, scope, "datetime1");
             return (V("unit", "days") switch { "seconds" => difference.TotalSeconds, "minutes" => difference.TotalMinutes, "hours" => difference.TotalHours, "days" => difference.TotalDays, _ => throw new ArgumentException("Unknown difference unit.") }).ToString("R", CultureInfo.InvariantCulture);
         }
     }

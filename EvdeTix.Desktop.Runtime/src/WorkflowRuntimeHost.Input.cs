@@ -96,7 +96,7 @@ public sealed partial class WorkflowRuntimeHost
             case "json_operation":
             case "csv_operation":
             case "parse_data":
-                return await ExecuteDefaultFileDataAsync(activity, scope, cancellationToken);
+                return await ExecuteFileDataAsync(activity, scope, cancellationToken);
             case "drag_drop":
             case "clipboard":
             case "wait_window":

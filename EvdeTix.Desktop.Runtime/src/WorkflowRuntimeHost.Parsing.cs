@@ -358,7 +358,7 @@ public sealed partial class WorkflowRuntimeHost
     /// <summary>A table cell's text: "" for a blank (null or missing) cell, otherwise its <see cref="NodeText"/>.</summary>
     internal static string CellText(JsonNode? node) => node is null ? "" : NodeText(node);
 
-    private static DateTimeOffset ScreenDateValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key)
+    private static DateTimeOffset DateValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key)
     {
         var text = Value(activity, scope, key, "");
         // The value may name a variable, in which case that variable's text is parsed instead.
@@ -369,7 +369,7 @@ public sealed partial class WorkflowRuntimeHost
         return value;
     }
 
-    private static string FileVariableValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key)
+    private static string VariableValue(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, string key)
     {
         var variableName = RequiredValue(activity, scope, key);
         // A missing variable throws; a stored null reads as empty.
@@ -382,13 +382,13 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     internal static string CsvQuote(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
-    private static int ControlInt(JsonElement props, JsonElement raw, string key)
+    private static int PropertyInt(JsonElement props, JsonElement raw, string key)
     {
         // Missing or unparsable values give 0.
         return TryGetInt(props, key) ?? TryGetInt(raw, key) ?? 0;
     }
 
-    private static string? ControlString(JsonElement props, JsonElement raw, string key)
+    private static string? PropertyString(JsonElement props, JsonElement raw, string key)
     {
         return TryGetString(props, key) ?? TryGetString(raw, key);
     }
