@@ -461,8 +461,7 @@ public sealed partial class WorkflowRuntimeHost
         CancellationToken cancellationToken)
     {
         ResolvedTarget target = await ResolveTargetAsync(activity, true, cancellationToken);
-        string result = ExtractElementAttribute(target.Element!, GetString(activity, "attribute") ?? "text");
-        return WriteVariableIfRequested(activity, scope, result);
+        return WriteVariableIfRequested(activity, scope, ExtractElementAttribute(target.Element!, GetString(activity, "attribute") ?? "text"));
     }
 
     private async Task<ActivityExecutionResult> ExecuteReadTextAsync(

@@ -365,7 +365,7 @@ public sealed partial class WorkflowRuntimeHost
         if (scope.Variables.TryGetValue(text, out var boundValue)) text = boundValue ?? "";
         // Text without an offset, including a date-only value, is taken as UTC.
         if (!DateTimeOffset.TryParseExact(text, ["O", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", "yyyy-MM-dd"], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value))
-            throw new ArgumentException((key + " must reference an ISO date/time variable."));
+            throw new ArgumentException(key + " must reference an ISO date/time variable.");
         return value;
     }
 
@@ -373,7 +373,7 @@ public sealed partial class WorkflowRuntimeHost
     {
         var variableName = RequiredValue(activity, scope, key);
         // A missing variable throws; a stored null reads as empty.
-        if (!scope.Variables.TryGetValue(variableName, out var value)) throw new ArgumentException(("Variable '" + variableName + "' does not exist."));
+        if (!scope.Variables.TryGetValue(variableName, out var value)) throw new ArgumentException("Variable '" + variableName + "' does not exist.");
         return value ?? "";
     }
 

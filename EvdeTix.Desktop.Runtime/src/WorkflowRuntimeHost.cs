@@ -278,10 +278,9 @@ public sealed partial class WorkflowRuntimeHost
         var left = Number("operand1");
         // Unary operations never read operand2, so it may be absent.
         var right = new[] { "round", "floor", "ceil", "abs" }.Contains(operation) ? 0 : Number("operand2");
-        double result;
         // Rounding goes away from zero: 2.5 gives 3 and -2.5 gives -3. Modulo takes the sign of
         // the left operand: -7 % 3 is -1.
-        result = operation switch
+        var result = operation switch
         {
             "add" => left + right,
             "subtract" => left - right,
@@ -330,8 +329,7 @@ public sealed partial class WorkflowRuntimeHost
             "utf-16" => Encoding.Unicode,
             _ => throw new InvalidOperationException("Unsupported file encoding.")
         };
-        var text = await File.ReadAllTextAsync(RequiredValue(activity, scope, "filePath"), encoding, token);
-        return WriteVariableIfRequested(activity, scope, text);
+        return WriteVariableIfRequested(activity, scope, await File.ReadAllTextAsync(RequiredValue(activity, scope, "filePath"), encoding, token));
     }
 
     private static async Task<ActivityExecutionResult> ExecuteWriteFileAsync(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, CancellationToken token)
