@@ -66,7 +66,7 @@ public sealed partial class WorkflowRuntimeHost
             }).ToString("O", CultureInfo.InvariantCulture);
             // Months and years accept only whole numbers that fit in an int. An amount of 2 adds
             // two months, and 1.5 throws.
-            int Whole() => amount == Math.Truncate(amount) && amount is >= -2147483648d and <= 2147483647d ? (int)amount : throw new ArgumentException("Months and years require an integer amount.");
+            int Whole() => amount == Math.Truncate(amount) && amount is >= int.MinValue and <= int.MaxValue ? (int)amount : throw new ArgumentException("Months and years require an integer amount.");
         }
         string Span()
         {
@@ -318,7 +318,7 @@ public sealed partial class WorkflowRuntimeHost
             IXLWorksheet output = workbook.TryGetWorksheet(sheetName, out IXLWorksheet existing) ? existing : workbook.Worksheets.Add(sheetName); IXLCell start = output.Cell(Value(activity, scope, "startCell", "A1"));
             // The header takes the start row, so the last data row is start row + rows.Count.
             // Starting at A1 allows 1,048,575 data rows.
-            if (start.Address.RowNumber + rows.Count > 1_048_576 || start.Address.ColumnNumber + columns.Length - 1 > 16_384) throw new ArgumentException("Output exceeds Excel worksheet bounds.");
+            if (start.Address.RowNumber + rows.Count > XLHelper.MaxRowNumber || start.Address.ColumnNumber + columns.Length - 1 > XLHelper.MaxColumnNumber) throw new ArgumentException("Output exceeds Excel worksheet bounds.");
             for (int c = 0; c < columns.Length; c++) start.CellRight(c).Value = columns[c];
             for (int r = 0; r < rows.Count; r++)
             {
