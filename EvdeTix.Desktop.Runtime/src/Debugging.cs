@@ -16,7 +16,7 @@ public sealed class RuntimeDebugger
     private HashSet<string> _editable = new(StringComparer.OrdinalIgnoreCase);
 
     public bool PauseRequested { get { lock (_gate) return _pauseRequested; } }
-    // ActivityExecutionTimeoutMs bounds automation, not an indefinite human debugger
+    // An activity's executionTimeoutMs bounds automation, not an indefinite human debugger
     // breakpoint. Suspend only the active timeout scope; cancellation remains effective.
     public async Task WaitAsync(Dictionary<string, string> variables, Func<DebugPause, Task> publish, CancellationToken token, ExecutionDialogPayload? dialog = null, IReadOnlySet<string>? sensitiveVariables = null)
     {
