@@ -44,12 +44,12 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     private static ActivityExecutionResult ExecuteDate(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope)
     {
-        string V(string n, string d) => Value(activity, scope, n, d);
+        string V(string key, string fallback) => Value(activity, scope, key, fallback);
         string result = activity.Type switch
         {
             "datetime_now" => (V("timezone", "local") switch { "local" => DateTimeOffset.Now, "utc" => DateTimeOffset.UtcNow, _ => throw new ArgumentException("Unknown timezone.") }).ToString("O", CultureInfo.InvariantCulture),
-            "datetime_format" => ScreenDateValue(activity, scope, "datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
-            "datetime_parse" => DateTimeOffset.TryParseExact(V("dateString", ""), DateFormat(V("format", "YYYY-MM-DD")), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset p) ? p.ToString("O", CultureInfo.InvariantCulture) : throw new ArgumentException("Date string does not match the supplied format or is not a valid date."),
+            "datetime_format" => DateValue(activity, scope, "datetimeVariable").ToString(DateFormat(V("format", "YYYY-MM-DD HH:mm:ss")), CultureInfo.InvariantCulture),
+            "datetime_parse" => DateTimeOffset.TryParseExact(V("dateString", ""), DateFormat(V("format", "YYYY-MM-DD")), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed) ? parsed.ToString("O", CultureInfo.InvariantCulture) : throw new ArgumentException("Date string does not match the supplied format or is not a valid date."),
             "datetime_add" => Date(),
             "datetime_diff" => Span(),
             _ => throw new ArgumentException("Unknown datetime activity."),
@@ -59,20 +59,20 @@ public sealed partial class WorkflowRuntimeHost
         string Date()
         {
             if (!double.TryParse(V("amount", "1"), NumberStyles.Float, CultureInfo.InvariantCulture, out double amount) || !double.IsFinite(amount)) throw new ArgumentException("Amount must be finite.");
-            DateTimeOffset value = ScreenDateValue(activity, scope, "datetimeVariable");
+            DateTimeOffset value = DateValue(activity, scope, "datetimeVariable");
             return (V("unit", "days") switch
             {
                 "seconds" => value.AddSeconds(amount), "minutes" => value.AddMinutes(amount), "hours" => value.AddHours(amount), "days" => value.AddDays(amount), "weeks" => value.AddDays(amount * 7d), "months" => value.AddMonths(Whole()), "years" => value.AddYears(Whole()), _ => throw new ArgumentException("Unknown date unit.")
             }).ToString("O", CultureInfo.InvariantCulture);
             // Months and years accept only whole numbers that fit in an int. An amount of 2 adds
             // two months, and 1.5 throws.
-            int Whole() => amount == Math.Truncate(amount) && amount is >= -2147483648d and <= 2147483647d ? (int)amount : throw new ArgumentException("Months and years require an integer amount.");
+            int Whole() => amount == Math.Truncate(amount) && amount is >= int.MinValue and <= int.MaxValue ? (int)amount : throw new ArgumentException("Months and years require an integer amount.");
         }
         string Span()
         {
             // The result is datetime2 minus datetime1, so it is positive when datetime2 is later.
             // A gap of 1 day 12 hours gives "1.5" in days.
-            TimeSpan difference = ScreenDateValue(activity, scope, "datetime2") - ScreenDateValue(activity, scope, "datetime1");
+            TimeSpan difference = DateValue(activity, scope, "datetime2") - DateValue(activity, scope, "datetime1");
             return (V("unit", "days") switch { "seconds" => difference.TotalSeconds, "minutes" => difference.TotalMinutes, "hours" => difference.TotalHours, "days" => difference.TotalDays, _ => throw new ArgumentException("Unknown difference unit.") }).ToString("R", CultureInfo.InvariantCulture);
         }
     }
@@ -82,7 +82,7 @@ public sealed partial class WorkflowRuntimeHost
     /// </summary>
     private async Task<ActivityExecutionResult> ExecuteDialogAsync(RuntimeActivityDescriptor activity, RuntimeExecutionScope scope, Func<RuntimeExecutionNotification, Task> notify, CancellationToken token)
     {
-        string V(string n, string d) => Value(activity, scope, n, d);
+        string V(string key, string fallback) => Value(activity, scope, key, fallback);
         if (notify is null) throw new InvalidOperationException("Interactive activities need a connected Station interface.");
         bool message = activity.Type == "message_box"; bool prompt = activity.Type == "wait_for_input";
         // Prompts default to "wait_result". A message box with no saveToVariable gets a throwaway
@@ -110,7 +110,7 @@ public sealed partial class WorkflowRuntimeHost
             // Only this deadline is linked in. If it fires while the caller's token is still live,
             // the cancellation surfaces as a TimeoutException instead.
             if (milliseconds > 0) deadline.CancelAfter(milliseconds);
-            await Debugger.WaitAsync(scope.Variables, p => notify(new("paused", null, null, Debug: p)), deadline.Token, dialog);
+            await Debugger.WaitAsync(scope.Variables, pause => notify(new("paused", null, null, Debug: pause)), deadline.Token, dialog);
             string value = scope.Variables[target] ?? "";
             if (kind == "password") scope.SensitiveVariables.Add(target);
             // The returned value is checked again after the wait, so a message must be a declared
@@ -318,7 +318,7 @@ public sealed partial class WorkflowRuntimeHost
             IXLWorksheet output = workbook.TryGetWorksheet(sheetName, out IXLWorksheet existing) ? existing : workbook.Worksheets.Add(sheetName); IXLCell start = output.Cell(Value(activity, scope, "startCell", "A1"));
             // The header takes the start row, so the last data row is start row + rows.Count.
             // Starting at A1 allows 1,048,575 data rows.
-            if (start.Address.RowNumber + rows.Count > 1_048_576 || start.Address.ColumnNumber + columns.Length - 1 > 16_384) throw new ArgumentException("Output exceeds Excel worksheet bounds.");
+            if (start.Address.RowNumber + rows.Count > XLHelper.MaxRowNumber || start.Address.ColumnNumber + columns.Length - 1 > XLHelper.MaxColumnNumber) throw new ArgumentException("Output exceeds Excel worksheet bounds.");
             for (int c = 0; c < columns.Length; c++) start.CellRight(c).Value = columns[c];
             for (int r = 0; r < rows.Count; r++)
             {
