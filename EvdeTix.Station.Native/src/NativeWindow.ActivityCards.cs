@@ -36,13 +36,13 @@ namespace EvdeTix.Station.Native
         {
             // When no entries are passed, non-object items in the array are skipped rather than
             // drawn.
-            var entries_ = entries ?? activities.OfType<JsonObject>().ToArray();
+            var items = entries ?? activities.OfType<JsonObject>().ToArray();
             if (decorate)
             {
-                RenderGroupedActivities(activities, target, depth, entries_);
+                RenderGroupedActivities(activities, target, depth, items);
                 return;
             }
-            foreach (var activity in entries_)
+            foreach (var activity in items)
             {
                 var card = new StackPanel();
                 var row = new DockPanel();
@@ -53,10 +53,10 @@ namespace EvdeTix.Station.Native
                 // In lite mode, any type outside the five simple ones gets an "Advanced steps"
                 // placeholder title instead of its name.
                 var guided = _mode == "lite" && !simple;
-                var type_ = ActivityCatalog.Find(type);
+                var definition = ActivityCatalog.Find(type);
                 // ConvertFromString throws FormatException if a catalog color is not a valid color
                 // string. Types the catalog lacks fall back to the fixed purple.
-                var color = new System.Windows.Media.SolidColorBrush((WpfColor)WpfColorConverter.ConvertFromString(type_?["color"]?.ToString() ?? "#ad5cd6"));
+                var color = new System.Windows.Media.SolidColorBrush((WpfColor)WpfColorConverter.ConvertFromString(definition?["color"]?.ToString() ?? "#ad5cd6"));
                 var drag = NativeDesign.Icon("GripVertical", 12, FindResource("Muted") as System.Windows.Media.Brush); drag.Margin = new Thickness(0, 0, 10, 0); DockPanel.SetDock(drag, Dock.Left); row.Children.Add(drag);
                 var expanded = IsExpanded(activity);
                 // The click flips the value captured at render time. A second click before the
@@ -73,7 +73,7 @@ namespace EvdeTix.Station.Native
                 AutomationProperties.SetName(disclosure, disclosure.ToolTip + ": " + activity["name"]?.ToString());
                 DockPanel.SetDock(disclosure, Dock.Left); row.Children.Add(disclosure);
                 // The tint is the type color at alpha 30 of 255, so about 12% opacity.
-                var iconBorder = new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(5), Background = new System.Windows.Media.SolidColorBrush(WpfColor.FromArgb(30, color.Color.R, color.Color.G, color.Color.B)), Child = NativeDesign.Icon(type_?["icon"]?.ToString() ?? "Code", 15, color), Margin = new Thickness(0, 0, 8, 0) }; DockPanel.SetDock(iconBorder, Dock.Left); row.Children.Add(iconBorder);
+                var iconBorder = new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(5), Background = new System.Windows.Media.SolidColorBrush(WpfColor.FromArgb(30, color.Color.R, color.Color.G, color.Color.B)), Child = NativeDesign.Icon(definition?["icon"]?.ToString() ?? "Code", 15, color), Margin = new Thickness(0, 0, 8, 0) }; DockPanel.SetDock(iconBorder, Dock.Left); row.Children.Add(iconBorder);
                 // In ultra view, expansion toggles only in pro or bridge mode. Otherwise an
                 // expanded card always collapses, but a collapsed one expands only in pro or
                 // bridge mode. Every path selects the activity.
@@ -96,7 +96,7 @@ namespace EvdeTix.Station.Native
                         SetExpanded(activity, true);
                     SelectActivity(activity);
                 });
-                MarkActivityHelp(label, type_);
+                MarkActivityHelp(label, definition);
                 label.Background = System.Windows.Media.Brushes.Transparent; label.BorderThickness = new Thickness(0);
                 label.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left; label.Padding = new Thickness(0); label.Margin = new Thickness(0);
                 label.Height = _view == "ultra" ? 22 : 28;
@@ -152,14 +152,14 @@ namespace EvdeTix.Station.Native
                         card.Children.Add(branch);
                     }
                 }
-                var cardDot = Card(card, new Thickness(0, 0, 0, 4));
-                cardDot.Padding = _view == "ultra" ? new Thickness(2, 0, 2, 0) : new Thickness(8);
-                cardDot.CornerRadius = new CornerRadius(_view == "ultra" ? 4 : 12);
+                var cardBorder = Card(card, new Thickness(0, 0, 0, 4));
+                cardBorder.Padding = _view == "ultra" ? new Thickness(2, 0, 2, 0) : new Thickness(8);
+                cardBorder.CornerRadius = new CornerRadius(_view == "ultra" ? 4 : 12);
                 // In ultra view the border shows only for selected cards: 1 when selected, 0
                 // otherwise.
-                if (_view == "ultra") { cardDot.Background = System.Windows.Media.Brushes.Transparent; cardDot.Margin = new Thickness(0, 0, 0, 1); cardDot.BorderThickness = new Thickness(!_selectedIds.Contains(activity["id"].ToString()) && !ReferenceEquals(_selected, activity) ? 0 : 1); }
-                if (_selectedIds.Contains(activity["id"].ToString()) || ReferenceEquals(_selected, activity)) cardDot.BorderBrush = FindResource("Accent") as System.Windows.Media.Brush;
-                cardDot.Tag = activity["id"]?.ToString(); MarkActivityHelp(cardDot, type_);
+                if (_view == "ultra") { cardBorder.Background = System.Windows.Media.Brushes.Transparent; cardBorder.Margin = new Thickness(0, 0, 0, 1); cardBorder.BorderThickness = new Thickness(!_selectedIds.Contains(activity["id"].ToString()) && !ReferenceEquals(_selected, activity) ? 0 : 1); }
+                if (_selectedIds.Contains(activity["id"].ToString()) || ReferenceEquals(_selected, activity)) cardBorder.BorderBrush = FindResource("Accent") as System.Windows.Media.Brush;
+                cardBorder.Tag = activity["id"]?.ToString(); MarkActivityHelp(cardBorder, definition);
                 var context = new ContextMenu();
                 // GetValue<bool> throws if "breakpoint" exists but is not a JSON boolean. The same
                 // holds for "isBookmarked" and "isDisabled".
@@ -224,13 +224,13 @@ namespace EvdeTix.Station.Native
                 // Also inserted at index 0, so it docks right before the left-docked items and the
                 // label keeps the remaining width.
                 DockPanel.SetDock(more, Dock.Right); row.Children.Insert(0, more);
-                cardDot.Opacity = activity["isDisabled"]?.GetValue<bool>() ?? false ? .45 : 1;
-                cardDot.ContextMenu = context;
-                cardDot.MouseLeftButtonDown += (_, evt) =>
+                cardBorder.Opacity = activity["isDisabled"]?.GetValue<bool>() ?? false ? .45 : 1;
+                cardBorder.ContextMenu = context;
+                cardBorder.MouseLeftButtonDown += (_, evt) =>
                 {
                     // The order matters. A selection animation or the selected-activity menu
                     // consumes the click before any selection logic runs.
-                    if (ActionCanvas.BeginSelectionAnimation(evt.OriginalSource as FrameworkElement, cardDot, evt.GetPosition(cardDot))) { evt.Handled = true; return; }
+                    if (ActionCanvas.BeginSelectionAnimation(evt.OriginalSource as FrameworkElement, cardBorder, evt.GetPosition(cardBorder))) { evt.Handled = true; return; }
                     if (ShowSelectedActivityMenu(evt.OriginalSource as DependencyObject)) { evt.Handled = true; return; }
                     // Lite mode has no multi-select: a click clears the selection and only toggles
                     // expansion.
@@ -282,7 +282,7 @@ namespace EvdeTix.Station.Native
                     RenderWorkflow(false);
                     evt.Handled = true;
                 };
-                cardDot.PreviewMouseRightButtonDown += (_, evt) =>
+                cardBorder.PreviewMouseRightButtonDown += (_, evt) =>
                 {
                     // A right-click on an ungrouped member selects the group's released children
                     // and stops the event.
@@ -298,7 +298,7 @@ namespace EvdeTix.Station.Native
                     if ((_selectedIds.Count <= 1 && !ReferenceEquals(_selected, activity)) || !_selectedIds.Contains(activity["id"].ToString()))
                         SelectActivity(activity);
                 };
-                target.Children.Add(cardDot);
+                target.Children.Add(cardBorder);
             }
         }
 
@@ -344,16 +344,16 @@ namespace EvdeTix.Station.Native
         /// </summary>
         static string Summary(JsonObject activity)
         {
-            var p = (JsonObject)activity["properties"];
+            var properties = (JsonObject)activity["properties"];
             return activity["type"]?.ToString() switch
             {
-                "delay" => (p["duration"]?.ToString() ?? "1000") + "ms",
-                "loop" => (p["count"]?.ToString() ?? "5") + "x",
-                "if" => (p["variable"]?.ToString() ?? "var") + " " + (p["operator"]?.ToString() ?? "equals") + " " + p["value"],
+                "delay" => (properties["duration"]?.ToString() ?? "1000") + "ms",
+                "loop" => (properties["count"]?.ToString() ?? "5") + "x",
+                "if" => (properties["variable"]?.ToString() ?? "var") + " " + (properties["operator"]?.ToString() ?? "equals") + " " + properties["value"],
                 "try_catch" => "handle errors",
-                "type" => (p["sensitive"]?.GetValue<bool>() is true ? "Type securely" : p["text"]?.ToString() ?? p["value"]?.ToString() ?? ""),
-                "hotkey" => p["keys"] is JsonArray keys ? string.Join(" + ", keys.Select(k => k?.ToString())) : p["keys"]?.ToString() ?? "",
-                _ => p["operation"]?.ToString() ?? p["url"]?.ToString() ?? p["windowTitle"]?.ToString() ?? ""
+                "type" => (properties["sensitive"]?.GetValue<bool>() is true ? "Type securely" : properties["text"]?.ToString() ?? properties["value"]?.ToString() ?? ""),
+                "hotkey" => properties["keys"] is JsonArray keys ? string.Join(" + ", keys.Select(k => k?.ToString())) : properties["keys"]?.ToString() ?? "",
+                _ => properties["operation"]?.ToString() ?? properties["url"]?.ToString() ?? properties["windowTitle"]?.ToString() ?? ""
             };
         }
     }

@@ -45,7 +45,7 @@ public sealed partial class NativeWindow : Window
             // is an object. Any other array falls through to the JSON text box below.
             if (key == "selectorParts" && (draft[key] is null || draft[key] is JsonArray parts && parts.All(node => node is JsonObject)))
             {
-                wz.AddSelectorParts(panel, draft[key] as JsonArray, editors);
+                window.AddSelectorParts(panel, draft[key] as JsonArray, editors);
                 return;
             }
 
@@ -124,8 +124,8 @@ public sealed partial class NativeWindow : Window
             // Continuations run asynchronously, so whoever completes the source does not run the
             // rest of this method inline.
             var result = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
-            wz._selectorIndication = (id, result);
-            wz._indicating = true;
+            window._selectorIndication = (id, result);
+            window._indicating = true;
             try
             {
                 await RunWithoutProgress(async () =>
@@ -133,11 +133,11 @@ public sealed partial class NativeWindow : Window
                     // One 40-second limit covers both the send and the wait. On expiry,
                     // cancellation propagates after the window is restored.
                     using var expiry = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-                    await wz._runtime.SendAsync("webapp_indicate_element", new { id, enabled = true }, expiry.Token);
+                    await window._runtime.SendAsync("webapp_indicate_element", new { id, enabled = true }, expiry.Token);
                     var picked = await result.Task.WaitAsync(expiry.Token);
                     if (picked.TryGetProperty("error", out var error)) throw new InvalidOperationException(error.GetString());
                     var target = new JsonObject { ["type"] = activity["type"]?.ToString(), ["properties"] = snapshot };
-                    wz.ApplyChosenTarget(target, picked);
+                    window.ApplyChosenTarget(target, picked);
                     targetReselected = true;
                     Render(snapshot);
                     feedback.Text = "New target selected. Save to apply.";
@@ -146,15 +146,15 @@ public sealed partial class NativeWindow : Window
             finally
             {
                 // Cleared in finally so a late result cannot be matched to a finished pick.
-                wz._indicating = false;
-                wz._selectorIndication = null;
+                window._indicating = false;
+                window._selectorIndication = null;
             }
         }
 
         public async Task RunWithoutProgress(Func<Task> action)
         {
             // The current state is captured before minimizing so it can be restored exactly.
-            var state = wz.WindowState;
+            var state = window.WindowState;
             pending = true;
             content.IsEnabled = false;
             try
@@ -162,12 +162,12 @@ public sealed partial class NativeWindow : Window
                 // Hidden and disabled while picking, so the dialog neither covers the target nor
                 // accepts edits.
                 dialog.Opacity = 0;
-                wz.WindowState = WindowState.Minimized;
+                window.WindowState = WindowState.Minimized;
                 await action();
             }
             finally
             {
-                wz.WindowState = state;
+                window.WindowState = state;
                 dialog.Opacity = 1;
                 content.IsEnabled = true;
                 pending = false;

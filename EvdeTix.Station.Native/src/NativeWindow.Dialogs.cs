@@ -26,13 +26,13 @@ public sealed partial class NativeWindow : Window
             // && binds tighter than ||, so null text is rejected for every input type, while the
             // parse check applies only to "number" inputs. Invariant culture means "1,5" fails.
             // The finite check rejects "NaN" and "Infinity", which double.TryParse accepts.
-            if (text == null || vd.dialog.InputType == "number" && (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) || !double.IsFinite(number)))
+            if (text == null || state.dialog.InputType == "number" && (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) || !double.IsFinite(number)))
             {
-                validation.Text = vd.dialog.InputType == "number" ? "Enter a finite number using a decimal point." : "Choose a value.";
+                validation.Text = state.dialog.InputType == "number" ? "Enter a finite number using a decimal point." : "Choose a value.";
                 validation.Visibility = Visibility.Visible;
                 return;
             }
-            await vd.uz(text);
+            await state.SubmitAsync(text);
         }
     }
 

@@ -419,7 +419,7 @@ public sealed partial class NativeWindow : Window
     /// <summary>A stand-alone variables grid: name, enabled state and value, with the type column added after the name.</summary>
     private void Variables(DataGrid table, JsonArray vars)
     {
-        var widths = _varColW ?? [440, 132, 42, 272, 46];
+        var widths = _variableColumnWidths ?? [440, 132, 42, 272, 46];
         table.Columns.Add(new DataGridTextColumn { Header = "Name", Binding = new Binding(nameof(VariableCell.Name)) { ValidatesOnExceptions = true }, Width = widths[0] });
         table.Columns.Add(new DataGridCheckBoxColumn { Header = "Off", Binding = new Binding(nameof(VariableCell.Disabled)) { Mode = BindingMode.OneWay }, IsReadOnly = true, Width = widths[2] });
         table.Columns.Add(new DataGridTextColumn { Header = "Value", Binding = new Binding(nameof(VariableCell.Value)) { ValidatesOnExceptions = true }, Width = widths[3] });

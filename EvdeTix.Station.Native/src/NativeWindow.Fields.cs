@@ -66,7 +66,7 @@ public sealed partial class NativeWindow : Window
     private readonly Dictionary<string, JsonObject> _ungroupedActivities = [];
     private bool _suppressSelectionStart, _restoring;
     private readonly HashSet<string> _invalidVariableEdits = [];
-    private double[]? _varColW;
+    private double[]? _variableColumnWidths;
     private readonly List<string> _undo = [], _redo = [];
     private Action? _refreshActivitySidebar;
     private readonly HashSet<string> _favorites = [];

@@ -80,7 +80,7 @@ public sealed partial class NativeWindow : Window
         }
 
         // Project list
-        var catHeader = new StackPanel { Margin = new Thickness(0, 28, 0, 0) };
+        var projectsSection = new StackPanel { Margin = new Thickness(0, 28, 0, 0) };
         // Two-part header: title and count on the left, search and import on the right
         var projectsHeader = new Grid { Margin = new Thickness(0, 0, 0, 16) };
         projectsHeader.ColumnDefinitions.Add(new());
@@ -88,11 +88,11 @@ public sealed partial class NativeWindow : Window
 
         var automationFiles = _store.AutomationFiles().ToArray();
         var projectCount = new System.Windows.Controls.TextBlock { FontSize = 12, Margin = new Thickness(8, 0, 0, 0), Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
-        var lblLeft = Row(
+        var projectsTitle = Row(
             new System.Windows.Controls.TextBlock { Text = "Projects", FontSize = 16, FontWeight = FontWeights.Medium },
             projectCount
         );
-        projectsHeader.Children.Add(lblLeft);
+        projectsHeader.Children.Add(projectsTitle);
 
         var search = new TextBox
         {
@@ -120,9 +120,9 @@ public sealed partial class NativeWindow : Window
         Grid.SetColumn(rightActions, 1);
         projectsHeader.Children.Add(rightActions);
 
-        catHeader.Children.Add(projectsHeader);
+        projectsSection.Children.Add(projectsHeader);
         // Project cards and the empty state go into the same panel as the header, below it.
-        var projectList = catHeader;
+        var projectList = projectsSection;
         var added = false;
         foreach (var file in automationFiles)
         {
@@ -141,18 +141,18 @@ public sealed partial class NativeWindow : Window
             rowGrid.ColumnDefinitions.Add(new() { Width = new GridLength(2, GridUnitType.Star) });
             rowGrid.ColumnDefinitions.Add(new() { Width = new GridLength(3, GridUnitType.Star) });
 
-            var nameSp = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-            nameSp.Children.Add(new TextBlock { Text = displayName, ToolTip = displayName, FontSize = 15, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis });
+            var namePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+            namePanel.Children.Add(new TextBlock { Text = displayName, ToolTip = displayName, FontSize = 15, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis });
             // Shows the file's local last-write time as a short date in the current culture.
             var saved = Label("Saved " + File.GetLastWriteTime(file).ToShortDateString(), 11, true);
             saved.Margin = new Thickness(0, 2, 0, 0);
-            nameSp.Children.Add(saved);
-            rowGrid.Children.Add(nameSp);
+            namePanel.Children.Add(saved);
+            rowGrid.Children.Add(namePanel);
 
             var actionPanel = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
             // Each lambda captures this iteration's doc and file, so every row acts on its own
             // project. Each row uses the document as it was parsed when the page was built.
-            foreach (var c in new[]
+            foreach (var button in new[]
             {
                 AsyncAction("▶  Run",     () => RunAsync(false, doc)),
                 AsyncAction("Edit",       () => OpenProjectAsync(doc, file, false)),
@@ -162,8 +162,8 @@ public sealed partial class NativeWindow : Window
                 AsyncAction("Delete",     () => ChooseProjectRemovalAsync(doc, file))
             })
             {
-                c.Height = 28; c.FontSize = 12; c.Padding = new Thickness(8, 3, 8, 3); c.Margin = new Thickness(1);
-                actionPanel.Children.Add(c);
+                button.Height = 28; button.FontSize = 12; button.Padding = new Thickness(8, 3, 8, 3); button.Margin = new Thickness(1);
+                actionPanel.Children.Add(button);
             }
 
             Grid.SetColumn(actionPanel, 1);

@@ -189,7 +189,7 @@ public sealed partial class NativeWindow : Window
         if (kind is not ("click" or "type" or "hotkey" or "scroll")) return;
         var activity = RecordedStep(kind, recording);
         // Persist pauses as regular workflow data; replaying them avoids a timing-only condition in every exported path.
-        if (recording["timestamp"] is JsonValue ts && ts.TryGetValue<double>(out var now) && double.IsFinite(now))
+        if (recording["timestamp"] is JsonValue timestamp && timestamp.TryGetValue<double>(out var now) && double.IsFinite(now))
         {
             // A timestamp that is not later than the previous one adds no pause, but it still
             // becomes the new baseline.

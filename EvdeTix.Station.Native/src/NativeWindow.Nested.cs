@@ -12,14 +12,14 @@ public sealed partial class NativeWindow : Window
     private sealed partial class InputSubmission
     {
         public Func<string?> read;
-        public InputDialogState vd;
+        public InputDialogState state;
         public TextBlock validation;
 
         internal sealed class InputDialogState
         {
             public NativeWindow window;
             public ExecutionDialogPayload dialog;
-            internal Task uz(string text) => window.SubmitDialogAsync(text);
+            internal Task SubmitAsync(string text) => window.SubmitDialogAsync(text);
         }
     }
 
@@ -31,7 +31,7 @@ public sealed partial class NativeWindow : Window
 
     private sealed partial class AutomationDialog
     {
-        public NativeWindow wz;
+        public NativeWindow window;
         public JsonObject draft;
         public List<Action<JsonObject>> editors;
         public JsonObject activity;

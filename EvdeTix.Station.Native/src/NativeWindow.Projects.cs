@@ -210,21 +210,21 @@ public sealed partial class NativeWindow : Window
         panel.Children.Add(note);
         method.SelectionChanged += (_, _) =>
         {
-            bool fast = method.SelectedIndex == 0;
+            bool paced = method.SelectedIndex == 0;
             properties["typingMode"] = method.SelectedIndex switch { 0 => "type", 1 => "bulk", _ => "clipboard" };
             // When Type is chosen, a blank or non-numeric delay, or one below 1, is reset to 20
             // ms.
-            if (fast && (!int.TryParse(delay.Text, out int value) || value < 1)) delay.Text = "20";
+            if (paced && (!int.TryParse(delay.Text, out int value) || value < 1)) delay.Text = "20";
             showMethod();
             Changed();
         };
         showMethod();
         void showMethod()
         {
-            bool fast = method.SelectedIndex == 0, clipboard = method.SelectedIndex == 1;
-            pacing.Visibility = fast ? Visibility.Visible : Visibility.Collapsed;
+            bool paced = method.SelectedIndex == 0, noClipboard = method.SelectedIndex == 1;
+            pacing.Visibility = paced ? Visibility.Visible : Visibility.Collapsed;
             note.Text = method.SelectedIndex == 1 ? "No-clipboard text entry. It may conflict with password managers or clipboard history." : "";
-            note.Visibility = clipboard ? Visibility.Visible : Visibility.Collapsed;
+            note.Visibility = noClipboard ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 

@@ -49,9 +49,9 @@ public sealed partial class NativeWindow : Window
             AutomationProperties.SetName(control, dialog.Title); panel.Children.Add(control);
             Func<string?> read = control switch
             {
-                ComboBox d => () => d.SelectedItem as string,
-                PasswordBox d => () => d.Password,
-                TextBox d => () => d.Text,
+                ComboBox combo => () => combo.SelectedItem as string,
+                PasswordBox password => () => password.Password,
+                TextBox text => () => text.Text,
                 _ => () => ""
             };
             var validation = Label("", 12, false);

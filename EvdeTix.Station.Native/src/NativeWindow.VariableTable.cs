@@ -22,7 +22,7 @@ public sealed partial class NativeWindow : Window
 {
     DataGrid TypedVariables(JsonArray vars)
     {
-        var columns = _varColW ?? [440, 132, 42, 272, 46];
+        var columns = _variableColumnWidths ?? [440, 132, 42, 272, 46];
         VariableCell? dragged = null;
         Point start = default;
         var gripSelection = false;
@@ -51,20 +51,20 @@ public sealed partial class NativeWindow : Window
         table.SelectionChanged += (_, _) => VariableSelection();
         // Only the first column arms a drag and the grip highlight. Other columns except Type
         // start editing after the click's selection change is processed.
-        table.PreviewMouseLeftButtonDown += (buttonSender, args) => { var cell = Ancestor<DataGridCell>(args.OriginalSource as DependencyObject); if (cell == null) return; dragged = cell.Column.DisplayIndex == 0 ? (cell.DataContext as VariableCell) : null; start = args.GetPosition(table); gripSelection = cell.Column.DisplayIndex == 0; VariableSelection(); if (cell.Column.DisplayIndex > 0 && cell.Column != types) Dispatcher.BeginInvoke(new Action(() => table.BeginEdit())); };
+        table.PreviewMouseLeftButtonDown += (_, args) => { var cell = Ancestor<DataGridCell>(args.OriginalSource as DependencyObject); if (cell == null) return; dragged = cell.Column.DisplayIndex == 0 ? (cell.DataContext as VariableCell) : null; start = args.GetPosition(table); gripSelection = cell.Column.DisplayIndex == 0; VariableSelection(); if (cell.Column.DisplayIndex > 0 && cell.Column != types) Dispatcher.BeginInvoke(new Action(() => table.BeginEdit())); };
         // A drag starts only after moving more than 6 units from the press. Clearing dragged first
         // means one press starts at most one drag.
-        table.PreviewMouseMove += (buttonSender, args) => { if (dragged != null && args.LeftButton == MouseButtonState.Pressed && (args.GetPosition(table) - start).Length > 6) { var item = dragged; dragged = null; DragDrop.DoDragDrop(table, new DataObject("StationVariable", item), DragDropEffects.Move); } };
+        table.PreviewMouseMove += (_, args) => { if (dragged != null && args.LeftButton == MouseButtonState.Pressed && (args.GetPosition(table) - start).Length > 6) { var item = dragged; dragged = null; DragDrop.DoDragDrop(table, new DataObject("StationVariable", item), DragDropEffects.Move); } };
         // Reorders live while dragging, not on drop. The target index is read before removal, so
         // the min clamps it once the list has shrunk; with 5 items and the target at 4, the moved
         // node is removed, leaving 4, and it is inserted at 4, the end.
-        table.DragOver += (buttonSender, args) => { if (_busy || _recording || args.Data.GetData("StationVariable") is not VariableCell moved || Ancestor<DataGridRow>(args.OriginalSource as DependencyObject)?.Item is not VariableCell target || moved == target) return; var index = vars.IndexOf(target.Node); vars.Remove(moved.Node); vars.Insert(Math.Min(index, vars.Count), moved.Node); Changed(); Render(); args.Handled = true; };
+        table.DragOver += (_, args) => { if (_busy || _recording || args.Data.GetData("StationVariable") is not VariableCell moved || Ancestor<DataGridRow>(args.OriginalSource as DependencyObject)?.Item is not VariableCell target || moved == target) return; var index = vars.IndexOf(target.Node); vars.Remove(moved.Node); vars.Insert(Math.Min(index, vars.Count), moved.Node); Changed(); Render(); args.Handled = true; };
         table.ContextMenu = new();
         foreach (var pair in new[] { ("Copy variable", "copy"), ("Enable variable", "enable"), ("Disable variable", "disable"), ("Delete variable", "delete") }) { var item = new MenuItem { Header = pair.Item1 }; item.Click += (_, _) => VariableOperation(table, vars, pair.Item2); table.ContextMenu.Items.Add(item); }
         // Ignored while a text box has focus, so its own Ctrl+A, Ctrl+C and Delete still work.
         // Zero enables only when every selected variable is disabled, otherwise it disables them
         // all.
-        table.KeyDown += (keySender, args) => { if (Ancestor<TextBox>(Keyboard.FocusedElement as DependencyObject) != null) return; var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control); if (control && args.Key == Key.A) { table.SelectAll(); args.Handled = true; } else if (control && args.Key == Key.C) { VariableOperation(table, vars, "copy"); args.Handled = true; } else if (args.Key == Key.Delete) { VariableOperation(table, vars, "delete"); args.Handled = true; } else if (args.Key is Key.D0 or Key.NumPad0) { VariableOperation(table, vars, table.SelectedItems.Cast<VariableCell>().All(item => item.Disabled) ? "enable" : "disable"); args.Handled = true; } };
+        table.KeyDown += (_, args) => { if (Ancestor<TextBox>(Keyboard.FocusedElement as DependencyObject) != null) return; var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control); if (control && args.Key == Key.A) { table.SelectAll(); args.Handled = true; } else if (control && args.Key == Key.C) { VariableOperation(table, vars, "copy"); args.Handled = true; } else if (args.Key == Key.Delete) { VariableOperation(table, vars, "delete"); args.Handled = true; } else if (args.Key is Key.D0 or Key.NumPad0) { VariableOperation(table, vars, table.SelectedItems.Cast<VariableCell>().All(item => item.Disabled) ? "enable" : "disable"); args.Handled = true; } };
         return table;
 
         void VariableSelection()
@@ -94,7 +94,7 @@ public sealed partial class NativeWindow : Window
     {
         // Tab takes the first type starting with the trimmed text, and an empty box matches the
         // first type. Tab is not marked handled, so focus still moves on.
-        input.PreviewKeyDown += (_, event_) => { if (event_.Key == Key.Tab) { var match = VariableTypes.FirstOrDefault(type => type.StartsWith(input.Text.Trim(), StringComparison.OrdinalIgnoreCase)); if (match != null) { input.Text = match; input.CaretIndex = match.Length; CommitVariableType(); return; } } if (event_.Key == Key.Enter) { CommitVariableType(); event_.Handled = true; } else if (event_.Key == Key.Escape) { input.Text = item.Type; event_.Handled = true; } };
+        input.PreviewKeyDown += (_, e) => { if (e.Key == Key.Tab) { var match = VariableTypes.FirstOrDefault(type => type.StartsWith(input.Text.Trim(), StringComparison.OrdinalIgnoreCase)); if (match != null) { input.Text = match; input.CaretIndex = match.Length; CommitVariableType(); return; } } if (e.Key == Key.Enter) { CommitVariableType(); e.Handled = true; } else if (e.Key == Key.Escape) { input.Text = item.Type; e.Handled = true; } };
         input.LostKeyboardFocus += (_, _) => CommitVariableType();
         input.TextChanged += (_, _) => { var match = VariableTypes.FirstOrDefault(type => type.StartsWith(input.Text.Trim(), StringComparison.OrdinalIgnoreCase)); input.ToolTip = match != null && match != input.Text ? match + " · Tab to complete" : null; };
         var arrow = new Button { BorderThickness = new Thickness(0), ToolTip = "Show types", Padding = new Thickness(0), Content = NativeDesign.Icon(Icons.Expand,13), Focusable = false };

@@ -177,15 +177,15 @@ public sealed partial class NativeWindow : Window
     {
         void Rewrite(JsonNode? node)
         {
-            if(node is JsonObject obj)
+            if(node is JsonObject jsonObject)
             {
-                // Takes a snapshot because assigning obj[key] while enumerating the object would
+                // Takes a snapshot because assigning jsonObject[key] while enumerating the object would
                 // change the collection mid-loop.
-                foreach(var pair in obj.ToArray())
+                foreach(var pair in jsonObject.ToArray())
                 {
                     // Only string values are rewritten. Other values are walked, and strings held
                     // directly in an array are left as they are.
-                    if(pair.Value is JsonValue jv&&jv.TryGetValue<string>(out var text))
+                    if(pair.Value is JsonValue value&&value.TryGetValue<string>(out var text))
                     {
                         // Matches "{{", optional whitespace and the old name, but only when
                         // whitespace, '}', '.' or '[' follows. Renaming "a" therefore leaves
@@ -195,7 +195,7 @@ public sealed partial class NativeWindow : Window
                         // Fields whose key contains "variable" hold a bare name, so a whole-value
                         // match is replaced outright.
                         if(pair.Key.Contains("variable",StringComparison.OrdinalIgnoreCase)&&text==previous)updated=replacement;
-                        if(updated!=text)obj[pair.Key]=updated;
+                        if(updated!=text)jsonObject[pair.Key]=updated;
                     }
                     else Rewrite(pair.Value);
                 }
@@ -231,7 +231,7 @@ public sealed partial class NativeWindow : Window
     /// Fails any pending selector indication or highlight wait. TrySetException does nothing if the
     /// wait is already finished.
     /// </summary>
-    private void OnRuntimeFault(object? sender,string error)=>Dispatcher.BeginInvoke(()=>{if(_selectorIndication is {} indication)indication.Item2.TrySetException(new InvalidOperationException(error));if(_selectorHighlight is {} highlight)highlight.Item2.TrySetException(new InvalidOperationException(error));});
+    private void OnRuntimeFault(object? sender,string error)=>Dispatcher.BeginInvoke(()=>{if(_selectorIndication is {} indication)indication.Result.TrySetException(new InvalidOperationException(error));if(_selectorHighlight is {} highlight)highlight.Result.TrySetException(new InvalidOperationException(error));});
 
     /// <summary>
     /// Startup failures are reported only while the window stays open. A cancellation caused by

@@ -17,7 +17,7 @@ public static class VisualGroups{
  /// <summary>
  /// A null ID has depth 0 and a top-level group has depth 1.
  /// </summary>
- public static int Depth(JsonObject document,string? groupId){var d=0;var seen=new HashSet<string>();while(groupId is not null){if(!seen.Add(groupId))throw new InvalidDataException("Group hierarchy contains a cycle.");var g=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==groupId)??throw new InvalidDataException("Group parent is missing.");d++;groupId=g["parentId"]?.ToString();}return d;}
+ public static int Depth(JsonObject document,string? groupId){var depth=0;var seen=new HashSet<string>();while(groupId is not null){if(!seen.Add(groupId))throw new InvalidDataException("Group hierarchy contains a cycle.");var group=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==groupId)??throw new InvalidDataException("Group parent is missing.");depth++;groupId=group["parentId"]?.ToString();}return depth;}
  /// <summary>
  /// Under a parent at depth 3 with the default maximum of 3, 3+1&gt;3 throws. Selected IDs not
  /// found in scope are ignored.
@@ -26,15 +26,15 @@ public static class VisualGroups{
   var definitions=Definitions(document);
   // Sibling groups under the same parent whose activities in scope are all selected. These move
   // under the new group, and a group with no activities in scope never moves.
-  var childless=definitions.OfType<JsonObject>().Where(g=>g["parentId"]?.ToString()==parentId).Where(g=>{var branch=scope.OfType<JsonObject>().Where(a=>BelongsTo(document,a,g["id"]!.ToString())).ToArray();return branch.Length>0&&branch.All(a=>ids.Contains(a["id"]!.ToString()));}).ToArray();
+  var movingGroups=definitions.OfType<JsonObject>().Where(g=>g["parentId"]?.ToString()==parentId).Where(g=>{var branch=scope.OfType<JsonObject>().Where(a=>BelongsTo(document,a,g["id"]!.ToString())).ToArray();return branch.Length>0&&branch.All(a=>ids.Contains(a["id"]!.ToString()));}).ToArray();
   // If a sibling becomes nested under the new group, enforce depth before moving anything.
-  foreach(var child in childless){var childId=child["id"]!.ToString();foreach(var definition in definitions.OfType<JsonObject>())if(definition["id"]?.ToString()==childId||IsDescendant(document,definition["id"]!.ToString(),childId)){if(Depth(document,definition["id"]!.ToString())+1>maximumDepth)throw new InvalidDataException("Grouping would exceed the maximum depth. Increase it in Settings.");}}
+  foreach(var child in movingGroups){var childId=child["id"]!.ToString();foreach(var definition in definitions.OfType<JsonObject>())if(definition["id"]?.ToString()==childId||IsDescendant(document,definition["id"]!.ToString(),childId)){if(Depth(document,definition["id"]!.ToString())+1>maximumDepth)throw new InvalidDataException("Grouping would exceed the maximum depth. Increase it in Settings.");}}
   // Takes the lowest free number, so with "Group 1" and "Group 3" taken this yields "Group 2".
   var number=1;while(definitions.OfType<JsonObject>().Any(g=>g["name"]?.ToString()==$"Group {number}"))number++;
   var group=new JsonObject{["id"]=Guid.NewGuid().ToString("N"),["name"]=$"Group {number}",["color"]=Colors[0]};if(parentId is not null)group["parentId"]=parentId;definitions.Add(group);
   // Members inside a moved group keep their own group so they stay in that subgroup.
-  foreach(var member in members)if(!childless.Any(w=>BelongsTo(document,member,w["id"]!.ToString())))member["visualGroupId"]=group["id"]!.ToString();
-  foreach(var child in childless)child["parentId"]=group["id"]!.ToString();
+  foreach(var member in members)if(!movingGroups.Any(moved=>BelongsTo(document,member,moved["id"]!.ToString())))member["visualGroupId"]=group["id"]!.ToString();
+  foreach(var child in movingGroups)child["parentId"]=group["id"]!.ToString();
   return group;}
  /// <summary>
  /// The group directly under visualParent that holds the activity, or null when the activity is
@@ -46,7 +46,7 @@ public static class VisualGroups{
  /// Returns the first array holding any activity of the group, top level before branches, or null.
  /// Only that array is exported.
  /// </summary>
- public static JsonArray?Scope(JsonObject document,JsonArray items,string groupId){if(items.OfType<JsonObject>().Any(a=>BelongsTo(document,a,groupId)))return items;foreach(var activity in items.OfType<JsonObject>())foreach(var key in WorkspaceStore.BranchKeys)if(activity[key]is JsonArray b){var found=Scope(document,b,groupId);if(found is not null)return found;}return null;}
+ public static JsonArray?Scope(JsonObject document,JsonArray items,string groupId){if(items.OfType<JsonObject>().Any(a=>BelongsTo(document,a,groupId)))return items;foreach(var activity in items.OfType<JsonObject>())foreach(var key in WorkspaceStore.BranchKeys)if(activity[key]is JsonArray branch){var found=Scope(document,branch,groupId);if(found is not null)return found;}return null;}
  public static JsonObject Export(JsonObject document,string groupId){var scope=Scope(document,(JsonArray)document["activities"]!,groupId)??throw new InvalidDataException("Group is empty.");var output=WorkspaceStore.Empty(Definitions(document).OfType<JsonObject>().First(g=>g["id"]?.ToString()==groupId)["name"]?.ToString()??"Group");output["format"]="evdetix-station-visual-group";output["activities"]=new JsonArray(scope.OfType<JsonObject>().Where(a=>BelongsTo(document,a,groupId)).Select(a=>a.DeepClone()).ToArray());
   var references=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   // From "Hi {{ user.name }}" this collects "user", in strings inside arrays too. A string under a
@@ -59,11 +59,11 @@ public static class VisualGroups{
   // Only document variables named by a reference are exported, and references without a matching
   // variable are dropped.
   output["variables"]=new JsonArray(((JsonArray)document["variables"]!).OfType<JsonObject>().Where(v=>references.Contains(v["name"]?.ToString()??"")).Select(v=>v.DeepClone()).ToArray());
-  var used=new HashSet<string>();void Used(JsonArray array){foreach(var a in array.OfType<JsonObject>()){var g=a["visualGroupId"];if(g is not null)used.Add(g.ToString());foreach(var key in WorkspaceStore.BranchKeys)if(a[key]is JsonArray b)Used(b);}}Used((JsonArray)output["activities"]!);
+  var used=new HashSet<string>();void Used(JsonArray array){foreach(var a in array.OfType<JsonObject>()){var group=a["visualGroupId"];if(group is not null)used.Add(group.ToString());foreach(var key in WorkspaceStore.BranchKeys)if(a[key]is JsonArray branch)Used(branch);}}Used((JsonArray)output["activities"]!);
   // Adds each nested group's ancestors, up to the exported group, so the exported hierarchy stays
   // connected. Ancestors above that group are left out, and a false Add ends the walk on a cycle
   // or on an ancestor already collected.
-  foreach(var id in used.ToArray()){if(id==groupId)continue;var p=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==id)?["parentId"]?.ToString();while(p is not null&&used.Add(p)){if(p==groupId)break;p=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==p)?["parentId"]?.ToString();}}
+  foreach(var id in used.ToArray()){if(id==groupId)continue;var parent=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==id)?["parentId"]?.ToString();while(parent is not null&&used.Add(parent)){if(parent==groupId)break;parent=Definitions(document).OfType<JsonObject>().FirstOrDefault(g=>g["id"]?.ToString()==parent)?["parentId"]?.ToString();}}
   output["visualGroups"]=new JsonArray(Definitions(document).OfType<JsonObject>().Where(g=>used.Contains(g["id"]!.ToString())).Select(g=>g.DeepClone()).ToArray());
   // The exported group becomes top-level, so the parent lookup on import never needs a group
   // outside the file.
