@@ -40,25 +40,20 @@ public sealed partial class NativeWindow : Window
     {
         public NativeWindow window;
         public DateTimeOffset now;
-        public DueScheduleQuery()
+        internal bool IsDue(StationSchedule schedule)
         {
-        }
-        internal bool IsDue(StationSchedule s)
-        {
-            if (s.Enabled)
+            if (schedule.Enabled)
             {
-                Nullable<DateTimeOffset> nextRun = s.NextRun;
-                DateTimeOffset now = this.now;
+                DateTimeOffset? nextRun = schedule.NextRun;
                 // Disabled schedules and schedules with no NextRun are never due. The schedule in
                 // _activeScheduleId is left out even when overdue, so a running schedule is not
                 // reported due again.
-                if (nextRun.HasValue && nextRun.GetValueOrDefault() <= now)
+                if (nextRun.HasValue && nextRun.GetValueOrDefault() <= this.now)
                 {
-                    Guid id = s.Id;
                     var activeScheduleId = this.window._activeScheduleId;
                     if (!activeScheduleId.HasValue)
                         return true;
-                    return id != activeScheduleId.GetValueOrDefault();
+                    return schedule.Id != activeScheduleId.GetValueOrDefault();
                 }
             }
             return false;
@@ -69,9 +64,6 @@ public sealed partial class NativeWindow : Window
     {
         public NativeWindow window;
         public CheckBox awake;
-        public RunViewHandlers()
-        {
-        }
         internal void GoHome()
         {
             window.SetMode("home");
@@ -79,28 +71,27 @@ public sealed partial class NativeWindow : Window
 
         internal Task PauseAsync()
         {
-            return window._runtime.SendAsync("run.control.pause", new { }, new CancellationToken());
+            return window._runtime.SendAsync("run.control.pause", new { });
         }
 
         internal Task StopAsync()
         {
-            return window._runtime.SendAsync("run.control.stop", new { }, new CancellationToken());
+            return window._runtime.SendAsync("run.control.stop", new { });
         }
 
-        internal void OnKeepAwakeChanged(object _, RoutedEventArgs _1)
+        internal void OnKeepAwakeChanged(object sender, RoutedEventArgs args)
         {
             try
             {
-                NativeWindow nativeWindow = window;
                 // `with` builds new settings, so on a file error the checkbox is reset from the
                 // stored KeepAwake value. Only schedule-file errors are caught.
-                StationScheduleSettings settings = window._schedules with { KeepAwake = ((ToggleButton)awake).IsChecked.GetValueOrDefault() };
-                nativeWindow.SaveSchedules(settings);
+                StationScheduleSettings settings = window._schedules with { KeepAwake = awake.IsChecked.GetValueOrDefault() };
+                window.SaveSchedules(settings);
             }
             catch (Exception exception) when (NativeWindow.IsScheduleFileError(exception))
             {
-                ((ToggleButton)awake).IsChecked = new Nullable<bool>(window._schedules.KeepAwake);
-                window._scheduleError = string.Concat("Could not save Keep PC awake: ", exception.Message);
+                awake.IsChecked = window._schedules.KeepAwake;
+                window._scheduleError = "Could not save Keep PC awake: " + exception.Message;
                 window.RefreshScheduleList();
             }
         }
@@ -108,7 +99,7 @@ public sealed partial class NativeWindow : Window
         internal void AddSchedule()
         {
             // A null item means a new schedule. Save appends it instead of replacing one.
-            window.EditSchedule((StationSchedule)null);
+            window.EditSchedule(null);
         }
     }
 
@@ -128,17 +119,13 @@ public sealed partial class NativeWindow : Window
         public NativeWindow window;
         public Window dialog;
         public TextBlock errorText;
-        public ScheduleDialog()
+        internal bool IsSelectedProject(NativeWindow.ScheduledProject candidate)
         {
-        }
-        internal bool IsSelectedProject(NativeWindow.ScheduledProject p)
-        {
-            Guid id = p.Id;
             // With no item, as for a new schedule, no project is preselected.
-            Nullable<Guid> projectId = this.item?.ProjectId;
+            Guid? projectId = this.item?.ProjectId;
             if (!projectId.HasValue)
                 return false;
-            return id == projectId.GetValueOrDefault();
+            return candidate.Id == projectId.GetValueOrDefault();
         }
 
         internal StackPanel AddField(string caption, Control control)
@@ -158,7 +145,7 @@ public sealed partial class NativeWindow : Window
             this.intervalField.Visibility = this.frequency.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        internal void OnFrequencyChanged(object _, SelectionChangedEventArgs _1) => UpdateFieldVisibility();
+        internal void OnFrequencyChanged(object sender, SelectionChangedEventArgs args) => UpdateFieldVisibility();
 
         internal void Save()
         {
@@ -193,42 +180,36 @@ public sealed partial class NativeWindow : Window
                         nextRun = now.AddMinutes(number);
                         break;
                     default:
-                        DateTime? nullable = this.date.SelectedDate;
-                        if (nullable.HasValue)
+                        DateTime? selectedDate = this.date.SelectedDate;
+                        if (selectedDate.HasValue)
                         {
-                            DateTime dt = nullable.GetValueOrDefault();
                             // .Date drops any time part the picker carries, then the typed time of
                             // day is applied in the local zone.
-                            nextRun = StationSchedule.ResolveLocal(dt.Date.Add(minuteOfDay.ToTimeSpan()), TimeZoneInfo.Local);
+                            nextRun = StationSchedule.ResolveLocal(selectedDate.GetValueOrDefault().Date.Add(minuteOfDay.ToTimeSpan()), TimeZoneInfo.Local);
                             break;
                         }
                         throw new ArgumentException("Choose a local date.");
                 }
-                Nullable<bool> isChecked = this.enabled.IsChecked;
                 // The future-time rule applies only to enabled schedules. A disabled schedule is
                 // stored with a null NextRun, which IsDue never treats as due.
-                if (isChecked.GetValueOrDefault() && nextRun <= now)
+                if (this.enabled.IsChecked.GetValueOrDefault() && nextRun <= now)
                     throw new ArgumentException("Choose a time in the future.");
-                StationSchedule item = this.item;
                 // Editing keeps the existing id so ReplaceSchedule can match it. LastResult is
                 // carried over the same way.
-                var id = item != null ? item.Id : Guid.NewGuid();
-                var projectId = selected.Id;
-                isChecked = this.enabled.IsChecked;
-                var enabled = isChecked.GetValueOrDefault();
-                DateTimeOffset? nextRun1 = this.enabled.IsChecked.GetValueOrDefault() ? nextRun : null;
-                StationSchedule stationSchedule = new StationSchedule(id, projectId, frequency, number, minuteOfDay, enabled, nextRun1, this.item?.LastResult);
+                var id = this.item != null ? this.item.Id : Guid.NewGuid();
+                var enabled = this.enabled.IsChecked.GetValueOrDefault();
+                DateTimeOffset? storedNextRun = enabled ? nextRun : null;
+                var schedule = new StationSchedule(id, selected.Id, frequency, number, minuteOfDay, enabled, storedNextRun, this.item?.LastResult);
                 if (this.item == null)
                 {
-                    NativeWindow nativeWindow = this.window;
-                    StationScheduleSettings newSettings = this.window._schedules with { Schedules = [.. this.window._schedules.Schedules, stationSchedule] };
-                    nativeWindow.SaveSchedules(newSettings);
+                    StationScheduleSettings newSettings = this.window._schedules with { Schedules = [.. this.window._schedules.Schedules, schedule] };
+                    this.window.SaveSchedules(newSettings);
                 }
                 else
-                    this.window.ReplaceSchedule(stationSchedule);
+                    this.window.ReplaceSchedule(schedule);
                 // DialogResult is set only after a successful save. On a caught error the dialog
                 // stays open and shows the message. Other exception types propagate.
-                this.dialog.DialogResult = new Nullable<bool>(true);
+                this.dialog.DialogResult = true;
             }
             catch (Exception exception) when (exception is ArgumentException || NativeWindow.IsScheduleFileError(exception))
             {
@@ -238,7 +219,7 @@ public sealed partial class NativeWindow : Window
 
         internal void Cancel()
         {
-            this.dialog.DialogResult = new Nullable<bool>(false);
+            this.dialog.DialogResult = false;
         }
     }
 
@@ -257,9 +238,6 @@ public sealed partial class NativeWindow : Window
         public bool targetReselected;
         public JsonObject properties;
         public StackPanel fields;
-        public SelectorDialog()
-        {
-        }
         /// <summary>
         /// Closing is refused while a command is pending.
         /// </summary>
@@ -269,10 +247,10 @@ public sealed partial class NativeWindow : Window
         {
             // Editors write into a deep clone, so draft stays as loaded until LoadDraft replaces
             // it.
-            JsonObject jsonObject = (JsonObject)this.draft.DeepClone();
+            JsonObject result = (JsonObject)this.draft.DeepClone();
             foreach (Action<JsonObject> editor in this.editors)
-                editor(jsonObject);
-            return jsonObject;
+                editor(result);
+            return result;
         }
 
         internal void LoadDraft(JsonObject source)
@@ -280,15 +258,15 @@ public sealed partial class NativeWindow : Window
             // LoadDraft deep-copies each value so draft shares no nodes with source. RenderFields
             // then rebuilds every editor from the new values.
             this.draft.Clear();
-            foreach (KeyValuePair<string, JsonNode> keyValuePair in source)
-                this.draft[keyValuePair.Key] = keyValuePair.Value?.DeepClone();
+            foreach (KeyValuePair<string, JsonNode> pair in source)
+                this.draft[pair.Key] = pair.Value?.DeepClone();
             this.RenderFields();
         }
 
         internal Button AddCommand(string label, Func<Task> execute, bool primary = false)
         {
-            Button button1 = this.window.Action(label, (Action)(() => {}), primary, false);
-            button1.Click += new RoutedEventHandler(async (_, e) => {
+            Button button = this.window.Action(label, () => {}, primary, false);
+            button.Click += async (_, e) => {
                 // Clicks made while another command runs are dropped. Exceptions end up in the
                 // feedback text instead of leaving the async handler.
                 if (this.pending)
@@ -302,9 +280,9 @@ public sealed partial class NativeWindow : Window
                 {
                     this.feedback.Text = ex.Message;
                 }
-            });
-            this.controls.Children.Add(button1);
-            return button1;
+            };
+            this.controls.Children.Add(button);
+            return button;
         }
 
         internal async Task HighlightAsync()
@@ -316,10 +294,10 @@ public sealed partial class NativeWindow : Window
             // RunContinuationsAsynchronously keeps the completing thread from running this
             // method's continuation inline.
             completion = new TaskCompletionSource<HighlightResultPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
-            this.window._selectorHighlight = new ValueTuple<string, TaskCompletionSource<HighlightResultPayload>>(correlationId, completion);
+            this.window._selectorHighlight = (correlationId, completion);
             try
             {
-                await this.RunPendingAsync((Func<Task>)(async () => {
+                await this.RunPendingAsync(async () => {
                     // One 8-second timeout covers both the send and the wait for the result. On
                     // expiry the cancellation exception propagates to the caller.
                     CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
@@ -332,35 +310,35 @@ public sealed partial class NativeWindow : Window
                     {
                         timeout?.Dispose();
                     }
-                }));
+                });
             }
             finally
             {
                 // This is cleared even after a timeout or failure, so no stale request stays
                 // registered.
-                this.window._selectorHighlight = new ValueTuple<string, TaskCompletionSource<HighlightResultPayload>>?();
+                this.window._selectorHighlight = null;
             }
         }
 
         internal Task SaveAsync()
         {
-            JsonObject jsonObject1 = this.BuildDraft();
+            JsonObject edited = this.BuildDraft();
             // The keys are copied with ToArray first, because removing from a JsonObject while
             // enumerating it throws. Selector keys that the draft dropped are removed from the
             // activity. Non-selector properties are never touched.
-            foreach (string str in ((IEnumerable<KeyValuePair<string, JsonNode>>)this.properties).Select(pair => pair.Key).Where(this.IsSelectorKey).ToArray())
+            foreach (string key in this.properties.Select(pair => pair.Key).Where(this.IsSelectorKey).ToArray())
             {
-                if (!jsonObject1.ContainsKey(str))
-                    this.properties.Remove(str);
+                if (!edited.ContainsKey(key))
+                    this.properties.Remove(key);
             }
-            foreach (KeyValuePair<string, JsonNode> keyValuePair in ((IEnumerable<KeyValuePair<string, JsonNode>>)jsonObject1).Where(this.IsSelectorPair))
-                this.properties[keyValuePair.Key] = keyValuePair.Value?.DeepClone();
+            foreach (KeyValuePair<string, JsonNode> pair in ((IEnumerable<KeyValuePair<string, JsonNode>>)edited).Where(this.IsSelectorPair))
+                this.properties[pair.Key] = pair.Value?.DeepClone();
             // The region is copied only for a reselected screenshot target. A region missing from
             // the draft is stored as null.
             if (this.targetReselected && this.activity["type"]?.ToString() == "screenshot")
-                this.properties["region"] = jsonObject1["region"]?.DeepClone();
+                this.properties["region"] = edited["region"]?.DeepClone();
             this.window.Changed();
-            this.dialog.DialogResult = new Nullable<bool>(true);
+            this.dialog.DialogResult = true;
             return Task.CompletedTask;
         }
 
@@ -370,29 +348,29 @@ public sealed partial class NativeWindow : Window
 
         internal void Cancel()
         {
-            this.dialog.DialogResult = new Nullable<bool>(false);
+            this.dialog.DialogResult = false;
         }
 
         internal void RenderFields()
         {
             this.editors.Clear();
             this.fields.Children.Clear();
-            this.fields.Children.Add((UIElement) NativeWindow.Label(this.kind == "browser" || this.kind == "none" ? "Use CSS or XPath. Live highlight is unavailable for DOM selectors outside an active Station browser session." : "Highlight previews the draft without clicking. To choose again, hover over the new target and press Space (Esc cancels).", 12, true));
+            this.fields.Children.Add(NativeWindow.Label(this.kind == "browser" || this.kind == "none" ? "Use CSS or XPath. Live highlight is unavailable for DOM selectors outside an active Station browser session." : "Highlight previews the draft without clicking. To choose again, hover over the new target and press Space (Esc cancels).", 12, true));
             // Only catalog fields that count as selector fields are kept. With no catalog entry or
             // no fields array, this is an empty dictionary. ToDictionary throws on a duplicate
             // key.
-            Dictionary<string, JsonObject> dictionary = ActivityCatalog.Find(this.activity["type"].ToString())?["fields"] is JsonArray source ? source.OfType<JsonObject>().Where<JsonObject>((Func<JsonObject, bool>) (field => NativeWindow.IsSelectorField(this.activity, field["key"].ToString()))).ToDictionary<JsonObject, string>((Func<JsonObject, string>) (field => field["key"].ToString())) : (Dictionary<string, JsonObject>) null ?? new Dictionary<string, JsonObject>();
+            Dictionary<string, JsonObject> definitions = ActivityCatalog.Find(this.activity["type"].ToString())?["fields"] is JsonArray source ? source.OfType<JsonObject>().Where(field => NativeWindow.IsSelectorField(this.activity, field["key"].ToString())).ToDictionary(field => field["key"].ToString()) : new Dictionary<string, JsonObject>();
             // Draft keys without a catalog definition still get an editor, with a null definition.
-            List<string> list = ((IEnumerable<string>) dictionary.Keys).Concat<string>(((IEnumerable<KeyValuePair<string, JsonNode>>) this.draft).Select<KeyValuePair<string, JsonNode>, string>((Func<KeyValuePair<string, JsonNode>, string>) (pair => pair.Key)).Where<string>((Func<string, bool>) (key => NativeWindow.IsSelectorField(this.activity, key)))).Distinct<string>().ToList<string>();
+            List<string> keys = definitions.Keys.Concat(this.draft.Select(pair => pair.Key).Where(key => NativeWindow.IsSelectorField(this.activity, key))).Distinct().ToList();
             // The main target keys are shown in this fixed order, and only when present.
-            foreach (string str in ((IEnumerable<string>) new string[13]{ "selectorEngine", "selector", "targetSelector", "desktopSelector", "frameSelector", "selectorParts", "windowTitle", "matchType", "processName", "x", "y", "left", "top" }).Where<string>(new Func<string, bool>(((ICollection<string>) list).Contains)))
-                this.AddFieldEditor(this.fields, str, dictionary.GetValueOrDefault<string, JsonObject>(str));
-            StackPanel stackPanel = new StackPanel
+            foreach (string key in new[] { "selectorEngine", "selector", "targetSelector", "desktopSelector", "frameSelector", "selectorParts", "windowTitle", "matchType", "processName", "x", "y", "left", "top" }.Where(keys.Contains))
+                this.AddFieldEditor(this.fields, key, definitions.GetValueOrDefault(key));
+            StackPanel moreFields = new StackPanel
             {
-                Margin = new Thickness(0.0, 6.0, 0.0, 0.0)
+                Margin = new Thickness(0, 6, 0, 0)
             };
             // selectorBackup gets no editor because it is handled by the backup buttons below.
-            foreach (string key in ((IEnumerable<string>) list).Except<string>((IEnumerable<string>) new string[13]
+            foreach (string key in keys.Except(new[]
             {
                 "selectorEngine",
                 "selector",
@@ -407,58 +385,58 @@ public sealed partial class NativeWindow : Window
                 "y",
                 "left",
                 "top"
-            }).Where<string>((Func<string, bool>) (key => key != "selectorBackup")))
-                this.AddFieldEditor((StackPanel) stackPanel, key, dictionary.GetValueOrDefault<string, JsonObject>(key));
-            if (stackPanel.Children.Count > 0)
-                this.fields.Children.Add((UIElement) new Expander()
+            }).Where(key => key != "selectorBackup"))
+                this.AddFieldEditor(moreFields, key, definitions.GetValueOrDefault(key));
+            if (moreFields.Children.Count > 0)
+                this.fields.Children.Add(new Expander()
                 {
-                    Header = (object) "Target options & captured details",
-                    Content = (object) stackPanel
+                    Header = "Target options & captured details",
+                    Content = moreFields
                 });
             // Backup buttons are only offered when kind is not "none".
-            if (!(this.kind != "none"))
+            if (this.kind == "none")
                 return;
-            Button button1 = this.window.Action("Restore target backup", (Action) (() =>
+            Button restore = this.window.Action("Restore target backup", () =>
             {
                 // Every target field is cleared before copying, so a field missing from the backup
                 // ends up absent rather than keeping its current value. BuildDraft first keeps
                 // unsaved edits to the other fields.
-                if (!(this.draft["selectorBackup"] is JsonObject draft2))
+                if (this.draft["selectorBackup"] is not JsonObject backup)
                     return;
-                JsonObject source2 = this.BuildDraft();
+                JsonObject restored = this.BuildDraft();
                 foreach (string targetField in NativeWindow.TargetFields)
                 {
-                    source2.Remove(targetField);
-                    if (draft2.ContainsKey(targetField))
-                        source2[targetField] = draft2[targetField]?.DeepClone();
+                    restored.Remove(targetField);
+                    if (backup.ContainsKey(targetField))
+                        restored[targetField] = backup[targetField]?.DeepClone();
                 }
-                this.LoadDraft(source2);
+                this.LoadDraft(restored);
                 this.feedback.Text = "Backup loaded. Save to apply.";
-            }), false, false);
+            }, false, false);
             // This is only evaluated at render time. The staging button reaches it again through
             // LoadDraft, which re-renders.
-            button1.IsEnabled = this.draft["selectorBackup"] is JsonObject;
-            Button button2 = this.window.Action("Save target backup", (Action) (() =>
+            restore.IsEnabled = this.draft["selectorBackup"] is JsonObject;
+            Button save = this.window.Action("Save target backup", () =>
             {
-                JsonObject source3 = this.BuildDraft();
+                JsonObject staged = this.BuildDraft();
                 // Confirmation is asked only when a backup already exists.
-                if (source3["selectorBackup"] != null && MessageBox.Show((Window) this.dialog, "Replace the saved target backup?", "Target backup", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+                if (staged["selectorBackup"] != null && MessageBox.Show(this.dialog, "Replace the saved target backup?", "Target backup", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                     return;
-                JsonObject jsonObject = new JsonObject((JsonNodeOptions?) null);
-                foreach (string targetField in ((IEnumerable<string>) NativeWindow.TargetFields).Where<string>(new Func<string, bool>(((IDictionary<string, JsonNode>) source3).ContainsKey)))
-                    jsonObject[targetField] = source3[targetField]?.DeepClone();
+                JsonObject backup = new JsonObject();
+                foreach (string targetField in NativeWindow.TargetFields.Where(staged.ContainsKey))
+                    backup[targetField] = staged[targetField]?.DeepClone();
                 // The backup holds only the TargetFields present in the draft. Like restore, it
                 // changes only the draft until Save.
-                source3["selectorBackup"] = (JsonNode) jsonObject;
-                this.LoadDraft(source3);
+                staged["selectorBackup"] = backup;
+                this.LoadDraft(staged);
                 this.feedback.Text = "Backup staged. Save to apply.";
-            }), false, false);
-            this.fields.Children.Add((UIElement) new WrapPanel()
+            }, false, false);
+            this.fields.Children.Add(new WrapPanel()
             {
                 Children = {
-          (UIElement) button2,
-          (UIElement) button1
-        }
+                    save,
+                    restore
+                }
             });
         }
     }
