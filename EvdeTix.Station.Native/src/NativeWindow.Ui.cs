@@ -37,8 +37,8 @@ public sealed partial class NativeWindow : Window
     private Button IconAction(string icon, string? text, Action action, bool primary = false, bool edit = false)
     {
         var button = Action(text ?? "", action, primary, edit);
-        var icons = NativeDesign.Icon(icon, 16, primary ? (Brush)FindResource("AccentText") : null);
-        button.Content = text is null ? icons : Row(icons, new TextBlock { Text = text, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+        var iconElement = NativeDesign.Icon(icon, 16, primary ? (Brush)FindResource("AccentText") : null);
+        button.Content = text is null ? iconElement : Row(iconElement, new TextBlock { Text = text, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
         if (text is null) button.Padding = new Thickness(6);
         AutomationProperties.SetName(button, text ?? icon);
         return button;
@@ -139,5 +139,4 @@ public sealed partial class NativeWindow : Window
 
     /// <summary>Keys such as "{$station.ui.m.a188}" are returned as they are.</summary>
     private static string T(string key) => key;
-    private static Thickness S(double left, double top, double right, double bottom) => new(left, top, right, bottom);
 }

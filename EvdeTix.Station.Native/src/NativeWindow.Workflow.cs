@@ -22,10 +22,9 @@ public sealed partial class NativeWindow {
     /// only for element targets.
     /// </summary>
     private static bool IsSelectorField(JsonObject activity, string key) {
-        var selectorField = key.Contains("selector", StringComparison.OrdinalIgnoreCase) || key.StartsWith("anchor", StringComparison.OrdinalIgnoreCase) ||
+        return key.Contains("selector", StringComparison.OrdinalIgnoreCase) || key.StartsWith("anchor", StringComparison.OrdinalIgnoreCase) ||
             key is "windowTitle" or "processName" or "strictScope" or "focusWindow" or "elementInfo" or "window_title" or "strictTarget" or "matchType" or "findInMinimized" or "previewEvidence" or "allowFallbackCoordinates" or "hideRpaStationOnIndicate" or "allowCoordinateFallback" or "indicateWithSpace" or "ocrText" or "ocrMinConfidence" or "screenshotPath" ||
             (key is "left" or "top" or "imagePath" or "offsetX" or "offsetY" or "x" or "y" && TargetKind(activity) == "element");
-        return selectorField;
     }
 
     /// <summary>
@@ -221,7 +220,7 @@ public sealed partial class NativeWindow {
         void AddPart(JsonObject part) {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
             var type = new ComboBox { Width = 120, MinHeight = 32, ItemsSource = new[] { "auto_id", "title", "control_type", "class_name", "process_name", "window_class", "ancestor_name", "ancestor_auto_id" }, SelectedItem = part?["key"]?.ToString() ?? "title" };
-            var value = new TextBox { Width = 260, MinHeight = 32, Text = part?["value"]?.ToString() ?? "", Margin = S(6, 0, 6, 0) };
+            var value = new TextBox { Width = 260, MinHeight = 32, Text = part?["value"]?.ToString() ?? "", Margin = new Thickness(6, 0, 6, 0) };
             // Declared first so the remove handler can drop this exact reader. It is assigned
             // before the row can be clicked.
             Func<JsonObject> read = null;

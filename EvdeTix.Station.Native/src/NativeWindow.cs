@@ -34,9 +34,8 @@ public sealed partial class NativeWindow : Window
         top.ColumnDefinitions.Add(new ColumnDefinition());
         top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // A new Image is built on each call because one Image cannot appear in two places.
-        var brandLogo = BrandLogo(36);
         var brand = Row(
-            brandLogo,
+            BrandLogo(36),
             new TextBlock { Text = "EvdeTix Station", FontSize = 16, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) }
         );
         top.Children.Add(brand);
@@ -259,7 +258,6 @@ public sealed partial class NativeWindow : Window
         var stack = new StackPanel();
         stack.Children.Add(toolbar);
         stack.Children.Add(compactRow);
-        bool compact = false;
         stack.SizeChanged += (_, _) => UpdateCompactEditorChrome();
         return stack;
     }
