@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using EvdeTix.Station.Desktop;
 using Media = System.Windows.Media;
 
 namespace EvdeTix.Station.Native;
@@ -30,7 +31,7 @@ public sealed partial class NativeWindow : Window
         /// When the grid writes the mask back unchanged, it is ignored so the stored secret is
         /// kept.
         /// </summary>
-        public string Value { get => Secure ? "••••••" : Node["value"]?.ToString() ?? ""; set { if (Secure && value == "••••••") return; var message = ValidateVariableValue(Type, value); if (message != null) throw new ArgumentException(message); Node["value"] = value; Owner.Changed(); } }
+        public string Value { get => Secure ? RuntimeVariables.Mask : Node["value"]?.ToString() ?? ""; set { if (Secure && value == RuntimeVariables.Mask) return; var message = ValidateVariableValue(Type, value); if (message != null) throw new ArgumentException(message); Node["value"] = value; Owner.Changed(); } }
         public bool Secure => Node["isSecure"]?.GetValue<bool>() == true || Type == "credential";
         public bool Disabled => Node["isDisabled"]?.GetValue<bool>() == true;
     }
