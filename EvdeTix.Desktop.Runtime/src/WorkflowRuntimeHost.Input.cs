@@ -382,22 +382,22 @@ public sealed partial class WorkflowRuntimeHost
         int amount = Math.Abs(GetInt(activity, "amount") ?? 3);
         var direction = (GetString(activity, "direction") ?? "down").Trim().ToLowerInvariant();
         int configuredDelta = Math.Abs(GetInt(activity, "wheelDelta") ?? GetInt(activity, "wheel_delta") ?? 0);
-        int verticalDelta = configuredDelta > 0 ? configuredDelta : Math.Max(amount, 1) * 120;
+        int delta = configuredDelta > 0 ? configuredDelta : Math.Max(amount, 1) * 120;
         // Up and right send positive deltas, while left and down send negative ones. An
         // unrecognised direction scrolls down.
         switch (direction)
         {
             case "up":
-                await _inputDispatcher.ScrollAsync(verticalDelta, false, cancellationToken);
+                await _inputDispatcher.ScrollAsync(delta, false, cancellationToken);
                 break;
             case "left":
-                await _inputDispatcher.ScrollAsync(-verticalDelta, true, cancellationToken);
+                await _inputDispatcher.ScrollAsync(-delta, true, cancellationToken);
                 break;
             case "right":
-                await _inputDispatcher.ScrollAsync(verticalDelta, true, cancellationToken);
+                await _inputDispatcher.ScrollAsync(delta, true, cancellationToken);
                 break;
             default:
-                await _inputDispatcher.ScrollAsync(-verticalDelta, false, cancellationToken);
+                await _inputDispatcher.ScrollAsync(-delta, false, cancellationToken);
                 break;
         }
 

@@ -519,27 +519,27 @@ public sealed partial class WorkflowRuntimeHost
         if (activity.Type.StartsWith("dict_", StringComparison.Ordinal))
         {
             var variable = RequiredValue(activity, scope, "dictVariable");
-            var value = (JsonObject)Collection(variable, false);
+            var dictionary = (JsonObject)Collection(variable, false);
             var key = Value(activity, scope, "key");
             switch (activity.Type)
             {
                 case "dict_set_key":
                     // Overwrites any existing value with a JSON string. The key may be empty
                     // because it is not required.
-                    value[key] = Value(activity, scope, "value");
+                    dictionary[key] = Value(activity, scope, "value");
                     break;
                 case "dict_remove_key":
-                    value.Remove(key); break;
+                    dictionary.Remove(key); break;
                 case "dict_get_key":
                     // A missing key yields defaultValue, while a key holding JSON null yields "".
-                    return WriteVariableIfRequested(activity, scope, value.TryGetPropertyValue(key, out var found) ? Text(found) : Value(activity, scope, "defaultValue"));
+                    return WriteVariableIfRequested(activity, scope, dictionary.TryGetPropertyValue(key, out var found) ? Text(found) : Value(activity, scope, "defaultValue"));
                 case "dict_get_keys":
-                    return WriteVariableIfRequested(activity, scope, JsonSerializer.Serialize(value.Select(pair => pair.Key)));
+                    return WriteVariableIfRequested(activity, scope, JsonSerializer.Serialize(dictionary.Select(pair => pair.Key)));
                 case "dict_contains_key":
-                    return WriteVariableIfRequested(activity, scope, Boolean(value.ContainsKey(key)));
+                    return WriteVariableIfRequested(activity, scope, Boolean(dictionary.ContainsKey(key)));
                 default: throw new ArgumentException("Unknown dictionary activity.");
             }
-            return Store(variable, value);
+            return Store(variable, dictionary);
         }
         throw new NotSupportedException("Unknown data activity '" + activity.Type + "'.");
     }
