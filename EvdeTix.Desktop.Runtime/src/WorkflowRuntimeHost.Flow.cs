@@ -327,7 +327,7 @@ public sealed partial class WorkflowRuntimeHost
                     IXLCell cell = start.CellBelow(r + 1).CellRight(c); JsonNode? value = rows[r]![columns[c]];
                     // Missing keys and nulls clear contents only, so formatting stays. Numbers are
                     // tried before booleans, and everything else is written as text.
-                    if (value is null) cell.Clear(XLClearOptions.Contents); else if (value is JsonValue json && json.TryGetValue<double>(out double number)) cell.Value = number; else if (value is JsonValue boolean && boolean.TryGetValue<bool>(out bool truth)) cell.Value = truth; else cell.Value = CellText(value);
+                    if (value is null) cell.Clear(XLClearOptions.Contents); else if (value is JsonValue json && json.TryGetValue(out double number)) cell.Value = number; else if (value is JsonValue boolean && boolean.TryGetValue(out bool truth)) cell.Value = truth; else cell.Value = CellText(value);
                 }
             }
             // Writing uses the same save-to-temporary-then-move pattern as AtomicWriteAsync.

@@ -156,8 +156,7 @@ public sealed partial class WorkflowRuntimeHost
             case "datatable_get_cell":
                 return WriteVariableIfRequested(activity, scope, CellText(rows[Row()]![Column()]));
             case "datatable_set_cell":
-                var target = Row();
-                rows[target]![Column()] = Value(activity, scope, "value");
+                rows[Row()]![Column()] = Value(activity, scope, "value");
                 break;
             case "datatable_filter":
             case "datatable_sort":
