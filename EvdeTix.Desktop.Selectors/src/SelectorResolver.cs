@@ -69,12 +69,12 @@ public sealed class SelectorVariantBuilder
 
         if (mode == SelectorPolicyMode.Resilient
             && criteria.TryGetValue("title", out var title)
-            && criteria.TryGetValue("control_type", out var ct))
+            && criteria.TryGetValue("control_type", out var titleControlType))
         {
             variants.Add(new SelectorCandidateVariant(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["title"] = title,
-                ["control_type"] = ct
+                ["control_type"] = titleControlType
             }, "title_plus_control_type"));
         }
 
