@@ -39,9 +39,9 @@ public static class RuntimeNotificationMapper
                 ? new DebugPausePayload(pause.PauseId, pause.Variables, pause.OmittedVariables, pause.Dialog)
                 : null,
             notification.Activity?.Raw is { ValueKind: System.Text.Json.JsonValueKind.Object } raw &&
-            raw.TryGetProperty("id", out var idEl) &&
-            idEl.ValueKind == System.Text.Json.JsonValueKind.String
-                ? idEl.GetString()
+            raw.TryGetProperty("id", out var activityId) &&
+            activityId.ValueKind == System.Text.Json.JsonValueKind.String
+                ? activityId.GetString()
                 : null
         );
     }
