@@ -15,8 +15,7 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
         if (!e.Args.Contains("--internal-worker", StringComparer.OrdinalIgnoreCase))
         {
-            var shell = new MainWindow();
-            shell.Show();
+            new MainWindow().Show();
             return;
         }
 

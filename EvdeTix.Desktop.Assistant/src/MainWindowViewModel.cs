@@ -494,8 +494,7 @@ public sealed partial class MainWindowViewModel : INotifyPropertyChanged, IAsync
             await _sessionClient.SendHelperScreenshotAsync(new HelperScreenshotPayload(request.Path, dataUrl));
         }
         catch (Exception exception) {
-            var path = request?.Path ?? "unknown";
-            await _sessionClient.SendHelperScreenshotAsync(new HelperScreenshotPayload(path, null, exception.Message));
+            await _sessionClient.SendHelperScreenshotAsync(new HelperScreenshotPayload(request?.Path ?? "unknown", null, exception.Message));
             AddLog($"Screenshot request failed: {exception.Message}");
         }
     }
