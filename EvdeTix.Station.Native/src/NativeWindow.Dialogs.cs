@@ -156,28 +156,28 @@ public sealed partial class NativeWindow : Window
                 // must match the enum's values. UpdateFieldVisibility relies on the same indexes.
                 ScheduleFrequency frequency = (ScheduleFrequency)this.frequency.SelectedIndex;
                 var now = DateTimeOffset.UtcNow;
-                // Interval schedules skip time parsing and keep this 09:00 default. Number stays 0
-                // for every non-interval schedule.
-                var minuteOfDay = new TimeOnly(9, 0);
-                var number = 0;
+                // Interval schedules skip time parsing and keep this 09:00 default. The interval
+                // stays 0 for every non-interval schedule.
+                var localTime = new TimeOnly(9, 0);
+                var intervalMinutes = 0;
                 if (frequency == ScheduleFrequency.Interval)
                 {
                     // 525600 = 365 × 24 × 60, one year of minutes.
-                    if (!int.TryParse(this.minutes.Text, out number) || number < 1 || number > 525600)
+                    if (!int.TryParse(this.minutes.Text, out intervalMinutes) || intervalMinutes < 1 || intervalMinutes > 525600)
                         throw new ArgumentException("Enter an interval from 1 to 525600 minutes.");
                 }
-                else if (!TimeOnly.TryParseExact(this.time.Text.Trim(), "HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out minuteOfDay))
+                else if (!TimeOnly.TryParseExact(this.time.Text.Trim(), "HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out localTime))
                     throw new ArgumentException("Enter a time such as 09:30.");
                 DateTimeOffset nextRun;
                 switch (frequency)
                 {
                     case ScheduleFrequency.Daily:
-                        nextRun = StationSchedule.NextDaily(now, minuteOfDay, TimeZoneInfo.Local);
+                        nextRun = StationSchedule.NextDaily(now, localTime, TimeZoneInfo.Local);
                         break;
                     case ScheduleFrequency.Interval:
                         // The interval is counted from UTC now. For example, 90 minutes from 10:00
                         // UTC gives 11:30 UTC.
-                        nextRun = now.AddMinutes(number);
+                        nextRun = now.AddMinutes(intervalMinutes);
                         break;
                     default:
                         DateTime? selectedDate = this.date.SelectedDate;
@@ -185,7 +185,7 @@ public sealed partial class NativeWindow : Window
                         {
                             // .Date drops any time part the picker carries, then the typed time of
                             // day is applied in the local zone.
-                            nextRun = StationSchedule.ResolveLocal(selectedDate.GetValueOrDefault().Date.Add(minuteOfDay.ToTimeSpan()), TimeZoneInfo.Local);
+                            nextRun = StationSchedule.ResolveLocal(selectedDate.GetValueOrDefault().Date.Add(localTime.ToTimeSpan()), TimeZoneInfo.Local);
                             break;
                         }
                         throw new ArgumentException("Choose a local date.");
@@ -199,7 +199,7 @@ public sealed partial class NativeWindow : Window
                 var id = this.item != null ? this.item.Id : Guid.NewGuid();
                 var enabled = this.enabled.IsChecked.GetValueOrDefault();
                 DateTimeOffset? storedNextRun = enabled ? nextRun : null;
-                var schedule = new StationSchedule(id, selected.Id, frequency, number, minuteOfDay, enabled, storedNextRun, this.item?.LastResult);
+                var schedule = new StationSchedule(id, selected.Id, frequency, intervalMinutes, localTime, enabled, storedNextRun, this.item?.LastResult);
                 if (this.item == null)
                 {
                     StationScheduleSettings newSettings = this.window._schedules with { Schedules = [.. this.window._schedules.Schedules, schedule] };

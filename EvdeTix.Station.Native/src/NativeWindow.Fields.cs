@@ -15,7 +15,7 @@ namespace EvdeTix.Station.Native;
 public sealed partial class NativeWindow : Window
 {
     private const string SelectorIndicationPrefix = "selector-indication:";
-    private const string MultipleSelection = "StationVariables";
+    private const string SelectedVariablesFormat = "StationVariables";
     private static bool _hoverHandlersInstalled;
 
     // Built once and re-parented by every Render.
@@ -82,7 +82,7 @@ public sealed partial class NativeWindow : Window
     private double? _lastRecordedTimestamp;
     private RecordingInsertion? _recordingCursor;
     private WindowState? _recordingWindowState, _runWindowState;
-    private (string RunId, TaskCompletionSource<JsonElement> Result)? _selectorIndication;
+    private (string RequestId, TaskCompletionSource<JsonElement> Result)? _selectorIndication;
     private (string RequestId, TaskCompletionSource<HighlightResultPayload> Result)? _selectorHighlight;
 
     // Scheduler state.

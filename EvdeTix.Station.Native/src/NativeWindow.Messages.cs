@@ -92,12 +92,12 @@ public sealed partial class NativeWindow : Window
                 var payload = message.Payload;
                 var activityId = payload.GetProperty("activityId").GetString();
                 // Results for selector indication carry a prefixed id. They complete only the
-                // pending request with the same RunId, and stale ones are ignored without
+                // pending request with the same RequestId, and stale ones are ignored without
                 // restoring the window.
                 if (activityId?.StartsWith(SelectorIndicationPrefix, StringComparison.Ordinal) == true)
                 {
                     if (_selectorIndication is { } selectorIndication &&
-                        selectorIndication.RunId == activityId)
+                        selectorIndication.RequestId == activityId)
                         selectorIndication.Result.TrySetResult(payload.Clone());
                     return;
                 }

@@ -233,10 +233,10 @@ public sealed partial class NativeWindow : Window
         // Stopped before the saves below, so the _save timer does not also write the document
         // while it is being replaced.
         _save.Stop();
-        int work = ((_document["activities"] as JsonArray)?.Count ?? 0) + ((_document["variables"] as JsonArray)?.Count ?? 0);
+        int itemCount = ((_document["activities"] as JsonArray)?.Count ?? 0) + ((_document["variables"] as JsonArray)?.Count ?? 0);
         // An untitled document with no activities or variables is kept only as a draft. Once it
         // has an id, it is saved to Projects even when empty.
-        if (work > 0 || _document["projectId"] is not null) await _store.SaveAutomationAsync(_document);
+        if (itemCount > 0 || _document["projectId"] is not null) await _store.SaveAutomationAsync(_document);
         await _store.SaveDraftAsync(_document);
     }
 
@@ -321,7 +321,7 @@ public sealed partial class NativeWindow : Window
         content.Children.Add(Row(Action("Move to archive", () => { archive = true; dialog.DialogResult = true; }, true, false), Action("Delete permanently", () => { archive = false; dialog.DialogResult = true; }, false, false), cancel));
         // Closing or cancelling the dialog leaves archive null or DialogResult not true, so
         // nothing is removed.
-        if (dialog.ShowDialog() is not true || archive is not { } action) return;
+        if (dialog.ShowDialog() is not true || archive is not { } toArchive) return;
         // An id that is not a GUID gives null. Such a project is never treated as the open one,
         // and its schedules are not touched.
         Guid? projectId = Guid.TryParse(project["projectId"]?.ToString(), out Guid id) ? id : null;
@@ -332,13 +332,13 @@ public sealed partial class NativeWindow : Window
         if (isCurrent) _save.Stop();
         try
         {
-            await _store.RemoveAutomationAsync(path, projectId, action, isCurrent ? _document : null);
+            await _store.RemoveAutomationAsync(path, projectId, toArchive, isCurrent ? _document : null);
             if (isCurrent)
             {
                 // Enter Home; the removed project's run log is cleared with it.
                 ResetProjectEditor(WorkspaceStore.Empty("New Workflow"), "home");
             }
-            if (projectId is { } removedId) DisableSchedulesForRemovedProject(removedId, action);
+            if (projectId is { } removedId) DisableSchedulesForRemovedProject(removedId, toArchive);
         }
         finally
         {

@@ -259,7 +259,7 @@ public sealed partial class NativeWindow : Window
     }
 
     /// <summary>Fails the highlight or pick the selector editor still waits on.</summary>
-    private void FailPendingTests(string message)
+    private void FailPendingSelectorRequests(string message)
     {
         _selectorHighlight?.Result.TrySetException(new OperationCanceledException(message));
         _selectorIndication?.Result.TrySetException(new OperationCanceledException(message));

@@ -22,7 +22,7 @@ public sealed partial class NativeWindow : Window
 {
     DataGrid TypedVariables(JsonArray vars)
     {
-        var columns = _variableColumnWidths ?? [440, 132, 42, 272, 46];
+        var widths = _variableColumnWidths ?? [440, 132, 42, 272, 46];
         VariableCell? dragged = null;
         Point start = default;
         var gripSelection = false;
@@ -30,10 +30,10 @@ public sealed partial class NativeWindow : Window
         var typeCell = new FrameworkElementFactory(typeof(ContentControl));
         // The editor is built on Loaded, from the DataContext the cell then has.
         typeCell.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) => { var control = (ContentControl)sender; if (control.DataContext is VariableCell cell) control.Content = BuildVariableTypeEditor(cell); }));
-        var types = new DataGridTemplateColumn { Header = "Type", Width = columns[1], CellTemplate = new DataTemplate { VisualTree = typeCell } };
+        var typeColumn = new DataGridTemplateColumn { Header = "Type", Width = widths[1], CellTemplate = new DataTemplate { VisualTree = typeCell } };
         Variables(table, vars);
         // Goes at index 1, or at 0 when Variables added no columns.
-        table.Columns.Insert(Math.Min(1, table.Columns.Count), types);
+        table.Columns.Insert(Math.Min(1, table.Columns.Count), typeColumn);
         table.ItemsSource = vars.OfType<JsonObject>().Select(v => new VariableCell { Owner = this, Node = v }).ToList();
         table.BeginningEdit += (_, args) =>
         {
@@ -51,7 +51,7 @@ public sealed partial class NativeWindow : Window
         table.SelectionChanged += (_, _) => VariableSelection();
         // Only the first column arms a drag and the grip highlight. Other columns except Type
         // start editing after the click's selection change is processed.
-        table.PreviewMouseLeftButtonDown += (_, args) => { var cell = Ancestor<DataGridCell>(args.OriginalSource as DependencyObject); if (cell == null) return; dragged = cell.Column.DisplayIndex == 0 ? (cell.DataContext as VariableCell) : null; start = args.GetPosition(table); gripSelection = cell.Column.DisplayIndex == 0; VariableSelection(); if (cell.Column.DisplayIndex > 0 && cell.Column != types) Dispatcher.BeginInvoke(new Action(() => table.BeginEdit())); };
+        table.PreviewMouseLeftButtonDown += (_, args) => { var cell = Ancestor<DataGridCell>(args.OriginalSource as DependencyObject); if (cell == null) return; dragged = cell.Column.DisplayIndex == 0 ? (cell.DataContext as VariableCell) : null; start = args.GetPosition(table); gripSelection = cell.Column.DisplayIndex == 0; VariableSelection(); if (cell.Column.DisplayIndex > 0 && cell.Column != typeColumn) Dispatcher.BeginInvoke(new Action(() => table.BeginEdit())); };
         // A drag starts only after moving more than 6 units from the press. Clearing dragged first
         // means one press starts at most one drag.
         table.PreviewMouseMove += (_, args) => { if (dragged != null && args.LeftButton == MouseButtonState.Pressed && (args.GetPosition(table) - start).Length > 6) { var item = dragged; dragged = null; DragDrop.DoDragDrop(table, new DataObject("StationVariable", item), DragDropEffects.Move); } };

@@ -32,17 +32,17 @@ public sealed partial class NativeWindow : Window
         var headerStyle=new Style(typeof(DataGridColumnHeader));headerStyle.Setters.Add(new Setter(DataGridColumnHeader.BackgroundProperty,FindResource("Surface")));headerStyle.Setters.Add(new Setter(DataGridColumnHeader.ForegroundProperty,FindResource("Muted")));headerStyle.Setters.Add(new Setter(DataGridColumnHeader.PaddingProperty,new Thickness(6,2,6,2)));table.ColumnHeaderStyle=headerStyle;
         table.Columns.Add(new DataGridTextColumn{Header="",Binding=new Binding{Source="⠿"},Width=24,IsReadOnly=true,CanUserResize=false});
         table.Columns.Add(new DataGridTextColumn{Header="Name",Binding=Bind("Name"),ElementStyle=tableTextStyle,EditingElementStyle=tableEditStyle,Width=new(1,DataGridLengthUnitType.Star),MinWidth=70});
-        var enhancedTypes=new FrameworkElementFactory(typeof(ContentControl));
+        var typeCell=new FrameworkElementFactory(typeof(ContentControl));
         // The editor is built on Loaded because it needs the row's VariableCell as DataContext.
         // Each time a container loads, it gets a new editor.
-        enhancedTypes.AddHandler(FrameworkElement.LoadedEvent,new RoutedEventHandler((sender,_)=>
+        typeCell.AddHandler(FrameworkElement.LoadedEvent,new RoutedEventHandler((sender,_)=>
         {
             if(sender is not ContentControl{DataContext:VariableCell item}host)return;
             host.Content=BuildVariableTypeEditor(item);
         }));
         // The column is read-only so the grid never enters edit mode here. The embedded TextBox
         // does the editing.
-        DataGridTemplateColumn types;table.Columns.Add(types=new DataGridTemplateColumn{Header="Type",CellTemplate=new DataTemplate{VisualTree=enhancedTypes},Width=new(1,DataGridLengthUnitType.Star),MinWidth=70,IsReadOnly=true});
+        DataGridTemplateColumn typeColumn;table.Columns.Add(typeColumn=new DataGridTemplateColumn{Header="Type",CellTemplate=new DataTemplate{VisualTree=typeCell},Width=new(1,DataGridLengthUnitType.Star),MinWidth=70,IsReadOnly=true});
         table.Columns.Add(new DataGridTextColumn{Header="Value",Binding=Bind("Value"),ElementStyle=tableTextStyle,EditingElementStyle=tableEditStyle,Width=new(1,DataGridLengthUnitType.Star),MinWidth=70});
         // The grip column is never editable.
         table.BeginningEdit+=(_,edit)=>{if(edit.Column.DisplayIndex==0)edit.Cancel=true;};
@@ -95,7 +95,7 @@ public sealed partial class NativeWindow : Window
         };
         // A drag starts only after a 6-unit move. Rows are ordered as in the document so the block
         // keeps its relative order. The phantom window stays up for the blocking DoDragDrop call.
-        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>variables.IndexOf(v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(MultipleSelection,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
+        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>variables.IndexOf(v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(SelectedVariablesFormat,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
         table.AllowDrop=true;table.Drop+=(s,e)=>
         {
             // Reorders by dropping the moving rows in document order and reinserting them as one
@@ -105,7 +105,7 @@ public sealed partial class NativeWindow : Window
             // empty string, because ToDictionary throws on duplicate keys. variables.Clear() must
             // run before the new JsonArray is built, since a JsonNode can belong to only one
             // parent.
-            VariableCell[] selected=e.Data.GetDataPresent(MultipleSelection)&&e.Data.GetData(MultipleSelection) is string[] ids?variables.OfType<JsonObject>().Where(v=>ids.Contains(v["id"]?.ToString())).Select(v=>new VariableCell(v["id"]!.ToString(),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString())).ToArray():e.Data.GetData(typeof(VariableCell)) is VariableCell one?[one]:[];if(selected.Length==0)return;var scroll=Ancestors(e.OriginalSource as DependencyObject,typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault();scroll??=table.Ancestors(typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault()??table.FindDescendants<ScrollViewer>().OfType<ScrollViewer>().FirstOrDefault();var edge=30;if(scroll is not null)for(var remaining=20;remaining-->0;){var position=e.GetPosition(table);if(position.Y<edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset-10);else if(position.Y>table.ActualHeight-edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset+10);else break;}var to=VariableRowIndex(table, e.OriginalSource as DependencyObject);if(to<0||_focusedGroupId is not null)return;var ordered=variables.OfType<JsonObject>().ToList();var moving=ordered.Where(v=>selected.Any(cell=>cell.Id==v["id"]?.ToString())).ToArray();ordered.RemoveAll(v=>moving.Contains(v));if(to>ordered.Count)to=ordered.Count;ordered.InsertRange(to,moving);ApplyOrder((JsonArray)_document["activities"]!,ordered.ToDictionary(v=>v["id"]?.ToString()??"",v=>v));variables.Clear();_document["variables"]=new JsonArray([.. ordered]);ChangeFocusedVariable(selected[0].Id,false);RecordHistory("Reordered variables");NotifyNameChanged(selected[0].Id);};
+            VariableCell[] selected=e.Data.GetDataPresent(SelectedVariablesFormat)&&e.Data.GetData(SelectedVariablesFormat) is string[] ids?variables.OfType<JsonObject>().Where(v=>ids.Contains(v["id"]?.ToString())).Select(v=>new VariableCell(v["id"]!.ToString(),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString())).ToArray():e.Data.GetData(typeof(VariableCell)) is VariableCell one?[one]:[];if(selected.Length==0)return;var scroll=Ancestors(e.OriginalSource as DependencyObject,typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault();scroll??=table.Ancestors(typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault()??table.FindDescendants<ScrollViewer>().OfType<ScrollViewer>().FirstOrDefault();var edge=30;if(scroll is not null)for(var remaining=20;remaining-->0;){var position=e.GetPosition(table);if(position.Y<edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset-10);else if(position.Y>table.ActualHeight-edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset+10);else break;}var to=VariableRowIndex(table, e.OriginalSource as DependencyObject);if(to<0||_focusedGroupId is not null)return;var ordered=variables.OfType<JsonObject>().ToList();var moving=ordered.Where(v=>selected.Any(cell=>cell.Id==v["id"]?.ToString())).ToArray();ordered.RemoveAll(v=>moving.Contains(v));if(to>ordered.Count)to=ordered.Count;ordered.InsertRange(to,moving);ApplyOrder((JsonArray)_document["activities"]!,ordered.ToDictionary(v=>v["id"]?.ToString()??"",v=>v));variables.Clear();_document["variables"]=new JsonArray([.. ordered]);ChangeFocusedVariable(selected[0].Id,false);RecordHistory("Reordered variables");NotifyNameChanged(selected[0].Id);};
         var menu=new ContextMenu();
         foreach(var pair in new[]{("Copy","copy"),("Delete","delete"),("Disable","disable"),("Enable","enable")})
         {var item=new MenuItem{Header=pair.Item1,IsEnabled=!_busy&&!_recording};item.Click+=(_,__)=>VariableOperation(table,variables,pair.Item2);menu.Items.Add(item);}
@@ -133,8 +133,8 @@ public sealed partial class NativeWindow : Window
             popup.PlacementTarget=arrow;popup.Placement=System.Windows.Controls.Primitives.PlacementMode.Bottom;popup.SourceWindow=this;
             foreach(var type in VariableTypes)
             {
-                var chosen=type + (type==item.Type?"   ✓":"");
-                popup.AddItem(chosen,()=>SelectVariableType(item,type),type==item.Type);
+                var header=type + (type==item.Type?"   ✓":"");
+                popup.AddItem(header,()=>SelectVariableType(item,type),type==item.Type);
             }
             popup.Show();
 

@@ -105,9 +105,9 @@ public sealed partial class NativeWindow {
         // highlight, the real properties on Save.
         var editors = new List<Action<JsonObject>>();
         var pending = false;
-        // Closing while a highlight request is awaited reports the pending tests as failed.
+        // Closing while a highlight request is awaited fails the pending selector requests.
         dialog.Closing += (_, _) => {
-            if (pending) FailPendingTests("{$station.ui.m.a184}");
+            if (pending) FailPendingSelectorRequests("{$station.ui.m.a184}");
         };
 
         void AddButton(string text, Func<Task> action, bool primary = false) {

@@ -146,20 +146,20 @@ public static class WorkflowTiming
     /// <summary>
     /// Each positive value counts once: a delay with duration 2 and delayAfter 0.5 gives (2, 2.5).
     /// </summary>
-    public static (int Count, double Seconds) Summary(JsonArray items, bool includeWaits = true)
+    public static (int Count, double Milliseconds) Summary(JsonArray items, bool includeWaits = true)
     {
-        int count = 0; double seconds = 0;
+        int count = 0; double milliseconds = 0;
         foreach (var item in items.OfType<JsonObject>())
         {
             var props = (JsonObject)item["properties"]!;
             foreach (var key in item["type"]?.ToString() == "delay" && (includeWaits || item["recordedPause"]?.GetValue<bool>() == true) ? new[] { "duration", "delayBefore", "delayAfter" } : new[] { "delayBefore", "delayAfter" })
             {
-                if (double.TryParse(props[key]?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) && value > 0) { count++; seconds += value; }
+                if (double.TryParse(props[key]?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) && value > 0) { count++; milliseconds += value; }
             }
             foreach (var key in WorkspaceStore.BranchKeys)
-                if (item[key] is JsonArray branch) { var nested = Summary(branch, includeWaits); count += nested.Count; seconds += nested.Seconds; }
+                if (item[key] is JsonArray branch) { var nested = Summary(branch, includeWaits); count += nested.Count; milliseconds += nested.Milliseconds; }
         }
-        return (count, seconds);
+        return (count, milliseconds);
     }
 
     public static void Change(JsonArray items, string mode, double value, bool includeWaits)
@@ -193,7 +193,7 @@ public static class RecordedTextTools
         var target = TargetKey(first);
         var parentGroup = first["visualGroupId"]?.ToString();
         var combined = string.Empty;
-        double seconds = 0;
+        double milliseconds = 0;
         foreach (var action in range)
         {
             if (action["visualGroupId"]?.ToString() != parentGroup) throw new InvalidOperationException("Combine text inside the same visual group.");
@@ -201,7 +201,7 @@ public static class RecordedTextTools
             {
                 if (action["isDisabled"]?.GetValue<bool>() == true || !string.IsNullOrEmpty(action["annotation"]?.ToString()) || action["isBookmarked"]?.GetValue<bool>() == true || action["properties"]?["breakpoint"]?.GetValue<bool>() == true)
                     throw new InvalidOperationException("A recorded pause has debugging or annotation settings. Keep it separate.");
-                seconds += RecordedNumber(action["properties"]?["duration"] ?? JsonValue.Create(0)); continue;
+                milliseconds += RecordedNumber(action["properties"]?["duration"] ?? JsonValue.Create(0)); continue;
             }
             if (action["type"]?.ToString() != "type" || !selected.Contains(action["id"]?.ToString() ?? "") || TargetKey(action) != target) throw new InvalidOperationException("Select consecutive text steps in the same field, without clicks or hotkeys between them.");
             var properties = (JsonObject)action["properties"]!;
@@ -209,18 +209,18 @@ public static class RecordedTextTools
             if (!ReferenceEquals(action, first) && (properties["clearBefore"]?.GetValue<bool>() == true || !string.IsNullOrEmpty(action["annotation"]?.ToString()) || action["isBookmarked"]?.GetValue<bool>() == true || properties["breakpoint"]?.GetValue<bool>() == true)) throw new InvalidOperationException("A later text step has clear, breakpoint, bookmark or annotation settings. Keep it separate.");
             if (!string.IsNullOrEmpty(properties["hotkeyAfter"]?.ToString())) throw new InvalidOperationException("Text steps with a trailing hotkey must remain separate.");
             combined += properties["text"]?.ToString();
-            seconds += RecordedNumber(properties["delayAfter"] ?? JsonValue.Create(0));
+            milliseconds += RecordedNumber(properties["delayAfter"] ?? JsonValue.Create(0));
             // The first step keeps its own delayBefore; later steps' delayBefore values are folded
             // into the combined delayAfter. Example: delayAfter 1, a recorded pause of 2, then
             // delayBefore 0.5 and delayAfter 3 gives 6.5.
-            if (!ReferenceEquals(action, first)) seconds += RecordedNumber(properties["delayBefore"] ?? JsonValue.Create(0));
+            if (!ReferenceEquals(action, first)) milliseconds += RecordedNumber(properties["delayBefore"] ?? JsonValue.Create(0));
         }
         // Every check runs before the first write, so a rejected selection leaves the scope
         // unchanged.
-        if (combined.Length > 100_000 || seconds > 60000) throw new InvalidOperationException("This selection is too long to combine without losing timing. Combine a smaller section.");
+        if (combined.Length > 100_000 || milliseconds > 60000) throw new InvalidOperationException("This selection is too long to combine without losing timing. Combine a smaller section.");
         firstProperties["text"] = combined;
         // Math.Round rounds halves to even, so a summed pause of 6.5 is stored as 6, not 7.
-        firstProperties["delayAfter"] = (int)Math.Round(seconds);
+        firstProperties["delayAfter"] = (int)Math.Round(milliseconds);
         first["combinedRecording"] = true;
         foreach (var removed in range.Skip(1)) scope.Remove(removed);
         return first;
@@ -237,8 +237,8 @@ public static class RecordedTextTools
     {
         // Parsing uses the invariant culture without thousands separators, so "1,5" is rejected
         // rather than read as 15.
-        if (!double.TryParse(value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds) || !double.IsFinite(seconds) || seconds < 0) throw new InvalidOperationException("Invalid recorded pause.");
-        return seconds;
+        if (!double.TryParse(value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var milliseconds) || !double.IsFinite(milliseconds) || milliseconds < 0) throw new InvalidOperationException("Invalid recorded pause.");
+        return milliseconds;
     }
 }
 internal sealed class RecordingInsertion

@@ -130,10 +130,10 @@ public sealed partial class NativeWindow : Window
     {
         // Mode changes are ignored while a run or recording is active, so nothing is re-rendered.
         if (_busy || _recording) return;
-        // Despite the name, this is false for both home and scheduler. The log is kept there and
-        // cleared only on entering another view while it belongs to a different project.
-        bool leavingHome = mode is not ("home" or "scheduler");
-        if (leavingHome && _logProjectId is not null && _logProjectId != _document["projectId"]?.ToString())
+        // False for both home and scheduler. The log is kept there and cleared only on entering
+        // another view while it belongs to a different project.
+        bool enteringProjectView = mode is not ("home" or "scheduler");
+        if (enteringProjectView && _logProjectId is not null && _logProjectId != _document["projectId"]?.ToString())
             ClearExecutionLog();
         _mode = mode;
         RememberEditor(mode);
