@@ -22,11 +22,10 @@ public sealed partial class NativeWindow : Window
         internal async Task SubmitAsync()
         {
             string text = read();
-            double number;
             // && binds tighter than ||, so null text is rejected for every input type, while the
             // parse check applies only to "number" inputs. Invariant culture means "1,5" fails.
             // The finite check rejects "NaN" and "Infinity", which double.TryParse accepts.
-            if (text == null || state.dialog.InputType == "number" && (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) || !double.IsFinite(number)))
+            if (text == null || state.dialog.InputType == "number" && (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) || !double.IsFinite(number)))
             {
                 validation.Text = state.dialog.InputType == "number" ? "Enter a finite number using a decimal point." : "Choose a value.";
                 validation.Visibility = Visibility.Visible;
@@ -85,8 +84,7 @@ public sealed partial class NativeWindow : Window
             {
                 // `with` builds new settings, so on a file error the checkbox is reset from the
                 // stored KeepAwake value. Only schedule-file errors are caught.
-                StationScheduleSettings settings = window._schedules with { KeepAwake = awake.IsChecked.GetValueOrDefault() };
-                window.SaveSchedules(settings);
+                window.SaveSchedules(window._schedules with { KeepAwake = awake.IsChecked.GetValueOrDefault() });
             }
             catch (Exception exception) when (NativeWindow.IsScheduleFileError(exception))
             {
@@ -202,8 +200,7 @@ public sealed partial class NativeWindow : Window
                 var schedule = new StationSchedule(id, selected.Id, frequency, intervalMinutes, localTime, enabled, storedNextRun, this.item?.LastResult);
                 if (this.item == null)
                 {
-                    StationScheduleSettings newSettings = this.window._schedules with { Schedules = [.. this.window._schedules.Schedules, schedule] };
-                    this.window.SaveSchedules(newSettings);
+                    this.window.SaveSchedules(this.window._schedules with { Schedules = [.. this.window._schedules.Schedules, schedule] });
                 }
                 else
                     this.window.ReplaceSchedule(schedule);
@@ -289,27 +286,19 @@ public sealed partial class NativeWindow : Window
         {
             string correlationId = Guid.NewGuid().ToString("N");
             HighlightElementPayload request = NativeWindow.CreateHighlightRequest(this.BuildDraft(), this.kind, correlationId, this.activity["type"]?.ToString() == "click");
-            TaskCompletionSource<HighlightResultPayload> completion;
             // The pending request is registered under its correlation id before sending.
             // RunContinuationsAsynchronously keeps the completing thread from running this
             // method's continuation inline.
-            completion = new TaskCompletionSource<HighlightResultPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var completion = new TaskCompletionSource<HighlightResultPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
             this.window._selectorHighlight = (correlationId, completion);
             try
             {
                 await this.RunPendingAsync(async () => {
                     // One 8-second timeout covers both the send and the wait for the result. On
                     // expiry the cancellation exception propagates to the caller.
-                    CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-                    try
-                    {
-                        await this.window._runtime.SendAsync("webapp_highlight_element", request, timeout.Token);
-                        this.feedback.Text = NativeWindow.DescribeHighlight(await completion.Task.WaitAsync(timeout.Token));
-                    }
-                    finally
-                    {
-                        timeout?.Dispose();
-                    }
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+                    await this.window._runtime.SendAsync("webapp_highlight_element", request, timeout.Token);
+                    this.feedback.Text = NativeWindow.DescribeHighlight(await completion.Task.WaitAsync(timeout.Token));
                 });
             }
             finally
@@ -331,7 +320,7 @@ public sealed partial class NativeWindow : Window
                 if (!edited.ContainsKey(key))
                     this.properties.Remove(key);
             }
-            foreach (KeyValuePair<string, JsonNode> pair in ((IEnumerable<KeyValuePair<string, JsonNode>>)edited).Where(this.IsSelectorPair))
+            foreach (KeyValuePair<string, JsonNode> pair in edited.Where(this.IsSelectorPair))
                 this.properties[pair.Key] = pair.Value?.DeepClone();
             // The region is copied only for a reselected screenshot target. A region missing from
             // the draft is stored as null.

@@ -122,7 +122,6 @@ public sealed partial class NativeWindow : Window
 
         projectsSection.Children.Add(projectsHeader);
         // Project cards and the empty state go into the same panel as the header, below it.
-        var projectList = projectsSection;
         var added = false;
         foreach (var file in automationFiles)
         {
@@ -172,7 +171,7 @@ public sealed partial class NativeWindow : Window
             var rowCard = Card(rowGrid, new Thickness(0, 0, 0, 8));
             rowCard.Padding = new Thickness(12, 5, 12, 5);
             searchEntries.Add((displayName, rowCard));
-            projectList.Children.Add(rowCard);
+            projectsSection.Children.Add(rowCard);
         }
 
         projectCount.Text = searchEntries.Count.ToString();
@@ -188,10 +187,10 @@ public sealed partial class NativeWindow : Window
             var area = new Grid { MinHeight = 216 };
             area.Children.Add(new System.Windows.Shapes.Rectangle { Stroke = (Brush)FindResource("Border"), StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 4, 4 }, RadiusX = 16, RadiusY = 16 });
             area.Children.Add(empty);
-            projectList.Children.Add(area);
+            projectsSection.Children.Add(area);
         }
 
-        page.Children.Add(projectList);
+        page.Children.Add(projectsSection);
 
         // Recent runs — because an attended robot needs visible history.
         page.Children.Add(BuildRunHistory());

@@ -20,8 +20,7 @@ public sealed partial class NativeWindow : Window
             _hoverHandlersInstalled = true;
             // Context menus and combo drop-downs open in their own popups outside the Window tree,
             // so they need their own class handlers.
-            var types = new[] { typeof(Window), typeof(ContextMenu), typeof(ComboBoxItem) };
-            foreach (var type in types)
+            foreach (var type in new[] { typeof(Window), typeof(ContextMenu), typeof(ComboBoxItem) })
             {
                 // handledEventsToo keeps tracking alive when a control marks mouse moves as
                 // handled.
@@ -39,8 +38,8 @@ public sealed partial class NativeWindow : Window
                     // Mouse down hid the card and cleared the target. This re-tracks after the
                     // click has been processed, using whatever is under the pointer then, since
                     // the click may have changed the layout.
-                    station.Dispatcher.BeginInvoke(new Action(() =>
-                        station.TrackHover(Mouse.DirectlyOver as DependencyObject)),
+                    station.Dispatcher.BeginInvoke(() =>
+                        station.TrackHover(Mouse.DirectlyOver as DependencyObject),
                         System.Windows.Threading.DispatcherPriority.Input);
                 }), true);
                 EventManager.RegisterClassHandler(type, Mouse.MouseLeaveEvent, new MouseEventHandler((_, _) =>

@@ -51,7 +51,7 @@ public sealed partial class NativeWindow : Window
         table.SelectionChanged += (_, _) => VariableSelection();
         // Only the first column arms a drag and the grip highlight. Other columns except Type
         // start editing after the click's selection change is processed.
-        table.PreviewMouseLeftButtonDown += (_, args) => { var cell = Ancestor<DataGridCell>(args.OriginalSource as DependencyObject); if (cell == null) return; dragged = cell.Column.DisplayIndex == 0 ? (cell.DataContext as VariableCell) : null; start = args.GetPosition(table); gripSelection = cell.Column.DisplayIndex == 0; VariableSelection(); if (cell.Column.DisplayIndex > 0 && cell.Column != typeColumn) Dispatcher.BeginInvoke(new Action(() => table.BeginEdit())); };
+        table.PreviewMouseLeftButtonDown += (_, args) => { var cell = Ancestor<DataGridCell>(args.OriginalSource as DependencyObject); if (cell == null) return; dragged = cell.Column.DisplayIndex == 0 ? (cell.DataContext as VariableCell) : null; start = args.GetPosition(table); gripSelection = cell.Column.DisplayIndex == 0; VariableSelection(); if (cell.Column.DisplayIndex > 0 && cell.Column != typeColumn) Dispatcher.BeginInvoke(() => table.BeginEdit()); };
         // A drag starts only after moving more than 6 units from the press. Clearing dragged first
         // means one press starts at most one drag.
         table.PreviewMouseMove += (_, args) => { if (dragged != null && args.LeftButton == MouseButtonState.Pressed && (args.GetPosition(table) - start).Length > 6) { var item = dragged; dragged = null; DragDrop.DoDragDrop(table, new DataObject("StationVariable", item), DragDropEffects.Move); } };
@@ -60,7 +60,7 @@ public sealed partial class NativeWindow : Window
         // node is removed, leaving 4, and it is inserted at 4, the end.
         table.DragOver += (_, args) => { if (_busy || _recording || args.Data.GetData("StationVariable") is not VariableCell moved || Ancestor<DataGridRow>(args.OriginalSource as DependencyObject)?.Item is not VariableCell target || moved == target) return; var index = vars.IndexOf(target.Node); vars.Remove(moved.Node); vars.Insert(Math.Min(index, vars.Count), moved.Node); Changed(); Render(); args.Handled = true; };
         table.ContextMenu = new();
-        foreach (var pair in new[] { ("Copy variable", "copy"), ("Enable variable", "enable"), ("Disable variable", "disable"), ("Delete variable", "delete") }) { var item = new MenuItem { Header = pair.Item1 }; item.Click += (_, _) => VariableOperation(table, vars, pair.Item2); table.ContextMenu.Items.Add(item); }
+        foreach (var (header, operation) in new[] { ("Copy variable", "copy"), ("Enable variable", "enable"), ("Disable variable", "disable"), ("Delete variable", "delete") }) { var item = new MenuItem { Header = header }; item.Click += (_, _) => VariableOperation(table, vars, operation); table.ContextMenu.Items.Add(item); }
         // Ignored while a text box has focus, so its own Ctrl+A, Ctrl+C and Delete still work.
         // Zero enables only when every selected variable is disabled, otherwise it disables them
         // all.

@@ -42,7 +42,7 @@ public sealed partial class NativeWindow : Window
         }));
         // The column is read-only so the grid never enters edit mode here. The embedded TextBox
         // does the editing.
-        DataGridTemplateColumn typeColumn;table.Columns.Add(typeColumn=new DataGridTemplateColumn{Header="Type",CellTemplate=new DataTemplate{VisualTree=typeCell},Width=new(1,DataGridLengthUnitType.Star),MinWidth=70,IsReadOnly=true});
+        table.Columns.Add(new DataGridTemplateColumn{Header="Type",CellTemplate=new DataTemplate{VisualTree=typeCell},Width=new(1,DataGridLengthUnitType.Star),MinWidth=70,IsReadOnly=true});
         table.Columns.Add(new DataGridTextColumn{Header="Value",Binding=Bind("Value"),ElementStyle=tableTextStyle,EditingElementStyle=tableEditStyle,Width=new(1,DataGridLengthUnitType.Star),MinWidth=70});
         // The grip column is never editable.
         table.BeginningEdit+=(_,edit)=>{if(edit.Column.DisplayIndex==0)edit.Cancel=true;};
@@ -55,7 +55,7 @@ public sealed partial class NativeWindow : Window
         // Grip mode ends once the button is up. A selection of more than one row commits any
         // pending cell edit, so the LostFocus bindings write through.
         table.SelectionChanged+=(_,__)=>{if(gripSelection&&Mouse.LeftButton==MouseButtonState.Released)gripSelection=false;if(!gripSelection&&table.SelectedItems.Count>1)table.CommitEdit(DataGridEditingUnit.Cell,true);};
-        table.PreviewMouseLeftButtonDown+=(s,e)=>{
+        table.PreviewMouseLeftButtonDown+=(_,e)=>{
             if(e.OriginalSource is not DependencyObject source)return;
             if(Ancestor(source,typeof(DataGridColumnHeader))is not null)return;
             if(_recording||_runtime.IsPerformingAction){e.Handled=true;return;}
@@ -95,8 +95,8 @@ public sealed partial class NativeWindow : Window
         };
         // A drag starts only after a 6-unit move. Rows are ordered as in the document so the block
         // keeps its relative order. The phantom window stays up for the blocking DoDragDrop call.
-        table.MouseMove+=(s,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>variables.IndexOf(v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(SelectedVariablesFormat,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
-        table.AllowDrop=true;table.Drop+=(s,e)=>
+        table.MouseMove+=(_,e)=>{if(dragged is null||e.LeftButton!=MouseButtonState.Pressed||(start-e.GetPosition(null)).Length<6)return;var selected=table.SelectedItems.OfType<VariableCell>().OrderBy(v=>variables.IndexOf(v.Node)).ToArray();var phantom=PhantomWindow(selected);phantom.Show();DragDrop.DoDragDrop(table,new DataObject(SelectedVariablesFormat,selected.Select(v=>v.Id).ToArray()),DragDropEffects.Move);phantom.Close();dragged=null;};
+        table.AllowDrop=true;table.Drop+=(_,e)=>
         {
             // Reorders by dropping the moving rows in document order and reinserting them as one
             // block. For A,B,C,D with B and C dropped at index 3, removal leaves A,D, the index is
@@ -105,10 +105,10 @@ public sealed partial class NativeWindow : Window
             // empty string, because ToDictionary throws on duplicate keys. variables.Clear() must
             // run before the new JsonArray is built, since a JsonNode can belong to only one
             // parent.
-            VariableCell[] selected=e.Data.GetDataPresent(SelectedVariablesFormat)&&e.Data.GetData(SelectedVariablesFormat) is string[] ids?variables.OfType<JsonObject>().Where(v=>ids.Contains(v["id"]?.ToString())).Select(v=>new VariableCell(v["id"]!.ToString(),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString())).ToArray():e.Data.GetData(typeof(VariableCell)) is VariableCell one?[one]:[];if(selected.Length==0)return;var scroll=Ancestors(e.OriginalSource as DependencyObject,typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault();scroll??=table.Ancestors(typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault()??table.FindDescendants<ScrollViewer>().OfType<ScrollViewer>().FirstOrDefault();var edge=30;if(scroll is not null)for(var remaining=20;remaining-->0;){var position=e.GetPosition(table);if(position.Y<edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset-10);else if(position.Y>table.ActualHeight-edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset+10);else break;}var to=VariableRowIndex(table, e.OriginalSource as DependencyObject);if(to<0||_focusedGroupId is not null)return;var ordered=variables.OfType<JsonObject>().ToList();var moving=ordered.Where(v=>selected.Any(cell=>cell.Id==v["id"]?.ToString())).ToArray();ordered.RemoveAll(v=>moving.Contains(v));if(to>ordered.Count)to=ordered.Count;ordered.InsertRange(to,moving);ApplyOrder((JsonArray)_document["activities"]!,ordered.ToDictionary(v=>v["id"]?.ToString()??"",v=>v));variables.Clear();_document["variables"]=new JsonArray([.. ordered]);ChangeFocusedVariable(selected[0].Id,false);RecordHistory("Reordered variables");NotifyNameChanged(selected[0].Id);};
+            VariableCell[] selected=e.Data.GetDataPresent(SelectedVariablesFormat)&&e.Data.GetData(SelectedVariablesFormat) is string[] ids?variables.OfType<JsonObject>().Where(v=>ids.Contains(v["id"]?.ToString())).Select(v=>new VariableCell(v["id"]!.ToString(),v["name"]?.ToString()??"",v["type"]?.ToString()??"string",RuntimeVariables.DisplayValue(v,TimeSpan.Zero),v["id"]?.ToString())).ToArray():e.Data.GetData(typeof(VariableCell)) is VariableCell one?[one]:[];if(selected.Length==0)return;var scroll=Ancestors(e.OriginalSource as DependencyObject,typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault();scroll??=table.Ancestors(typeof(ScrollViewer)).OfType<ScrollViewer>().FirstOrDefault()??table.FindDescendants<ScrollViewer>().FirstOrDefault();var edge=30;if(scroll is not null)for(var remaining=20;remaining-->0;){var position=e.GetPosition(table);if(position.Y<edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset-10);else if(position.Y>table.ActualHeight-edge)scroll.ScrollToVerticalOffset(scroll.VerticalOffset+10);else break;}var to=VariableRowIndex(table, e.OriginalSource as DependencyObject);if(to<0||_focusedGroupId is not null)return;var ordered=variables.OfType<JsonObject>().ToList();var moving=ordered.Where(v=>selected.Any(cell=>cell.Id==v["id"]?.ToString())).ToArray();ordered.RemoveAll(v=>moving.Contains(v));if(to>ordered.Count)to=ordered.Count;ordered.InsertRange(to,moving);ApplyOrder((JsonArray)_document["activities"]!,ordered.ToDictionary(v=>v["id"]?.ToString()??"",v=>v));variables.Clear();_document["variables"]=new JsonArray([.. ordered]);ChangeFocusedVariable(selected[0].Id,false);RecordHistory("Reordered variables");NotifyNameChanged(selected[0].Id);};
         var menu=new ContextMenu();
-        foreach(var pair in new[]{("Copy","copy"),("Delete","delete"),("Disable","disable"),("Enable","enable")})
-        {var item=new MenuItem{Header=pair.Item1,IsEnabled=!_busy&&!_recording};item.Click+=(_,__)=>VariableOperation(table,variables,pair.Item2);menu.Items.Add(item);}
+        foreach(var(header,operation)in new[]{("Copy","copy"),("Delete","delete"),("Disable","disable"),("Enable","enable")})
+        {var item=new MenuItem{Header=header,IsEnabled=!_busy&&!_recording};item.Click+=(_,__)=>VariableOperation(table,variables,operation);menu.Items.Add(item);}
         table.ContextMenu=menu;
         table.PreviewKeyDown+=(_,e)=>{if(_busy||_recording||e.Key!=Key.Delete||Keyboard.FocusedElement is not ListBoxItem{IsKeyboardFocusWithin:true})return;VariableOperation(table,variables,"delete");e.Handled=true;};
         return table;
