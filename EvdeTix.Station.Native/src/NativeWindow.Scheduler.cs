@@ -59,13 +59,10 @@ public sealed partial class NativeWindow : Window
             panel.Children.Add(validation);
             row.Children.Add(AsyncAction("Submit", async () =>
             {
-                // Server holds run-input values as UTF-8 text up to 64 KiB each. Enforce the
-                // same content-byte cap locally: PasswordBox/TextBox MaxLength counts UTF-16 chars,
-                // not encoded bytes, so a 35k-char emoji string stays just under that cap while
-                // encoding to >64 KiB. verifyExecutionInput would then reject silently with a
-                // generic "Use the latest execution dialog prompt" and the Submit button stays on
-                // a now-nonexistent pause. Reject up front instead of letting the user discover
-                // it after a stale pause round-trip.
+                // A run-input value is capped at 64 KiB of UTF-8 text. PasswordBox/TextBox
+                // MaxLength counts UTF-16 chars, not encoded bytes, so a 35k-char emoji string
+                // stays just under MaxLength while encoding to >64 KiB. Such a value is refused
+                // here, before it is sent, and the prompt stays open.
                 var value = read() ?? "";
                 if (Encoding.UTF8.GetByteCount(value) > 65536)
                 {
@@ -299,7 +296,7 @@ public sealed partial class NativeWindow : Window
         panel.Children.Add(back);
         panel.Children.Add(Label("Scheduler", 24, false));
         panel.Children.Add(Label("Runs saved projects while Station is open (minimized is fine) and Windows is signed in and unlocked. If Station is busy, a due run waits up to 5 minutes. Older runs are skipped.", 13, true));
-        // Same Execution & logs shortcut as Home (Designer has its own from run columns).
+        // The same Execution & logs shortcut the editor and Bridge show in their run status row.
         var logs = Action("Execution & logs", OpenLogWindow, false, false);
         logs.HorizontalAlignment = HorizontalAlignment.Left;
         panel.Children.Add(logs);
